@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using Ellalix.Cyrorel.Tools.AWI.DTO;
+using Ellalix.Cyrorel.Tools.AWI.Entities;
+
+namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
+{
+    /// <summary>
+    /// Builds one CSV per order; every item's generator reads the existing file and rewrites it, so
+    /// rows from earlier items are kept.
+    /// </summary>
+    public class PhoenixImpositionControlFileGenerator : IControlFileGenerator
+    {
+        public string ControlFilePath { get; }
+        public bool SkipFileDownload
+        {
+            get { return false; }
+        }
+        public ControlFileType Type
+        {
+            get { return ControlFileType.PhoenixImposition; }
+        }
+        public bool RenameFiles { get { return false; } }
+
+        private readonly List<string> lines = new List<string>();
+        private readonly OrderInfoItem _item;
+        private readonly OrderInfo _order;
+        private readonly ProductData _product;
+
+        public PhoenixImpositionControlFileGenerator(OrderInfo order, OrderInfoItem item, ProductData product, string controlFilePath)
+        {
+            _item = item;
+            _order = order;
+            _product = product;
+            // One file per order number, shared by all items of that order.
+            ControlFilePath = Path.Combine(controlFilePath, $"PhoenixImposition-{order.OrderNumber}.csv");
+            if (File.Exists(ControlFilePath))
+            {
+                lines.AddRange(File.ReadAllLines(ControlFilePath));
+            }
+            else
+            {
+                // Seven columns; each row is padded or trimmed below to six commas to match this
+                // header.
+                lines.Add("Name,Description,Ordered,Stock,Grade,Artwork File,Notes");
+            }           
+        }
+
+        public string[] ExecutionFinished(Guid executionID)
+        { return null; }
+
+        /// <summary>
+        /// Writes the whole file on every item, so the last write holds all rows collected so far.
+        /// </summary>
+        public void OrderItemProcessed(OrderInfo order, OrderInfoItem item, string jobName, string orderName)
+        {
+            File.WriteAllLines(ControlFilePath, this.lines.ToArray());
+        }
+
+        public void ProcessEDocProofFile(string proofURL, string[] generatedFileNames, string[] sourceFiles)
+        { }
+
+        public void ProcessGeneratedFile(string file, string[] generatedFileNames, string[] sourceFiles)
+        {
+            foreach(string generatedFileName in generatedFileNames)
+            {
+                // The product name has commas removed so it cannot shift columns; other fields are
+                // not escaped.
+                string csvLine = string.Join(",", new object[] {
+                    $"{this._order.OrderNumber}-{this._item.Seq}",
+                    this._product.ProductName.Replace(",", ""),
+                    Convert.ToInt32(this._item.Quantity),
+                    this.GetItemAttributeValue("JDF_Substrate_Name"),
+                    this.GetItemAttributeValue("JDF_Substrate_Grade"),
+                    generatedFileName,
+                    this._item.Notes ?? this._order.Notes
+                });
+                // A trailing comma is dropped or added to keep six separators, e.g. a row ending
+                // in empty notes still gets its last column; a comma inside another field breaks
+                // this count.
+                if (csvLine.Count(T => T == ',') > 6)
+                    csvLine = csvLine.Remove(csvLine.Length - 1);
+                else if (csvLine.Count(T => T == ',') < 6)
+                    csvLine += ",";
+                // Exact duplicate rows are skipped, so re-running an item does not repeat its
+                // lines.
+                if (!this.lines.Contains(csvLine))
+                    this.lines.Add(csvLine);
+            }
+        }
+
+        public void ProcessProductAsset(string asset, string[] generatedFileNames, string[] sourceFiles)
+        {
+            foreach (string generatedFileName in generatedFileNames)
+            {
+                string csvLine = string.Join(",", new object[] {
+                    $"{this._order.OrderNumber}-{this._item.Seq}",
+                    this._product.ProductName.Replace(",", ""),
+                    Convert.ToInt32(this._item.Quantity),
+                    this.GetItemAttributeValue("JDF_Substrate_Name"),
+                    this.GetItemAttributeValue("JDF_Substrate_Grade"),
+                    generatedFileName,
+                    this._item.Notes ?? this._order.Notes
+                });
+                if (csvLine.Count(T => T == ',') > 6)
+                    csvLine = csvLine.Remove(csvLine.Length - 1);
+                else if (csvLine.Count(T => T == ',') < 6)
+                    csvLine += ",";
+                if (!this.lines.Contains(csvLine))
+                    this.lines.Add(csvLine);
+            }
+        }
+
+        public void ProcessUploadedFile(string file, string[] generatedFileNames, string[] sourceFiles)
+        {
+            foreach (string generatedFileName in generatedFileNames)
+            {
+                string csvLine = string.Join(",", new object[] {
+                    $"{this._order.OrderNumber}-{this._item.Seq}",
+                    this._product.ProductName.Replace(",", ""),
+                    Convert.ToInt32(this._item.Quantity),
+                    this.GetItemAttributeValue("JDF_Substrate_Name"),
+                    this.GetItemAttributeValue("JDF_Substrate_Grade"),
+                    generatedFileName,
+                    this._item.Notes ?? this._order.Notes                   
+                });
+                if (csvLine.Count(T => T == ',') > 6)
+                    csvLine = csvLine.Remove(csvLine.Length - 1);
+                else if (csvLine.Count(T => T == ',') < 6)
+                    csvLine += ",";
+                if (!this.lines.Contains(csvLine))
+                    this.lines.Add(csvLine);
+            }
+        }
+
+        private string GetItemAttributeValue(string key, string defaultValue = "")
+        {
+            string result = null;
+
+            // Check XItemProperties list first
+            if (_item.PricingParameters.Attributes != null && _item.PricingParameters.Attributes.Count > 0)
+            {
+                result = Convert.ToString(_item.PricingParameters.Attributes.Where(x => x.Key != null && x.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.Value).FirstOrDefault());
+            }
+
+            // Check Attributes of Product
+            if (string.IsNullOrEmpty(result))
+            {
+                result = _product.Attributes.Where(x => x.AttributeName.Equals(key, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.AttributeValue).FirstOrDefault();
+            }
+
+            return result ?? defaultValue;
+        }
+    }
+}

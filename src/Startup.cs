@@ -1,0 +1,57 @@
+using System.Globalization;
+using System.Threading;
+using Ellalix.Cyrorel.Tools.AWI.Config;
+using Ellalix.Cyrorel.Tools.AWI.Core;
+using Ellalix.Cyrorel.Tools.AWI.Properties;
+using Ellalix.Cyrorel.Tools.AWI.UI;
+using Ellalix.Cyrorel.Tools.AWI.Util;
+using Eto;
+using Eto.Forms;
+using System;
+using Ellalix.Cyrorel.Tools.AWI.Util.Log;
+using Ellalix.Cyrorel.Tools.AWI.Util.Xml;
+
+namespace Ellalix.Cyrorel.Tools.AWI
+{
+  public class Startup : Application
+  {
+    private readonly IPlatformUtils helper;
+
+    public Startup(Platform platform, IPlatformUtils helper = null) : base(platform)
+    {
+      this.helper = helper;
+    }
+
+    protected override void OnInitialized(EventArgs e)
+    {
+      try
+      {
+        base.OnInitialized(e);
+        // The form is built before the culture switch, so only text read after this point follows
+        // en-US; Show comes last.
+        var c = new MainForm(helper);
+        // Any culture whose parent is "zh" is swapped for en-US, so the whole UI runs in US
+        // English on Chinese systems.
+        if (Thread.CurrentThread.CurrentCulture.Parent != null && Thread.CurrentThread.CurrentCulture.Parent.Name.Equals("zh", StringComparison.InvariantCultureIgnoreCase))
+        {
+          var culture = CultureInfo.CreateSpecificCulture("en-US");
+          // Setting the defaults as well as the current thread means threads started later also
+          // get en-US.
+          CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
+          Thread.CurrentThread.CurrentCulture = culture;
+          Thread.CurrentThread.CurrentUICulture = culture;
+        }
+        c.Show();
+      }
+      catch (InvalidOperationException)
+      {
+        
+      }
+    }
+
+    protected override void OnTerminating(System.ComponentModel.CancelEventArgs e)
+    {
+      base.OnTerminating(e);
+    }
+  }
+}
