@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Threading;
-using Ellalix.Cyrorel.Tools.AWI.Config;
 using Ellalix.Cyrorel.Tools.AWI.Core;
 using Ellalix.Cyrorel.Tools.AWI.Properties;
 using Ellalix.Cyrorel.Tools.AWI.UI;
@@ -8,8 +7,6 @@ using Ellalix.Cyrorel.Tools.AWI.Util;
 using Eto;
 using Eto.Forms;
 using System;
-using Ellalix.Cyrorel.Tools.AWI.Util.Log;
-using Ellalix.Cyrorel.Tools.AWI.Util.Xml;
 
 namespace Ellalix.Cyrorel.Tools.AWI
 {

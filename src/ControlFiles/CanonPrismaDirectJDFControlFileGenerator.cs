@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml.Linq;
 using Ellalix.Cyrorel.Tools.AWI.DTO;
-using Ellalix.Cyrorel.Tools.AWI.DTO.PricingParameters;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
 using FluentJdf.LinqToJdf;
 using FluentJdf.LinqToJdf.Builder.Jdf;

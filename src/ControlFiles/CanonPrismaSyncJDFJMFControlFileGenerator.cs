@@ -11,7 +11,7 @@ using FluentJdf.LinqToJdf;
 using FluentJdf.LinqToJdf.Builder;
 using FluentJdf.LinqToJdf.Builder.Jdf;
 using Infrastructure.Container.CastleWindsor;
-using Infrastructure.Core.Configuration;
+using static Infrastructure.Core.Configuration;
 using FluentJdf.Configuration;
 
 namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles

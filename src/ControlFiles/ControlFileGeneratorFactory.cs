@@ -22,7 +22,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // values.
             switch ((ControlFileType)code)
             {
-                case ControlFileType.ErgoSoft:
+                case ControlFileType.Ergosoft:
                     generator = new ErgosoftControlFileGenerator(order, orderItem, product, controlFilePath);
                     break;
                 case ControlFileType.Metamation:
@@ -37,13 +37,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 case ControlFileType.ImpoStripBatched:
                     generator = new ImpoStripBatchedControlFileGenerator(order, orderItem, product, controlFilePath, culture, executionID, parameters);
                     break;
-                case ControlFileType.CyrorelSOAP:
+                case ControlFileType.CyrorelSoap:
                     generator = new CyrorelSoapControlFileGenerator(order, orderItem, controlFilePath);
                     break;
-                case ControlFileType.JDFHP:
+                case ControlFileType.HPJDF:
                     generator = new HPJDFControlFileGenerator(order, orderItem, product, controlFilePath, culture);
                     break;
-                case ControlFileType.JDFFuji:
+                case ControlFileType.FujiJDF:
                     generator = new FujiJDFControlFileGenerator(order, orderItem, product, controlFilePath, culture);
                     break;
                 case ControlFileType.TucannaApproval:
@@ -58,23 +58,23 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 case ControlFileType.MinoltaFlux:
                     generator = new MinoltaFluxControlFileGenerator(order, orderItem, product, controlFilePath, culture, siteinfo);
                     break;
-                case ControlFileType.EFI:
+                case ControlFileType.EFIFiery:
                      // EFI generators need the CanUseEFI permission. Without it, no generator is
                      // created.
                      if (!ApplicationContext.CurrentSubscriber.Permissions.CanUseEFI) { generator = null; break; }
                     generator = new EFIFieryControlFileGenerator(order, orderItem, product, controlFilePath);
                     break;
-                case ControlFileType.CanonPrisma:
+                case ControlFileType.CanonPrismaSync:
                     // The sync JDF/JMF Canon generator needs CanUseCanon. CanonPrismaDirectJDF has
                     // no such check.
                     if (!ApplicationContext.CurrentSubscriber.Permissions.CanUseCanon) { generator = null; break; }
                     generator = new CanonPrismaSyncJDFJMFControlFileGenerator(order, orderItem, product, controlFilePath, serverURL);
                     break;
-                case ControlFileType.EFIFieryCombinedJMF:
+                case ControlFileType.EFIFieryJMF:
                     if (!ApplicationContext.CurrentSubscriber.Permissions.CanUseEFI) { generator = null; break; }
                     generator = new EFIFieryJMFControlFileGenerator(order, orderItem, product, controlFilePath, serverURL);
                     break;
-                case ControlFileType.Onyx:
+                case ControlFileType.OnyxXML:
                     generator = new OnyxControlFileGenerator(order, orderItem, product, siteinfo, controlFilePath, serverURL);
                     break;
             }

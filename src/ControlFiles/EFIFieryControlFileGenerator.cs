@@ -7,7 +7,6 @@ using Ellalix.Cyrorel.Tools.AWI.Entities;
 using FluentJdf.LinqToJdf.Builder.Jdf;
 using Ellalix.Cyrorel.Tools.AWI.DTO;
 using System.IO;
-using Ellalix.Cyrorel.Tools.AWI.DataAccess;
 using FluentJdf.Configuration;
 using Infrastructure.Container.CastleWindsor;
 using System.Text.RegularExpressions;

@@ -1,13 +1,9 @@
 using System;
 using System.Globalization;
-using Ellalix.Cyrorel.Tools.AWI.DataAccess;
 using Ellalix.Cyrorel.Tools.AWI.DTO;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
-using Ellalix.Cyrorel.Tools.AWI.FileWatchers;
-using Ellalix.Cyrorel.Tools.AWI.Messages;
 using Microsoft.AspNet.SignalR.Client;
 using NLog;
-using Ellalix.Cyrorel.Tools.AWI.DownloadedFiles;
 using System.Linq.Expressions;
 using FluentJdf.LinqToJdf;
 

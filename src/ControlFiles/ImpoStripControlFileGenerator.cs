@@ -5,10 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Ellalix.Cyrorel.Tools.AWI.DTO;
-using Ellalix.Cyrorel.Tools.AWI.DTO.PricingParameters;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
-using Ellalix.Cyrorel.Tools.AWI.TemplateReplacement;
-using Ellalix.Cyrorel.Tools.AWI.TemplateReplacement.FunctionProcessors;
 using NLog;
 
 namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles

@@ -1,6 +1,5 @@
 using FluentJdf.LinqToJdf;
 using FluentJdf.LinqToJdf.Builder.Jdf;
-using FluentJdf.LinqToJdf.Builder.Node;
 using FluentJdf.LinqToJdf.Builder.Resource;
 using System.Xml.Linq;
 using FluentJdf.LinqToJdf.Builder.Jmf;

@@ -1,8 +1,5 @@
 using Ellalix.Cyrorel.Tools.AWI.DTO;
-using Ellalix.Cyrorel.Tools.AWI.DTO.PricingParameters;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
-using Ellalix.Cyrorel.Tools.AWI.TemplateReplacement;
-using Ellalix.Cyrorel.Tools.AWI.TemplateReplacement.FunctionProcessors;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Ellalix.Cyrorel.Tools.AWI.DTO;
-using Ellalix.Cyrorel.Tools.AWI.DTO.PricingParameters;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
 
 namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
@@ -342,7 +341,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 			KeyValuePair<string, string> result = default(KeyValuePair<string, string>);
 			if (_item.PricingParameters.Attributes != null && _item.PricingParameters.Attributes.Count > 0)
 			{
-				PricingParameterOption<string, string> attr = _item.PricingParameters.Attributes.Where(x => x.Key != null && x.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+				PricingParameters.PricingParameterOption<string, string> attr = _item.PricingParameters.Attributes.Where(x => x.Key != null && x.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
 				if (attr != null)
 				{
 					result = new KeyValuePair<string, string>(attr.Key, attr.Value);

@@ -1,5 +1,4 @@
 using Ellalix.Cyrorel.Tools.AWI.DTO;
-using Ellalix.Cyrorel.Tools.AWI.DTO.PricingParameters;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
 using Ellalix.Cyrorel.Tools.AWI.Util;
 using System;

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Ellalix.Cyrorel.Tools.AWI.Communication.SignalR;
-using Ellalix.Cyrorel.Tools.AWI.Communication.WebService;
 using Ellalix.Cyrorel.Tools.AWI.Core;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
 using Ellalix.Cyrorel.Tools.AWI.Properties;
@@ -1152,7 +1151,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
             mainTabControl = new TabControl
             {
-                TabPosition = DockPosition.None // default Top
+                TabPosition = DockPosition.Top
             };
             rulesTabPage = new TabPage { Text = "Download Rules" };
             processedItemsTabPage = new TabPage { Text = "Processed Items" };

@@ -1065,8 +1065,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 {
                     // These defaults apply only to a new rule. LoadRule replaces every check from
                     // AttributesArray when the rule has a name.
-                    if (item.Attribute == RuleAttribute.None
-                        || item.Attribute == RuleAttribute.PrependOrderAndItemNumberToFileName
+                    if (item.Attribute == RuleAttribute.PrependOrderAndItemNumberToFileName
                         || item.Attribute == RuleAttribute.DownloadGeneratedFiles
                         || item.Attribute == RuleAttribute.DownloadUploadedFiles
                         || item.Attribute == RuleAttribute.DownloadProductAssets)

@@ -9,6 +9,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
     using Util;
     using Core;
     using System.Reflection;
+    using Resources = Ellalix.Cyrorel.Tools.AWI.Properties.Resources;
+    using Settings = Ellalix.Cyrorel.Tools.AWI.Properties.Settings;
 
     public class SettingsForm : Dialog
     {
@@ -60,17 +62,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             integrationsTab.Content = _integrationsGridView;
             _integrationsGridView.GridView.Columns.Add(new GridColumn()
             {
-                HeaderText = Properties.Resources.Type,
+                HeaderText = Resources.Type,
                 DataCell = new TextBoxCell("Type"),
             });
             _integrationsGridView.GridView.Columns.Add(new GridColumn()
             {
-                HeaderText = Properties.Resources.DestinationPath,
+                HeaderText = Resources.DestinationPath,
                 DataCell = new TextBoxCell("DestinationPath"),
             });
             _integrationsGridView.GridView.Columns.Add(new GridColumn()
             {
-                HeaderText = Properties.Resources.FormatFilename,
+                HeaderText = Resources.FormatFilename,
                 DataCell = new TextBoxCell("FilenamePattern")
             });
             _integrationsGridView.AddEntryButton.Click += AddIntegrationButton_Click;
@@ -80,17 +82,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             ftpProfilesTab.Content = _ftpProfilesGridView;
             _ftpProfilesGridView.GridView.Columns.Add(new GridColumn()
             {
-                HeaderText = Properties.Resources.Name,
+                HeaderText = Resources.Name,
                 DataCell = new TextBoxCell("Name"),
             });
             _ftpProfilesGridView.GridView.Columns.Add(new GridColumn()
             {
-                HeaderText = Properties.Resources.Host,
+                HeaderText = Resources.Host,
                 DataCell = new TextBoxCell("Host"),
             });
             _ftpProfilesGridView.GridView.Columns.Add(new GridColumn()
             {
-                HeaderText = Properties.Resources.UsePassive,
+                HeaderText = Resources.UsePassive,
                 DataCell = new TextBoxCell("Passive"),
             });
             _ftpProfilesGridView.AddEntryButton.Click += AddFtpProfileButton_Click;
@@ -134,40 +136,40 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
         void LoadResources()
         {
-            Title = Properties.Resources.Settings;
-            numberOfDaysToSearchLabel.Text = Properties.Resources.NumberOfDaysToSearch;
-            numberOfDaysToSearchField.Value = Properties.Settings.Default.NumberOfDaysToQuery;
-            adminUrlLabel.Text = Properties.Resources.AdminURL;
-            adminUrlField.Text = Properties.Settings.Default.AdminDomain;
+            Title = Resources.Settings;
+            numberOfDaysToSearchLabel.Text = Resources.NumberOfDaysToSearch;
+            numberOfDaysToSearchField.Value = Settings.Default.NumberOfDaysToQuery;
+            adminUrlLabel.Text = Resources.AdminURL;
+            adminUrlField.Text = Settings.Default.AdminDomain;
                 adminUrlField.Visible = false;
                 adminUrlLabel.Visible = false;
-            tucannaSecretKeyLabel.Text = Properties.Resources.TucannaSecretKey;
+            tucannaSecretKeyLabel.Text = Resources.TucannaSecretKey;
             tucannaSecretKeyField.Text = ApplicationContext.CurrentSubscriberSettings.TucannaSecretKey;
-            integrationsTab.Text = Properties.Resources.Integrations;
-            ftpProfilesTab.Text = Properties.Resources.FTPProfiles;
-            generalTab.Text = Properties.Resources.GeneralTab;
-            loginTab.Text = Properties.Resources.LoginTab;
-            cancelButton.Text = Properties.Resources.Cancel;
-            saveButton.Text = Properties.Resources.Save;
-            saveConsoleLog.Text = Properties.Resources.SaveLogConsole;
-            numberOfOrdersToRetrieveLabel.Text = Properties.Resources.NumberOfOrdersToRetrieve;
-            numberOfOrdersToRetrieveField.Value = Properties.Settings.Default.NumberOfOrdersToFetch;
+            integrationsTab.Text = Resources.Integrations;
+            ftpProfilesTab.Text = Resources.FTPProfiles;
+            generalTab.Text = Resources.GeneralTab;
+            loginTab.Text = Resources.LoginTab;
+            cancelButton.Text = Resources.Cancel;
+            saveButton.Text = Resources.Save;
+            saveConsoleLog.Text = Resources.SaveLogConsole;
+            numberOfOrdersToRetrieveLabel.Text = Resources.NumberOfOrdersToRetrieve;
+            numberOfOrdersToRetrieveField.Value = Settings.Default.NumberOfOrdersToFetch;
             numberOfOrdersToRetrieveLabel.Visible = false;
             numberOfOrdersToRetrieveField.Visible = false;
-            maxConnexionPoolSizeLabel.Text = Properties.Resources.MaxNumberHttpCon;
-            maxConnexionPoolSizeField.Value = Properties.Settings.Default.MaxHttpConn;
+            maxConnexionPoolSizeLabel.Text = Resources.MaxNumberHttpCon;
+            maxConnexionPoolSizeField.Value = Settings.Default.MaxHttpConn;
             maxConnexionPoolSizeLabel.Visible = false;
             maxConnexionPoolSizeField.Visible = false;
             saveConsoleLog.Checked = ApplicationContext.CurrentSubscriberSettings.SaveConsole;
-            usernameLabel.Text = Properties.Resources.Username;
-            maxItemsGridLabel.Text = Properties.Resources.MaxNumberRecords;
-            passwordLabel.Text = Properties.Resources.Password;
-            savePasswordField.Text = Properties.Resources.Remember;
-            loginInstructionsLabel.Text = string.Format(Properties.Resources.EnterLoginInformation, ApplicationContext.BrandInfo.BrandName);
+            usernameLabel.Text = Resources.Username;
+            maxItemsGridLabel.Text = Resources.MaxNumberRecords;
+            passwordLabel.Text = Resources.Password;
+            savePasswordField.Text = Resources.Remember;
+            loginInstructionsLabel.Text = string.Format(Resources.EnterLoginInformation, ApplicationContext.BrandInfo.BrandName);
             usernameField.Text = ApplicationContext.CurrentCustomerInfo.Username;
             passwordField.Text = ApplicationContext.CurrentCustomerInfo.Password;
-            savePasswordField.Checked = Properties.Settings.Default.RememberMe;
-            maxItemsGridField.Value = Properties.Settings.Default.MaxNumberRecords;
+            savePasswordField.Checked = Settings.Default.RememberMe;
+            maxItemsGridField.Value = Settings.Default.MaxNumberRecords;
         }
 
         private void EditFtpProfileButton_Click(object sender, EventArgs e)
@@ -198,7 +200,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             catch (Exception ex)
             {                
-                MessageBox.Show(this, Properties.Resources.GenericError, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
+                MessageBox.Show(this, Resources.GenericError, Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
                 ApplicationContext.SaveError(ex);
             }
         }
@@ -228,7 +230,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             catch (Exception ex)
             {                
-                MessageBox.Show(this, Properties.Resources.GenericError, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
+                MessageBox.Show(this, Resources.GenericError, Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
                 ApplicationContext.SaveError(ex);
             }
         }
@@ -242,7 +244,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                     var profile = _ftpProfilesGridView.GridView.SelectedItem as FtpProfile;
                     if (SQLiteUtils.GetInstance().Table<Rule>().Count(x => x.SubscriberID == ApplicationContext.CurrentCustomerInfo.SubscriberID && (x.DestinationProfile==profile.Id || x.ControlFileDestinationProfile==profile.Id))>0)
                     {
-                        MessageBox.Show(this, Properties.Resources.ErrorRulesUsingProfile, Properties.Resources.Error,MessageBoxButtons.OK, MessageBoxType.Error);
+                        MessageBox.Show(this, Resources.ErrorRulesUsingProfile, Resources.Error,MessageBoxButtons.OK, MessageBoxType.Error);
                         return;
                     }
                     SQLiteUtils.GetInstance().Delete(profile);
@@ -251,7 +253,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             catch (Exception ex)
             {                
-                MessageBox.Show(this, Properties.Resources.GenericError, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
+                MessageBox.Show(this, Resources.GenericError, Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
                 ApplicationContext.SaveError(ex);
             }
         }
@@ -284,7 +286,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             catch (Exception ex)
             {                
-                MessageBox.Show(this, Properties.Resources.GenericError, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
+                MessageBox.Show(this, Resources.GenericError, Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
                 ApplicationContext.SaveError(ex);
             }
         }
@@ -314,7 +316,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             catch (Exception ex)
             {                
-                MessageBox.Show(this, Properties.Resources.GenericError, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
+                MessageBox.Show(this, Resources.GenericError, Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
                 ApplicationContext.SaveError(ex);
             }
         }
@@ -332,7 +334,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             catch (Exception ex)
             {                
-                MessageBox.Show(this, Properties.Resources.GenericError, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
+                MessageBox.Show(this, Resources.GenericError, Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
                 ApplicationContext.SaveError(ex);
             }
         }
@@ -341,13 +343,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         {
             try
             {
-                Properties.Settings.Default.NumberOfDaysToQuery =(int) numberOfDaysToSearchField.Value;
-                Properties.Settings.Default.NumberOfOrdersToFetch = (int)numberOfOrdersToRetrieveField.Value;
-                Properties.Settings.Default.AdminDomain = adminUrlField.Text;
-                Properties.Settings.Default.RememberMe = savePasswordField.Checked.Value;
-                Properties.Settings.Default.MaxHttpConn = (int) maxConnexionPoolSizeField.Value;
-                Properties.Settings.Default.MaxNumberRecords = (int)maxItemsGridField.Value;
-                Properties.Settings.Default.Save();
+                Settings.Default.NumberOfDaysToQuery =(int) numberOfDaysToSearchField.Value;
+                Settings.Default.NumberOfOrdersToFetch = (int)numberOfOrdersToRetrieveField.Value;
+                Settings.Default.AdminDomain = adminUrlField.Text;
+                Settings.Default.RememberMe = savePasswordField.Checked.Value;
+                Settings.Default.MaxHttpConn = (int) maxConnexionPoolSizeField.Value;
+                Settings.Default.MaxNumberRecords = (int)maxItemsGridField.Value;
+                Settings.Default.Save();
                 ApplicationContext.CurrentSubscriberSettings.TucannaSecretKey = tucannaSecretKeyField.Text;
                 ApplicationContext.CurrentSubscriberSettings.SaveConsole = saveConsoleLog.Checked.Value;
                 SQLiteUtils.GetInstance().Update(ApplicationContext.CurrentSubscriberSettings);
@@ -377,7 +379,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             catch (Exception ex)
             {                
-                MessageBox.Show(this, Properties.Resources.GenericError, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
+                MessageBox.Show(this, Resources.GenericError, Resources.Error, MessageBoxButtons.OK, MessageBoxType.Information);
                 ApplicationContext.SaveError(ex);
             }
             finally

@@ -7,13 +7,13 @@ using Ellalix.Cyrorel.Tools.AWI.Entities;
 
 namespace Ellalix.Cyrorel.Tools.AWI.Util
 {
-    public class GenericMethod
+    public static class GenericMethod
     {
         /// <summary>
         /// Null or empty XML returns a fresh instance when T has a parameterless constructor,
         /// otherwise default(T). Malformed XML always returns default(T), not the fresh instance.
         /// </summary>
-        public static T XmlToType<T>(string xmlData)
+        public static T XmlToType<T>(this string xmlData)
         {
             var typedClass = default(T);
             if (typeof(T).GetConstructor(Type.EmptyTypes) != null)
@@ -40,7 +40,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
             return typedClass;
         }
 
-        public static string TypeToXml<T>(T typedData)
+        public static string TypeToXml<T>(this T typedData)
         {
             if (typedData == null)
                 return null;

@@ -1,6 +1,5 @@
 using Ellalix.Cyrorel.Tools.AWI.DTO;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
-using Ellalix.Cyrorel.Tools.AWI.Platform;
 using Ellalix.Cyrorel.Tools.AWI.Properties;
 using Eto.Drawing;
 using NLog;
