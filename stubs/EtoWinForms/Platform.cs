@@ -358,10 +358,12 @@ namespace Eto.WinForms
         public void ShowModal()
         {
             Prep();
-            var o = owner?.ControlObject as swf.Form ?? swf.Form.ActiveForm;
+            var o = owner?.ControlObject as swf.Form ?? swf.Form.ActiveForm ?? swf.Application.OpenForms.Cast<swf.Form>().LastOrDefault(f => f != Control && f.Visible);
             Control.StartPosition = o != null ? swf.FormStartPosition.CenterParent : swf.FormStartPosition.CenterScreen;
+            var a = o?.ActiveControl;
             Control.ShowDialog(o);
             o?.Activate();
+            a?.Focus();
         }
         public System.Threading.Tasks.Task ShowModalAsync() { ShowModal(); return System.Threading.Tasks.Task.FromResult(0); }
         public void InsertDialogButton(bool p, int i, Button b) { }
