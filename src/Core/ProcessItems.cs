@@ -1056,7 +1056,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         private void UploadDirectoryRecursive(FtpProfile profile, string localPath, string remotePath)
         {
             // A remote folder is created only when it is missing and the profile allows it.
-            // Otherwise files go by bare name into the profile's default location.
+            // Otherwise files go into the profile's path.
             if (!FTPUtils.DirectoryExists(profile, remotePath) && profile.AllowFolderCreation)
             {
                 FTPUtils.CreateDirectory(profile, remotePath);
@@ -1067,9 +1067,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 var localFileName = Path.GetFileName(file);
                 var msg = string.Format(Resources.FtpUploadMessage, file, profile.Host + ":" + profile.Port.ToString() + (profile.AllowFolderCreation ? remotePath : profile.Path));
                 RaiseEvent(msg, msg);
-                // Without folder creation, files from nested local folders are also sent by bare
-                // name, so the folder structure is flattened.
-                FTPUtils.UploadFile(profile, Path.Combine(localPath, localFileName), profile.AllowFolderCreation ? Path.Combine(remotePath, localFileName) : localFileName);
+                // Without folder creation, files from nested local folders also go into the
+                // profile's path, so the folder structure is flattened.
+                FTPUtils.UploadFile(profile, Path.Combine(localPath, localFileName), Path.Combine(profile.AllowFolderCreation ? remotePath : profile.Path, localFileName));
             }
 
             foreach (var directory in Directory.EnumerateDirectories(localPath))
