@@ -220,7 +220,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     var minDate = DateTime.Now.AddMonths(-4);
                     SQLiteUtils.GetInstance().Table<ProcessedItem>().Delete(T => T.Date <= minDate);
                 }
-                SQLiteUtils.GetInstance().Table<SignalRCache>().Delete();
+                SQLiteUtils.GetInstance().DeleteAll<SignalRCache>();
             }
             catch
             {

@@ -1022,7 +1022,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             {
                 if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(T => T.OrderNumber == orderNumber.Value) != 0)
                 {
-                    Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Where(T => T.OrderNumber == orderNumber.Value);
+                    Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(T => T.OrderNumber == orderNumber.Value);
                 }
             }
 
