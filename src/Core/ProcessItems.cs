@@ -1218,7 +1218,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     }
                     if (selectedRule.GeneratePickListReport)
                     {
-                        reportsType.Add(ReportTypeExport.ItemDetail);
+                        reportsType.Add(ReportTypeExport.PickList);
                     }
 
                     if (!Directory.Exists(reportFilePath))
