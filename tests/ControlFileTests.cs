@@ -2,9 +2,13 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 using Ellalix.Cyrorel.Tools.AWI.ControlFiles;
+using Ellalix.Cyrorel.Tools.AWI.Core;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
+using Ellalix.Cyrorel.Tools.AWI.Util;
 using Xunit;
 using Opt = Ellalix.Cyrorel.Tools.AWI.DTO.PricingParameters.PricingParameterOption<string, string>;
 
@@ -64,6 +68,73 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.Equal(Path.Combine(folder, "proof.pdf"), (string)image.Attribute("FileName"));
             Assert.Equal("150", (string)image.Element(ns + "Scale").Attribute("Value"));
             Assert.Equal("Center", image.Element(ns + "Position").Value);
+        }
+
+        /// <summary>
+        /// Runs ProcessItems.Process on one server order with a stored rule of the type (1001: PDF
+        /// upload, 500, and zipped flyer, 1000; 1701: banner, 3, with a proof preview). A check
+        /// "Element@Attribute=value" or "Element=value" is sought in an XML file's root namespace,
+        /// else as text, in the rule's control folder and in what the server received meanwhile.
+        /// </summary>
+        [Theory]
+        [InlineData(ControlFileType.Metamation, 1001, "flyer.pdf,1000,,Flyers A5")]
+        [InlineData(ControlFileType.Metrix, 1001, "Product@RequiredQuantity=500", "Product@RequiredQuantity=1000")]
+        [InlineData(ControlFileType.ImpoStrip, 1001, "CustomValue@value=1001-2", "Quantity=1000")]
+        [InlineData(ControlFileType.ImpoStripBatched, 1001, "CustomValue@value=1001-1", "Quantity=500")]
+        [InlineData(ControlFileType.CyrorelSoap, 1001, "ItemName=Spring sale flyer", "Quantity=1000")]
+        [InlineData(ControlFileType.FujiJDF, 1001, "JDF@JobPartID=2", "FileSpec@URL=./Content/flyer.pdf")]
+        [InlineData(ControlFileType.TucannaApproval, 1701, "JobName=Job 1701-1", "Proof@URL={url}/files/card.pdf")]
+        [InlineData(ControlFileType.CanonPrismaDirectJDF, 1001, "ComponentLink@Amount=500", "FileSpec@URL={url}/files/card.pdf")]
+        [InlineData(ControlFileType.PhoenixImposition, 1001, "1001-1,Business Cards,500,")]
+        [InlineData(ControlFileType.MinoltaFlux, 1001, "Quantity=1000", "Name=UPS Ground")]
+        [InlineData(ControlFileType.EFIFiery, 1001, "ComponentLink@Amount=500", "CustomerInfo@CustomerID=CUST-17")]
+        [InlineData(ControlFileType.CanonPrismaSync, 1001, "Response@ReturnCode=0", "ComponentLink@Amount=1000")]
+        [InlineData(ControlFileType.EFIFieryJMF, 1001, "Response@ReturnCode=0", "ComponentLink@Amount=500")]
+        [InlineData(ControlFileType.OnyxXML, 1701, "copies=3", "custom_job_name=1701-1")]
+        public void ProcessWritesTheItemWithTheRuleControlFile(ControlFileType type, int order, params string[] checks)
+        {
+            Server.Login();
+            if (order == 1701)
+            {
+                Server.AddOrder(1701, @"{""OrderNumber"": 1701, ""SiteID"": ""51000000-0000-4000-8000-000000000002"", ""UserId"": ""c0000000-0000-4000-8000-000000000002"",
+                  ""OrderItems"": [{""Seq"": 1, ""ProductId"": ""9d000000-0000-4000-8000-000000000003"", ""ItemName"": ""Expo banner"", ""Quantity"": 3,
+                  ""IsApproved"": true, ""Files"": {""Uploads"": [""banner.pdf""], ""ProductionPreviews"": [""card.pdf""]}}]}");
+                Thread.Sleep(1500);
+            }
+            var folder = Sample.Folder();
+            var start = DateTime.UtcNow.AddSeconds(-1);
+            SQLiteUtils.GetInstance().Insert(new Rule
+            {
+                SubscriberID = ApplicationContext.CurrentCustomerInfo.SubscriberID, Name = "Control", Type = RuleType.CatchAll,
+                DestinationPath = Path.Combine(folder, "files"), AllowedExtensions = "", GenerateControlFile = true, ControlFileType = type,
+                ControlFilePath = Path.Combine(folder, "control"),
+                ControlFileOptions = type == ControlFileType.TucannaApproval ? "Job {order}-{item}" : Server.Url + (type == ControlFileType.OnyxXML ? "" : "/jmf"),
+                AttributesArray = new[] { RuleAttribute.DownloadUploadedFiles, RuleAttribute.DownloadGeneratedFiles, RuleAttribute.DownloadProductionProof }
+            });
+
+            new ProcessItems().Process(order);
+
+            var received = Directory.CreateDirectory(Path.Combine(Server.Data, "received")).GetFiles("*", SearchOption.AllDirectories);
+            var files = Directory.GetFiles(Path.Combine(folder, "control"), "*", SearchOption.AllDirectories)
+                .Concat(received.Where(f => f.LastWriteTimeUtc >= start).Select(f => f.FullName)).ToList();
+            foreach (var check in checks.Select(c => c.Replace("{url}", Server.Url)))
+                Assert.True(files.Any(f => Has(f, check)), check);
+        }
+
+        static bool Has(string file, string check)
+        {
+            try
+            {
+                var root = XDocument.Load(file).Root;
+                var parts = check.Split(new[] { '=' }, 2);
+                var name = parts[0].Split('@');
+                return root.DescendantsAndSelf(root.Name.Namespace + name[0])
+                    .Any(e => (name.Length > 1 ? (string)e.Attribute(name[1]) : e.Value) == parts[1]);
+            }
+            catch (XmlException)
+            {
+                return File.ReadAllText(file).Contains(check);
+            }
         }
     }
 }

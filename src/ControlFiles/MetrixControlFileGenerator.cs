@@ -84,8 +84,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             else
             {
                 // A reopened file keeps its original units, project ID and document version. New
-                // products and resources are added to its existing pools.
-                this._xml.Load(ControlFilePath);
+                // products and resources are added to its existing pools. Its xmlns is read back
+                // as a plain attribute, as in a new file, so added elements share the namespace.
+                this._xml.LoadXml(File.ReadAllText(ControlFilePath).Replace(" xmlns=\"http://www.lithotechnics.com\"", ""));
+                this._xml.DocumentElement.Attributes.Prepend(this.CreateAttribute("xmlns", "http://www.lithotechnics.com"));
 
                 this._resourcePool = (XmlElement)this._xml.GetElementsByTagName("ResourcePool")[0];
                 this._productPool = (XmlElement)this._xml.GetElementsByTagName("ProductPool")[0];

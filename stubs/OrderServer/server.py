@@ -186,6 +186,7 @@ def item_out(o, i, base, sub):
             'IsDenied': bool(i.get('IsDenied')), 'IsPaid': bool(o.get('IsPaid')), 'IsApprovedWithModifications': False,
             'PrintersPartNumber': p.get('PrintersPartNum'), 'PublicPartNumber': p.get('PublicPartNum'),
             'CultureCode': s.get('Culture'), 'ShipTo': c.get('ShipTo'), 'EDocInfo': None, 'Files': files,
+            'ShippingMethod': i.get('ShippingMethod', o.get('ShippingMethod')), 'Shipments': i.get('Shipments', []),
             'PricingParameters': {'Quantities': [q], 'Options': [], 'NotValid': False, 'Attributes':
                                   [{'Key': k, 'Value': v} for k, v in i.get('Attributes', {}).items()]}}
 
