@@ -43,7 +43,7 @@ namespace Eto.WinForms
         {
             var t = X.Text(Control);
             var i = Control.Image?.Size ?? sd.Size.Empty;
-            return X.Max(new sd.Size(t.Width + i.Width + 16, Math.Max(t.Height, i.Height) + 10), X.S(MinimumSize));
+            return X.Max(new sd.Size(t.Width + i.Width + 16, Math.Max(t.Height, i.Height) + 8), X.S(MinimumSize));
         }
 
         public Image Image { get => img; set { Control.Image = X.I(img = value); Up(); } }
@@ -55,7 +55,7 @@ namespace Eto.WinForms
     public class CheckH : TC<swf.CheckBox, CheckBox, CheckBox.ICallback>, CheckBox.IHandler
     {
         public CheckH() : base(new swf.CheckBox()) => Control.CheckStateChanged += (s, e) => Callback.OnCheckedChanged(Widget, e);
-        public override sd.Size NPref() { var t = X.Text(Control); return new sd.Size(t.Width + 24, Math.Max(t.Height, 16) + 6); }
+        public override sd.Size NPref() { var t = X.Text(Control); return new sd.Size(t.Width + 24, Math.Max(t.Height, 16) + 2); }
         public bool? Checked
         {
             get => Control.CheckState == swf.CheckState.Indeterminate ? null : (bool?)Control.Checked;
@@ -286,6 +286,7 @@ namespace Eto.WinForms
             if (cols.Count > 0)
                 foreach (var it in rows)
                     Control.Rows.Add(cols.Select(c => c.DataCell is CheckBoxCell k ? k.Binding?.GetValue(it) ?? false : (object)(c.DataCell as TextBoxCell)?.Binding?.GetValue(it)).ToArray());
+            Control.AutoResizeColumns();
             Control.ClearSelection();
             filling = false;
         }
@@ -367,7 +368,7 @@ namespace Eto.WinForms
         public FolderH() => Control = new swf.FolderBrowserDialog();
         public string Title { get => Control.Description; set => Control.Description = value; }
         public string Directory { get => Control.SelectedPath; set => Control.SelectedPath = value; }
-        public DialogResult ShowDialog(Window p) => Control.ShowDialog(X.N(p)) == swf.DialogResult.OK ? DialogResult.Ok : DialogResult.Cancel;
+        public DialogResult ShowDialog(Window p) => X.Modal(X.N(p) as swf.Form, o => Control.ShowDialog(o)) == swf.DialogResult.OK ? DialogResult.Ok : DialogResult.Cancel;
     }
 
     public class MessageH : MessageBox.IHandler
@@ -380,7 +381,7 @@ namespace Eto.WinForms
 
         public DialogResult ShowDialog(Control parent)
         {
-            var r = swf.MessageBox.Show(X.N(parent)?.FindForm(), Text, Caption, (swf.MessageBoxButtons)new[] { 0, 1, 4, 3 }[(int)Buttons], (swf.MessageBoxIcon)new[] { 64, 48, 16, 32 }[(int)Type]);
+            var r = X.Modal(X.N(parent)?.FindForm(), o => swf.MessageBox.Show(o, Text, Caption, (swf.MessageBoxButtons)new[] { 0, 1, 4, 3 }[(int)Buttons], (swf.MessageBoxIcon)new[] { 64, 48, 16, 32 }[(int)Type]));
             return r == swf.DialogResult.OK ? DialogResult.Ok : r == swf.DialogResult.Yes ? DialogResult.Yes : r == swf.DialogResult.No ? DialogResult.No : DialogResult.Cancel;
         }
     }

@@ -1,6 +1,5 @@
 // Stand-in Eto platform on System.Windows.Forms (Mono): the platform, a shared base handler, the grid layout, windows and the application.
 using System;
-
 using System.Collections.Generic;
 using System.Linq;
 using Eto.Drawing;
@@ -81,6 +80,18 @@ namespace Eto.WinForms
             l.ForEach(p => p.PerformLayout());
         }
 
+        // Shows a modal window over f (or the window in front), then gives the keyboard back to the control
+        // that had it: under Xvfb there is no window manager to do it.
+        public static T Modal<T>(swf.Form f, Func<swf.Form, T> show)
+        {
+            f = f ?? swf.Form.ActiveForm ?? swf.Application.OpenForms.Cast<swf.Form>().LastOrDefault(x => x.Visible);
+            var a = f?.ActiveControl;
+            var r = show(f);
+            f?.Activate();
+            a?.Focus();
+            return r;
+        }
+
         public static void Deep(swf.Control c)
         {
             c.PerformLayout();
@@ -109,7 +120,7 @@ namespace Eto.WinForms
 
         public override void AttachEvent(string id) { }
         protected void Up() => X.Up(Control);
-        public virtual sd.Size NPref() => new sd.Size(100, 24);
+        public virtual sd.Size NPref() => new sd.Size(100, 20);
         public sd.Size Pref() { if (!vis) return sd.Size.Empty; var p = NPref(); return new sd.Size(w >= 0 ? w : p.Width, h >= 0 ? h : p.Height); }
 
         public Color BackgroundColor { get => X.C(Control.BackColor); set => Control.BackColor = X.C(value); }
@@ -268,13 +279,13 @@ namespace Eto.WinForms
         public void Update() => Up();
     }
 
-    // Esc clicks the dialog's abort button.
+    // Esc clicks the dialog's abort button (unless it closes an open drop-down list).
     public class Win : swf.Form
     {
         public swf.Button Abort;
         protected override bool ProcessDialogKey(swf.Keys k)
         {
-            if (k == swf.Keys.Escape && Abort != null) { Abort.PerformClick(); return true; }
+            if (k == swf.Keys.Escape && Abort != null && !(ActiveControl is swf.ComboBox c && c.DroppedDown)) { Abort.PerformClick(); return true; }
             return base.ProcessDialogKey(k);
         }
     }
@@ -358,13 +369,13 @@ namespace Eto.WinForms
         public void ShowModal()
         {
             Prep();
-            var o = owner?.ControlObject as swf.Form ?? swf.Form.ActiveForm ?? swf.Application.OpenForms.Cast<swf.Form>().LastOrDefault(f => f != Control && f.Visible);
-            Control.StartPosition = o != null ? swf.FormStartPosition.CenterParent : swf.FormStartPosition.CenterScreen;
-            var a = o?.ActiveControl;
-            Control.ShowDialog(o);
-            o?.Activate();
-            a?.Focus();
+            X.Modal(owner?.ControlObject as swf.Form, o =>
+            {
+                Control.StartPosition = o != null ? swf.FormStartPosition.CenterParent : swf.FormStartPosition.CenterScreen;
+                return Control.ShowDialog(o);
+            });
         }
+
         public System.Threading.Tasks.Task ShowModalAsync() { ShowModal(); return System.Threading.Tasks.Task.FromResult(0); }
         public void InsertDialogButton(bool p, int i, Button b) { }
         public void RemoveDialogButton(bool p, int i, Button b) { }
@@ -382,7 +393,7 @@ namespace Eto.WinForms
         {
             Control = new swf.Control();
             Control.CreateControl();
-            var h = Control.Handle;
+            _ = Control.Handle;
         }
 
         public override void AttachEvent(string id) { }
@@ -405,7 +416,8 @@ namespace Eto.WinForms
         }
 
         public void Open(string url) => System.Diagnostics.Process.Start(url);
-        public void Invoke(Action a) { if (Control.InvokeRequired) Control.Invoke(a); else a(); }
+        // Once quitting, calls from other threads are dropped: the loop that would run them is ending.
+        public void Invoke(Action a) { if (!Control.InvokeRequired) a(); else if (!quit) Control.Invoke(a); }
         public void AsyncInvoke(Action a) => Control.BeginInvoke(a);
         public void OnMainFormChanged() { }
         public void Restart() => throw new NotImplementedException();
