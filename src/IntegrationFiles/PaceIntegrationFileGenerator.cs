@@ -161,8 +161,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.IntegrationFiles
 
             tr.Close();
 
-            // WriteAllText writes UTF-8 and replaces any existing file at destinationPath.
-            File.WriteAllText(destinationPath, sb.ToString());
+            // The text declares utf-16 (it was written to a StringBuilder), so it is saved as UTF-16.
+            File.WriteAllText(destinationPath, sb.ToString(), Encoding.Unicode);
         }
 
     }

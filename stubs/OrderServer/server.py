@@ -185,7 +185,8 @@ def item_out(o, i, base, sub):
             'StatusMeaning': MEANINGS.index(st['Meaning']), 'IsApproved': bool(i.get('IsApproved')),
             'IsDenied': bool(i.get('IsDenied')), 'IsPaid': bool(o.get('IsPaid')), 'IsApprovedWithModifications': False,
             'PrintersPartNumber': p.get('PrintersPartNum'), 'PublicPartNumber': p.get('PublicPartNum'),
-            'CultureCode': s.get('Culture'), 'ShipTo': c.get('ShipTo'), 'EDocInfo': None, 'Files': files,
+            'CultureCode': s.get('Culture'), 'ShipTo': c.get('ShipTo'), 'EDocInfo': None, 'Files': files, 'ShippingType': 'Ship',
+            'ShippingMethod': {'Carrier': 'UPS', 'ServiceName': 'Ground', 'IsActive': True},
             'PricingParameters': {'Quantities': [q], 'Options': [], 'NotValid': False, 'Attributes':
                                   [{'Key': k, 'Value': v} for k, v in i.get('Attributes', {}).items()]}}
 
