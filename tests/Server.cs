@@ -27,6 +27,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         /// </summary>
         public static void Login(string user = "anna", string password = "anna123")
         {
+            // Orders an earlier test added are taken back; the stand-in rescans every second.
+            if (added.Count > 0)
+            {
+                added.ForEach(File.Delete);
+                added.Clear();
+                System.Threading.Thread.Sleep(1500);
+            }
             Settings.Default.AdminDomain = Url;
             var subscriberId = CyrorelRestAPI.ValidateLogin(user, password, Url).Subscribers.First().SubscriberId;
             Assert.True(string.IsNullOrEmpty(CyrorelRestAPI.Authenticate(user, password, subscriberId, Url)));
@@ -58,7 +65,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         /// </summary>
         public static void AddOrder(int number, string json)
         {
-            File.WriteAllText(Path.Combine(Data, "orders", number + ".json"), json);
+            var file = Path.Combine(Data, "orders", number + ".json");
+            File.WriteAllText(file, json);
+            added.Add(file);
         }
+
+        static readonly System.Collections.Generic.List<string> added = new System.Collections.Generic.List<string>();
     }
 }
