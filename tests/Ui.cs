@@ -23,6 +23,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             if (thread != null) return;
             Settings.Default.AdminDomain = Server.Url;
             Settings.Default.RememberMe = false;
+            ApplicationCredentials.Instance.Clear();
             thread = new Thread(() => Program.Main(new string[0])) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
