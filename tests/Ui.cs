@@ -23,6 +23,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             if (thread != null) return;
             Settings.Default.AdminDomain = Server.Url;
             Settings.Default.RememberMe = false;
+            // Tests run before may have logged in through the REST client: start as a fresh process does.
+            ApplicationCredentials.Instance.Clear();
             thread = new Thread(() => Program.Main(new string[0])) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();

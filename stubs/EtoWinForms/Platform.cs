@@ -129,7 +129,7 @@ namespace Eto.WinForms
         public int Height { get => h >= 0 ? h : Control.Height; set { h = value; Up(); } }
         public bool Enabled { get => Control.Enabled; set => Control.Enabled = value; }
         public bool HasFocus => Control.Focused;
-        public bool Visible { get => vis; set { vis = Control.Visible = value; Up(); } }
+        public bool Visible { get => Control is swf.Form f ? f.Visible : vis; set { vis = Control.Visible = value; Up(); } }
         public IEnumerable<string> SupportedPlatformCommands => new string[0];
         public virtual Point Location { get => new Point(Control.Left, Control.Top); set => Control.Location = new sd.Point(value.X, value.Y); }
         public string ToolTip { get => tip; set => tips.SetToolTip(Control, tip = value); }
