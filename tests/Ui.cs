@@ -23,6 +23,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             if (thread != null) return;
             Settings.Default.AdminDomain = Server.Url;
             Settings.Default.RememberMe = false;
+            // Tests run before may have logged in through the REST client: start as a fresh process does.
+            ApplicationCredentials.Instance.Clear();
             thread = new Thread(() => Program.Main(new string[0])) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -81,6 +83,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
                 Assert.True(DateTime.Now < end, "timed out");
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// Does what shows a message box, answers it OK and returns its text once that is done.
+        /// </summary>
+        public static string Answer(Action show)
+        {
+            var done = false;
+            Post(() => { show(); done = true; });
+            System.Windows.Forms.Form box = null;
+            Wait(() => (box = Run(() => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm"))) != null);
+            var text = Run(() =>
+            {
+                box.DialogResult = System.Windows.Forms.DialogResult.OK;
+                return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+            });
+            Wait(() => done);
+            return text;
         }
 
         /// <summary>

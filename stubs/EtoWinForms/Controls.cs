@@ -216,19 +216,18 @@ namespace Eto.WinForms
 
     public class CheckCellH : WidgetHandler<CheckBoxCell>, CheckBoxCell.IHandler { }
 
-    // Rows show the values the columns' cell bindings read; an edited cell is written back through its binding.
+    // Rows show the values the columns' cell bindings read when drawn (virtual mode); an edited cell is written back through its binding.
     public class GridH : H<swf.DataGridView, GridView, Grid.ICallback>, GridView.IHandler
     {
         IEnumerable<object> data;
         List<object> rows = new List<object>();
         List<GridColumn> cols = new List<GridColumn>();
-        bool filling;
 
         public GridH() : base(new swf.DataGridView
         {
             AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, RowHeadersVisible = false,
             MultiSelect = false, SelectionMode = swf.DataGridViewSelectionMode.FullRowSelect, BackgroundColor = sd.SystemColors.Window,
-            AutoSizeColumnsMode = swf.DataGridViewAutoSizeColumnsMode.AllCells
+            AutoSizeColumnsMode = swf.DataGridViewAutoSizeColumnsMode.AllCells, VirtualMode = true
         })
         {
             var g = Control;
@@ -236,14 +235,18 @@ namespace Eto.WinForms
             g.CellMouseDoubleClick += (s, e) => { if (e.RowIndex >= 0) Callback.OnCellDoubleClick(Widget, M(e)); };
             g.ColumnHeaderMouseClick += (s, e) => { if (cols[e.ColumnIndex].Sortable) Callback.OnColumnHeaderClick(Widget, new GridColumnEventArgs(cols[e.ColumnIndex])); };
             g.CellBeginEdit += (s, e) => Callback.OnCellEditing(Widget, A(e.ColumnIndex, e.RowIndex));
-            g.CurrentCellDirtyStateChanged += (s, e) => { if (g.CurrentCell is swf.DataGridViewCheckBoxCell) g.CommitEdit(swf.DataGridViewDataErrorContexts.Commit); };
-            g.CellValueChanged += (s, e) =>
+            // Mono toggles a check box cell on a content click without marking it dirty: commit it there.
+            g.CellContentClick += (s, e) => { if (g.CurrentCell is swf.DataGridViewCheckBoxCell) g.CommitEdit(swf.DataGridViewDataErrorContexts.Commit); };
+            g.CellValueNeeded += (s, e) =>
             {
-                if (filling || e.RowIndex < 0) return;
-                var v = g[e.ColumnIndex, e.RowIndex].Value;
                 var c = cols[e.ColumnIndex].DataCell;
-                (c as CheckBoxCell)?.Binding?.SetValue(rows[e.RowIndex], v as bool?);
-                (c as TextBoxCell)?.Binding?.SetValue(rows[e.RowIndex], v?.ToString());
+                e.Value = c is CheckBoxCell k ? k.Binding?.GetValue(rows[e.RowIndex]) ?? false : (object)(c as TextBoxCell)?.Binding?.GetValue(rows[e.RowIndex]);
+            };
+            g.CellValuePushed += (s, e) =>
+            {
+                var c = cols[e.ColumnIndex].DataCell;
+                (c as CheckBoxCell)?.Binding?.SetValue(rows[e.RowIndex], e.Value as bool?);
+                (c as TextBoxCell)?.Binding?.SetValue(rows[e.RowIndex], e.Value?.ToString());
                 Callback.OnCellEdited(Widget, A(e.ColumnIndex, e.RowIndex));
             };
             g.SelectionChanged += (s, e) => Callback.OnSelectionChanged(Widget, e);
@@ -280,15 +283,11 @@ namespace Eto.WinForms
 
         void Fill()
         {
-            filling = true;
             Control.Rows.Clear();
             rows = data?.ToList() ?? new List<object>();
-            if (cols.Count > 0)
-                foreach (var it in rows)
-                    Control.Rows.Add(cols.Select(c => c.DataCell is CheckBoxCell k ? k.Binding?.GetValue(it) ?? false : (object)(c.DataCell as TextBoxCell)?.Binding?.GetValue(it)).ToArray());
+            if (cols.Count > 0) Control.RowCount = rows.Count;
             Control.AutoResizeColumns();
             Control.ClearSelection();
-            filling = false;
         }
 
         public override sd.Size NPref() => new sd.Size(200, 100);
