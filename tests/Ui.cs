@@ -86,6 +86,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         }
 
         /// <summary>
+        /// Does what shows a message box, answers it OK and returns its text once that is done.
+        /// </summary>
+        public static string Answer(Action show)
+        {
+            var done = false;
+            Post(() => { show(); done = true; });
+            System.Windows.Forms.Form box = null;
+            Wait(() => (box = Run(() => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm"))) != null);
+            var text = Run(() =>
+            {
+                box.DialogResult = System.Windows.Forms.DialogResult.OK;
+                return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+            });
+            Wait(() => done);
+            return text;
+        }
+
+        /// <summary>
         /// A control a window keeps in a private field.
         /// </summary>
         public static T Field<T>(object owner, string name)
