@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using Ellalix.Cyrorel.Tools.AWI.ControlFiles;
@@ -99,7 +98,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
                 Server.AddOrder(1701, @"{""OrderNumber"": 1701, ""SiteID"": ""51000000-0000-4000-8000-000000000002"", ""UserId"": ""c0000000-0000-4000-8000-000000000002"",
                   ""OrderItems"": [{""Seq"": 1, ""ProductId"": ""9d000000-0000-4000-8000-000000000003"", ""ItemName"": ""Expo banner"", ""Quantity"": 3,
                   ""IsApproved"": true, ""Files"": {""Uploads"": [""banner.pdf""], ""ProductionPreviews"": [""card.pdf""]}}]}");
-                Thread.Sleep(1500);
             }
             var folder = Sample.Folder();
             var start = DateTime.UtcNow.AddSeconds(-1);

@@ -8,7 +8,6 @@ using Ellalix.Cyrorel.Tools.AWI.UI.Controls;
 using Ellalix.Cyrorel.Tools.AWI.Util;
 using Eto.Forms;
 using Xunit;
-using swf = System.Windows.Forms;
 
 namespace Ellalix.Cyrorel.Tools.AWI.Tests
 {
@@ -78,11 +77,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             var dlg = Open();
             Assert.False(Type(dlg, "anna", ""));
             Assert.False(Type(dlg, "", "anna123"));
-            Type(dlg, "anna", "wrong", true);
-            swf.Form box = null;
-            Ui.Wait(() => (box = Ui.Run(() => swf.Application.OpenForms.Cast<swf.Form>().FirstOrDefault(f => f.Text == "Error"))) != null);
-            Assert.Equal("Login failed. Check your login and password.", Ui.Field<string>(box, "msgbox_text"));
-            Ui.Run(() => box.Close());
+            Assert.Equal("Login failed. Check your login and password.", Ui.Answer(() => Type(dlg, "anna", "wrong", true)));
             Assert.True(Ui.Run(() => dlg.Visible));
             Assert.Equal(Guid.Empty, Subscriber);
             Connect(dlg);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Ellalix.Cyrorel.Tools.AWI.Communication.Rest;
 using Ellalix.Cyrorel.Tools.AWI.Core;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
@@ -133,7 +132,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             AddRule(Sample.Folder());
             var order = File.ReadAllText(Path.Combine(Server.Data, "orders", "1001.json"));
             Server.AddOrder(1030, order.Replace("1001", "1030").Replace("card.pdf", "missing.pdf"));
-            Thread.Sleep(2500); // the stand-in rescans its orders every second
             try { Process(); }
             finally { File.Delete(Path.Combine(Server.Data, "orders", "1030.json")); }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using Ellalix.Cyrorel.Tools.AWI.Core;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
@@ -19,7 +18,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         {
             var items = string.Join(",", quantities.Select((q, i) => $"{{\"Seq\":{i + 1},\"ProductId\":\"9d000000-0000-4000-8000-000000000001\",\"ItemName\":\"Item {i + 1}\",\"Quantity\":{q},\"Price\":12.5,\"IsApproved\":true,\"Attributes\":{{\"Batch\":\"{tag}\"}},\"Files\":{{\"Uploads\":[\"card.pdf\"]}}}}"));
             Server.AddOrder(number, $"{{\"OrderNumber\":{number},\"SiteID\":\"51000000-0000-4000-8000-000000000001\",\"UserId\":\"c0000000-0000-4000-8000-000000000001\",\"OrderDate\":\"{DateTime.UtcNow.AddMinutes(-1):yyyy-MM-ddTHH:mm:ssZ}\",\"PaymentMethod\":\"Invoice\",\"ShippingMethod\":{{\"Carrier\":\"UPS\",\"ServiceName\":\"Ground\"}},\"OrderItems\":[{items}]}}");
-            Thread.Sleep(1500);
         }
 
         // A queuing rule for the items of this test's orders, with the fields the rule form stores.

@@ -61,13 +61,15 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         }
 
         /// <summary>
-        /// Adds an order file to the stand-in's data folder, as a new order placed on the site.
+        /// Adds an order file to the stand-in's data folder, as a new order placed on the site, and
+        /// waits until the stand-in has read it.
         /// </summary>
         public static void AddOrder(int number, string json)
         {
             var file = Path.Combine(Data, "orders", number + ".json");
             File.WriteAllText(file, json);
             added.Add(file);
+            System.Threading.Thread.Sleep(2000); // the stand-in rescans its orders every second
         }
 
         static readonly System.Collections.Generic.List<string> added = new System.Collections.Generic.List<string>();

@@ -20,12 +20,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
 
         static int Processed(int n) => SQLiteUtils.GetInstance().Table<ProcessedItem>().Count(p => p.OrderNumber == n);
 
-        static void Wait(Func<bool> done, string what)
-        {
-            for (var i = 0; i < 60 && !done(); i++) Thread.Sleep(500);
-            Assert.True(done(), what);
-        }
-
         // Logged in with a catch-all rule, signals handled as MainForm.LoginDialog_Closed does.
         static void Run(Action<string> body)
         {
@@ -59,7 +53,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             foreach (var n in new[] { first, first + 1 })
             {
                 Server.AddOrder(n, Order(n));
-                Wait(() => File.Exists(file) && Processed(n) == 2, "order " + n);
+                Ui.Wait(() => File.Exists(file) && Processed(n) == 2);
                 File.Delete(file);
             }
         });
@@ -69,9 +63,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         {
             var n = NewNumber();
             Server.AddOrder(n, Order(n, false));
-            Wait(() => Processed(n) == 1 && SQLiteUtils.GetInstance().Table<SignalRCache>().Count() == 0, "item 1");
+            Ui.Wait(() => Processed(n) == 1 && SQLiteUtils.GetInstance().Table<SignalRCache>().Count() == 0);
             Server.AddOrder(n, Order(n));
-            Wait(() => Processed(n) == 2, "item 2");
+            Ui.Wait(() => Processed(n) == 2);
         });
 
         [Fact]
