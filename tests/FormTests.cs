@@ -71,7 +71,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.False(Ui.Run(() => save.Enabled));
             Set(form, ("passwordField", "awi"));
             Assert.Equal(Resources.FtpConnectionSuccess, Ui.Answer(Ui.Field<Button>(form, "testButton").PerformClick));
-            Post(save.PerformClick);
+            Ui.Post(save.PerformClick);
             Ui.Wait(added);
             var profile = db.Table<FtpProfile>().First(p => p.Name == "UiFtp");
             Assert.Equal(("127.0.0.1", "/ui", "awi", "awi"), (profile.Host, profile.Path, profile.UserName, profile.Password));
@@ -84,7 +84,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.NotEmpty(db.Table<FtpProfile>().Where(p => p.Id == profile.Id));
             Click(profiles, row, profiles.RemoveEntryButton);
             Assert.Empty(db.Table<FtpProfile>().Where(p => p.Id == profile.Id));
-            Post(Ui.Field<Button>(settings, "cancelButton").PerformClick);
+            Ui.Post(Ui.Field<Button>(settings, "cancelButton").PerformClick);
             Ui.Wait(closed);
         }
     }

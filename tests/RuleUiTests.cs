@@ -20,17 +20,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         internal static void Refresh(MainForm main, string method) =>
             Ui.Run(() => typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null));
 
-        /// <summary>Does what shows a modal window; the result tells when it has returned.</summary>
-        internal static Func<bool> Post(Action a)
-        {
-            var done = false;
-            Ui.Post(() => { a(); done = true; });
-            return () => done;
-        }
-
         internal static T Open<T>(Action a, out Func<bool> done) where T : Window
         {
-            done = Post(a);
+            done = Ui.Post(a);
             Ui.Wait(() => Ui.Find<T>() != null);
             return Ui.Find<T>();
         }
@@ -90,7 +82,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
                 if (name == "UiA")
                     Assert.Equal(Resources.ValidDestinationPathForDownload, Ui.Answer(save.PerformClick));
                 Set(form, ("downloadToPathField", folder));
-                Post(save.PerformClick);
+                Ui.Post(save.PerformClick);
                 Ui.Wait(added);
             }
             order("UiA", "UiB");
@@ -99,7 +91,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
 
             var edit = Open<RuleForm>(() => Click<Rule>(grid.GridView, r => r.Name == "UiB", true), out var edited);
             Set(edit, ("ruleNameField", "UiC"));
-            Post(Ui.Field<Button>(edit, "saveButton").PerformClick);
+            Ui.Post(Ui.Field<Button>(edit, "saveButton").PerformClick);
             Ui.Wait(edited);
             order("UiA", "UiC");
 

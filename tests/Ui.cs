@@ -50,9 +50,15 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         public static void Run(Action a) => app.Invoke(a);
 
         /// <summary>
-        /// For actions that open a modal window: they return only when it closes.
+        /// For actions that open a modal window: they return only when it closes, which the
+        /// result tells.
         /// </summary>
-        public static void Post(Action a) => app.AsyncInvoke(a);
+        public static Func<bool> Post(Action a)
+        {
+            var done = false;
+            app.AsyncInvoke(() => { a(); done = true; });
+            return () => done;
+        }
 
         /// <summary>
         /// Logs in through the login dialog the start shows, as a user does, once per run.
@@ -90,8 +96,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         /// </summary>
         public static string Answer(Action show)
         {
-            var done = false;
-            Post(() => { show(); done = true; });
+            var done = Post(show);
             System.Windows.Forms.Form box = null;
             Wait(() => (box = Run(() => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm"))) != null);
             var text = Run(() =>
@@ -99,7 +104,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
                 box.DialogResult = System.Windows.Forms.DialogResult.OK;
                 return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
             });
-            Wait(() => done);
+            Wait(done);
             return text;
         }
 
