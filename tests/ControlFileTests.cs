@@ -71,7 +71,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
 
         /// <summary>
         /// Runs ProcessItems.Process on one server order with a stored rule of the type (1001: PDF
-        /// upload, 500, and zipped flyer, 1000; 1701: banner, 3, with a proof preview). A check
+        /// upload, 500, and zipped flyer, 1000; 1701, Contoso's: banner, 3, with a proof preview). A check
         /// "Element@Attribute=value" or "Element=value" is sought in an XML file's root namespace,
         /// else as text, in the rule's control folder and in what the server received meanwhile.
         /// </summary>
@@ -86,7 +86,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         [InlineData(ControlFileType.CanonPrismaDirectJDF, 1001, "ComponentLink@Amount=500", "FileSpec@URL={url}/files/card.pdf")]
         [InlineData(ControlFileType.PhoenixImposition, 1001, "1001-1,Business Cards,500,")]
         [InlineData(ControlFileType.MinoltaFlux, 1001, "Quantity=1000", "Name=UPS Ground")]
-        [InlineData(ControlFileType.EFIFiery, 1001, "ComponentLink@Amount=500", "CustomerInfo@CustomerID=CUST-17")]
+        [InlineData(ControlFileType.EFIFiery, 1701, "ComponentLink@Amount=3", "Address@Street=200 Clarendon Street")]
         [InlineData(ControlFileType.CanonPrismaSync, 1001, "Response@ReturnCode=0", "ComponentLink@Amount=1000")]
         [InlineData(ControlFileType.EFIFieryJMF, 1001, "Response@ReturnCode=0", "ComponentLink@Amount=500")]
         [InlineData(ControlFileType.OnyxXML, 1701, "copies=3", "custom_job_name=1701-1")]
