@@ -313,10 +313,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
                 var txt =  $"{UOM}{Amount}{Weight}{WeightUnit}{Stock}{Ink}{Cost}"; 
                 // MD5 of the UTF-8 text as 32 upper-case hex digits; decimals format with the
                 // current culture, so the ID can differ between machines.
-                var id = string.Join(string.Empty, 
-                    System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(txt))
-                        .Select(x => x.ToString("X2")));
-                return id;
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                {
+                    var id = string.Join(string.Empty, 
+                        md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(txt))
+                            .Select(x => x.ToString("X2")));
+                    return id;
+                }
             }
         }
 

@@ -54,6 +54,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         public Guid? DefaultShipMethod { get; set; }
     }
 
+    [Serializable()]
     [XmlRoot("eDocInfo")]
     public class EdocInfo
     {
@@ -73,6 +74,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
             this.ProductionFiles = new System.Collections.Generic.List<string>();
         }
 
+        [XmlIgnore]
         public System.Guid EdocCode
         {
             get
@@ -89,6 +91,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         [XmlElement("edocPassword")]
         public string EdocPassword { get; set; }
 
+        [XmlIgnore]
         public System.Guid EdocSession
         {
             get
@@ -234,8 +237,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
             get
             {
                 // Only assets, production files, production previews and uploads count; proofs,
-                // other files and upload previews do not.
-                return Assets.Count() > 0 || ProductionFiles.Count() > 0 || ProductionPreviews.Count() > 0 || Uploads.Count() > 0;
+                // other files and upload previews do not. A missing list counts as empty.
+                return Assets?.Count() > 0 || ProductionFiles?.Count() > 0 || ProductionPreviews?.Count() > 0 || Uploads?.Count() > 0;
             }
         }
     }

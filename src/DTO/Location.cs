@@ -2,6 +2,7 @@ using System;
 
 namespace Ellalix.Cyrorel.Tools.AWI.DTO
 {
+    [Serializable]
     public class Location
     {
         public Guid SubscriberId { get; set; }

@@ -64,6 +64,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
     /// <summary>
     /// One approval request; Decided, Approver and Decision stay empty until it is decided.
     /// </summary>
+    [Serializable]
     public class Approval
     {
         public Guid ApprovalId { get; set; }

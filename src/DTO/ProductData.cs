@@ -9,6 +9,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
     /// Root element uploadDimensions, with lower-case child names; the stored XML must use these
     /// names.
     /// </summary>
+    [Serializable]
     [System.Xml.Serialization.XmlRoot("uploadDimensions")]
     public class UploadDimensionsInfo
     {

@@ -2,6 +2,7 @@ using System;
 
 namespace Ellalix.Cyrorel.Tools.AWI.DTO
 {
+    [Serializable]
     public class UserSiteCust
     {
         public Guid UserId { get; set; }
