@@ -142,15 +142,15 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
         {
             var result = CallApi<Address[]>($"/api/site/{domain}/UserDefaultAddress/?userid={userID.ToString()}&AddressOption=DefaultShipping", null, true);
 
-            // Only the first address returned is used.
-            return result[0];
+            // Only the first address returned is used; with none on file there is no address.
+            return result?.FirstOrDefault();
         }
 
         public static Address GetDefaultAddressBilling(Guid userID, string domain)
         {
             var result = CallApi<Address[]>($"/api/site/{domain}/UserDefaultAddress/?userid={userID.ToString()}&AddressOption=DefaultBilling", null, true);
 
-            return result[0];
+            return result?.FirstOrDefault();
         }
 
         public static Subscriber GetSubscriberInfo(Guid subscriberID)
@@ -162,7 +162,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
             if(result!=null) result.Brand = GetBrandInfo(subscriberID);
 
             var perms = CallApi<ModulePermission>("/api/AWI/Permissions", null, true);
-            result.Permissions = perms;
+            if(result!=null) result.Permissions = perms;
 
             return result;
         }
@@ -389,16 +389,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                     request.Headers.Add("Application", $"AWI {ApplicationContext.GetAppVersion()} ({encodedOS})");
                     request.Headers.Add("AWISignature", signature);
                     string resultJson = null;
+                    // Headers must all be set before the request stream is opened.
+                    if (!string.IsNullOrEmpty(Token) && authenticate)
+                    {
+                        request.Headers.Add("Authorization", $"token {Token}");
+                    }
                     if (payload != null)
                     {
                         using (StreamWriter stream = new StreamWriter(request.GetRequestStream()))
                         {
                             stream.Write(JsonConvert.SerializeObject(payload));
                         }
-                    }
-                    if (!string.IsNullOrEmpty(Token) && authenticate)
-                    {
-                        request.Headers.Add("Authorization", $"token {Token}");
                     }
 
                     HttpWebResponse response = null;

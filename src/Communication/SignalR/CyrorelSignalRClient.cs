@@ -17,12 +17,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.SignalR
         public delegate void OrderItemSignalReceived(CyrorelSignal signal, int orderNumber, int orderItemSeq);
 
         /// <summary>
-        /// True once a connection object is stored, even if it has since dropped; it does not check
-        /// the connection state.
+        /// True while a stored connection is not disconnected (a dropped connection that is
+        /// reconnecting still counts).
         /// </summary>
         public static bool IsConnected
         {
-            get { return _hubConnection != null; }
+            get { return _hubConnection != null && _hubConnection.State != ConnectionState.Disconnected; }
         }
 
         private static HubConnection _hubConnection;
@@ -82,14 +82,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.SignalR
                         OnOrderItemSignalReceived?.Invoke(CyrorelSignal.OrderItemDenied, result.Data.OrderNumber, result.Data.OrderItemSeq);
                     });
 
+                    // Fields are assigned before the start, so a failed attempt is still stopped
+                    // and disposed by the next Connect or Disconnect; it leaves IsConnected false.
+                    _hubConnection = hubConnection;
+                    _hubProxy = hubProxy;
+
                     // Blocks the calling thread until the connection starts; a failure surfaces as
                     // an exception and is only logged.
                     hubConnection.Start().Wait();
-
-                    // Fields are assigned only after a successful start, so a failed attempt
-                    // leaves IsConnected false on first use.
-                    _hubConnection = hubConnection;
-                    _hubProxy = hubProxy;
                 }
             }
             catch (Exception ex)
@@ -99,8 +99,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.SignalR
         }
 
         /// <summary>
-        /// Errors while stopping are swallowed; the field is not cleared, so IsConnected stays true
-        /// afterwards.
+        /// Errors while stopping are swallowed; the field is not cleared, but the stopped connection
+        /// makes IsConnected false afterwards.
         /// </summary>
         public static void Disconnect()
         {
