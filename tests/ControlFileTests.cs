@@ -134,5 +134,32 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
                 return File.ReadAllText(file).Contains(check);
             }
         }
+
+        /// <summary>
+        /// Approval attributes set on an item the server sends with no approval: the Prisma ticket
+        /// is still written, with the jdf_approval_locator address.
+        /// </summary>
+        [Fact]
+        public void PrismaDirectTicketOfAnItemWithoutApprovalTakesTheApprovalLocator()
+        {
+            Server.Login();
+            Server.AddOrder(1702, @"{""OrderNumber"": 1702, ""SiteID"": ""51000000-0000-4000-8000-000000000001"", ""UserId"": ""c0000000-0000-4000-8000-000000000001"",
+              ""OrderItems"": [{""Seq"": 1, ""ProductId"": ""9d000000-0000-4000-8000-000000000001"", ""ItemName"": ""Proof cards"", ""Quantity"": 250, ""IsApproved"": true,
+              ""Attributes"": {""jdf_approval_contacttype"": ""Approver"", ""jdf_approval_channeltype"": ""Email"", ""jdf_approval_locator"": ""proofs@mail.example""},
+              ""Files"": {""Uploads"": [""card.pdf""]}}]}");
+            var folder = Sample.Folder();
+            SQLiteUtils.GetInstance().Insert(new Rule
+            {
+                SubscriberID = ApplicationContext.CurrentCustomerInfo.SubscriberID, Name = "Control", Type = RuleType.CatchAll,
+                DestinationPath = Path.Combine(folder, "files"), AllowedExtensions = "", GenerateControlFile = true,
+                ControlFileType = ControlFileType.CanonPrismaDirectJDF, ControlFilePath = Path.Combine(folder, "control"),
+                AttributesArray = new[] { RuleAttribute.DownloadUploadedFiles }
+            });
+
+            new ProcessItems().Process(1702);
+
+            var ticket = XDocument.Load(Directory.GetFiles(Path.Combine(folder, "control"), "*.JDF").Single()).Root;
+            Assert.Contains(ticket.Descendants(Jdf + "ComChannel"), c => (string)c.Attribute("Locator") == "proofs@mail.example");
+        }
     }
 }

@@ -84,13 +84,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         }
 
         /// <summary>
-        /// Strips everything outside the regex class, then turns spaces into hyphens. Note that "
-        /// -_" inside the class is a range from space to underscore, so punctuation in that range
-        /// is kept.
+        /// Keeps only ASCII letters, digits, space, "_" and "-", then turns spaces into hyphens.
         /// </summary>
         private string ConvertToNMTOKEN(string source)
         {
-            var regex = new Regex("[^a-zA-Z0-9 -_]");
+            var regex = new Regex("[^a-zA-Z0-9 _-]");
             return regex.Replace(source, string.Empty).Replace(" ", "-");
         }
 
@@ -335,7 +333,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             // Example: order 1001, item 2, product "Flyers", with a date and notes gives "1001-2
             // Flyers <long date>. <notes>". Notes and the date may be empty.
-            _jdfResourceBuilder.AddComment("Instruction", ScapeString(instructions));
+            _jdfResourceBuilder.AddComment("Instruction", instructions);
             _jdfResourceBuilder.AddComment("oce:TicketVersion", "4.0");
             _jdfResourceBuilder.AddComment("Currency", regionInfo.ISOCurrencySymbol);
             // Price and Total are rounded to 2 places and formatted with the constructor's
@@ -344,10 +342,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             _jdfResourceBuilder.AddComment("FinalCost", Math.Round((decimal)_item.Total, 2).ToString(_culture));
             _jdfResourceBuilder.AddComment("IsOrderPaid", _item.IsPaid.ToString());
 
-            var covers = GetItemAttributeValue("jdf_cover");
+            // "None" is written when no cover is set on the item or the product.
+            var covers = GetItemAttributeValue("jdf_cover", "None");
 
-            // GetItemAttributeValue never returns null, because its default is "". So this writes
-            // an empty value rather than "None" when no cover is set.
             _jdfResourceBuilder.AddComment("oce:Covers", covers ?? "None");
 
 
@@ -374,11 +371,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var type = GetItemAttributeValue("jdf_approval_channeltype");
             var locator = GetItemAttributeValue("jdf_approval_locator");
 
-            // The approver email comes from the item's first approval, not from the
-            // jdf_approval_locator attribute. First() throws if the item has no approvals.
+            // The approver email comes from the item's first approval; the jdf_approval_locator
+            // attribute is used while the item has no approval with an approver.
             if (!string.IsNullOrEmpty(contacttype) && !string.IsNullOrEmpty(type) && !string.IsNullOrEmpty(locator))
             {
-                var approval = _item.Approvals.First();
+                var approval = _item.Approvals?.FirstOrDefault();
                 var approvalNode = _jdfResourceBuilder.WithInput().ApprovalParams();
                 approvalNode.With()
                              .Attribute("Class", "Parameter")
@@ -393,7 +390,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .With()
                         .Attribute("ChannelType", "Email")
                         .Attribute("Class", "Parameter")
-                        .Attribute("Locator", approval.ApproverUser.Email);
+                        .Attribute("Locator", approval?.ApproverUser?.Email ?? locator);
             }
 
             var processcm = GetItemAttributeValue("jdf_processcolormodel", "");
@@ -457,7 +454,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 .AddNode(Element.Company)
                     .With()
                         .Attribute("Class", "Parameter")
-                        .Attribute("OrganizationalName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : _item.ShipTo.Business)
+                        .Attribute("OrganizationName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : _item.ShipTo.Business)
                         .AddNode(Element.OrganizationalUnit).With().Attribute("OrganizationalUnit", _order.OrderedBy.UserSiteCust != null ? _order.OrderedBy.UserSiteCust.DepartmentName : "");
 
             deliveryNode.With()
@@ -506,7 +503,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 .AddNode(Element.Company)
                 .With()
                     .Attribute("Class", "Parameter")
-                    .Attribute("OrganizationName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : "");
+                    .Attribute("OrganizationName", _order.BillTo.Business);
 
             billingNode.With()
                 .AddNode(Element.Person)
@@ -581,7 +578,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 return message
                     .Replace("&", "&amp;")
                     .Replace("'", "&apos;")
-                    .Replace("/\"", "&quot;")
+                    .Replace("\"", "&quot;")
                     .Replace("<", "&lt;")
                     .Replace(">", "&gt;");
             }
