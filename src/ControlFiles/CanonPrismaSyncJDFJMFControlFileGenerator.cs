@@ -91,12 +91,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         }
         
         /// <summary>
-        /// In the character class, " -_" is a range from space to underscore, so it also keeps
-        /// punctuation such as '.', ',' and '/'. Spaces then become hyphens.
+        /// Keeps only ASCII letters, digits, space, "_" and "-", so punctuation such as '.', ','
+        /// and '/' is dropped. Spaces then become hyphens.
         /// </summary>
         string ConvertToNMTOKEN(string source)
         {
-            Regex nonWords = new Regex("[^a-zA-Z0-9 -_]");
+            Regex nonWords = new Regex("[^a-zA-Z0-9 _-]");
             return nonWords.Replace(source, String.Empty).Replace(" ", "-");
         }
 
@@ -271,13 +271,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             _jdfResourceBuilder.Ticket.Root.SetAttributeValue("Category", "DigitalPrinting");
 
             string instruction = $"{_order.OrderNumber}-{_item.Seq} {_item.ProductName ?? _item.ItemName} {_item.RequestedDelivery?.ToLongDateString()}. {_item.Notes}";
-            _jdfResourceBuilder.AddComment("Instruction", ScapeString(instruction));
+            _jdfResourceBuilder.AddComment("Instruction", instruction);
 
             _jdfResourceBuilder.AddComment("oce:TicketVersion", "4.0");
 
-            var binding = GetItemAttributeValue("jdf_cover", "");
-            // GetItemAttributeValue never returns null here because its default is "", so "None"
-            // is never used and an unset cover yields an empty value.
+            // "None" is written when no cover is set on the item or the product.
+            var binding = GetItemAttributeValue("jdf_cover", "None");
             _jdfResourceBuilder.AddComment("oce:Covers", binding?? "None");
 
             _jdfResourceBuilder.WithInput().NodeInfo().With()
@@ -372,7 +371,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
                 contact1.With().AddNode(Element.Company).With()
                     .Attribute("Class", "Parameter")
-                    .Attribute("OrganizationName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : "");
+                    .Attribute("OrganizationName", _order.BillTo.Business);
 
                 contact1.With().AddNode(Element.Person).With()
                     .Attribute("FirstName", _order.BillTo.FirstName)
@@ -488,9 +487,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             if (!string.IsNullOrEmpty(message))
             {
-                // The quote replacement only matches a slash followed by a quote, so a lone double
-                // quote is left as it is.
-                return message.Replace("&", "&amp;").Replace("'", "&apos;").Replace("/\"", "&quot;").Replace("<", "&lt;").Replace(">", "&gt;");
+                return message.Replace("&", "&amp;").Replace("'", "&apos;").Replace("\"", "&quot;").Replace("<", "&lt;").Replace(">", "&gt;");
             }
 
             return "";
