@@ -60,12 +60,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             _item = item;
             _product = product;
             _site = siteinfo;
-            // Control characters, quotes, colons and pipes are removed because the name becomes
-            // part of the file name. An empty or null item name still yields "{order}-{seq}-.JDF".
+            // Control characters, quotes, colons, pipes and every other character the OS forbids in
+            // file names are removed because the name becomes part of the file name. An empty or
+            // null item name still yields "{order}-{seq}-.JDF".
             string itemName = item.ItemName;
             if (!string.IsNullOrEmpty(itemName))
             {
                 itemName = itemName.Replace("\n", String.Empty).Replace("\r", String.Empty).Replace("\t", string.Empty).Replace("\"", string.Empty).Replace(":", String.Empty).Replace("|", "").Trim();
+                itemName = string.Concat(itemName.Split(Path.GetInvalidFileNameChars())).Trim();
             }
             // The order number plus item sequence keeps file names distinct per item, and the
             // sanitised name only adds readability.
@@ -79,11 +81,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         }
         /// <summary>
         /// Strips characters outside the allowed set, then turns spaces into hyphens, so "Flyer A5
-        /// (x2)" becomes "Flyer-A5-x2". The class " -_" is a range from space to underscore, so
-        /// punctuation in that range also survives.
+        /// (x2)" becomes "Flyer-A5-x2". Only ASCII letters, digits, space, "_" and "-" are kept.
         /// </summary>
         private string ConvertToNMTOKEN(string source) {
-            Regex r = new Regex("[^a-zA-Z0-9 -_]");
+            Regex r = new Regex("[^a-zA-Z0-9 _-]");
             return r.Replace(source, String.Empty).Replace(" ", "-");
         }
         /// <summary>
@@ -110,8 +111,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 {
                     FileInfo info = new FileInfo(generatedFileNames[i]);
                     // The MIME subtype is the file extension without its dot, so "job.pdf" gives
-                    // "application/pdf". A file name with no extension makes Substring(1) throw.
-                    _layoutElementNode.AddNode(Element.FileSpec).With().Attribute("MimeType", string.Format("application/" + info.Extension.Substring(1))).Attribute("URL", info.FullName);
+                    // "application/pdf". A file name with no extension gives "application/".
+                    _layoutElementNode.AddNode(Element.FileSpec).With().Attribute("MimeType", string.Format("application/" + info.Extension.TrimStart('.'))).Attribute("URL", info.FullName);
                 } File.WriteAllText(_controlFilePath, _jdfTicket.ToString());
             }
         }
@@ -122,7 +123,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 for (int i = 0; i < generatedFileNames.Length; i++)
                 {
                     FileInfo info = new FileInfo(generatedFileNames[i]);
-                    _layoutElementNode.AddNode(Element.FileSpec).With().Attribute("MimeType", string.Format("application/" + info.Extension.Substring(1))).Attribute("URL", info.FullName);
+                    _layoutElementNode.AddNode(Element.FileSpec).With().Attribute("MimeType", string.Format("application/" + info.Extension.TrimStart('.'))).Attribute("URL", info.FullName);
                 }
                 File.WriteAllText(_controlFilePath, _jdfTicket.ToString());
             }
@@ -134,7 +135,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 for (int i = 0; i < generatedFileNames.Length; i++)
                 {
                     FileInfo info = new FileInfo(generatedFileNames[i]);
-                    _layoutElementNode.AddNode(Element.FileSpec).With().Attribute("MimeType", string.Format("application/" + info.Extension.Substring(1))).Attribute("URL", info.FullName);
+                    _layoutElementNode.AddNode(Element.FileSpec).With().Attribute("MimeType", string.Format("application/" + info.Extension.TrimStart('.'))).Attribute("URL", info.FullName);
                 }
                 File.WriteAllText(_controlFilePath, _jdfTicket.ToString());
             }
@@ -235,8 +236,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // constructor throw.
             var info = new System.Globalization.RegionInfo(siteCulture.LCID);
 
-            jdfIntent.AddComment("Instruction", "");
-            jdfIntent.AddComment("OperatorInstruction", "");
+            if (string.IsNullOrEmpty(GetItemAttributeValue("jdf_instruction", ""))) jdfIntent.AddComment("Instruction", "");
+            if (string.IsNullOrEmpty(GetItemAttributeValue("jdf_operatorinstruction", ""))) jdfIntent.AddComment("OperatorInstruction", "");
             jdfIntent.AddComment("TicketVersion", "1.0");
             jdfIntent.AddComment("Currency", info.ISOCurrencySymbol);
             // Price.Value throws when the item has no price. Both amounts are rounded to two
@@ -246,8 +247,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             jdfIntent.AddComment("IsOrderPaid", _item.IsPaid.ToString());
 
             // Each optional comment is added only when its attribute has a value. Instruction and
-            // OperatorInstruction were already added empty above, so a value here adds a second
-            // comment of the same name.
+            // OperatorInstruction were added empty above only when their attribute has no value,
+            // so the ticket holds one comment of each.
             var manualLabor = GetItemAttributeValue("jdf_manuallabor", "");
             if (!string.IsNullOrEmpty(manualLabor)) jdfIntent.AddComment("ManualLabour", manualLabor);
             var instruction = GetItemAttributeValue("jdf_instruction", "");
@@ -284,11 +285,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var approvalChannelType = GetItemAttributeValue("jdf_approval_channeltype", "");
             var approvalLocator = GetItemAttributeValue("jdf_approval_locator", "");
             // All three approval attributes must be set to emit ApprovalParams. The address
-            // written is the first approval's approver e-mail. First() throws if the item has no
-            // approvals.
+            // written is the first approval's approver e-mail, or jdf_approval_locator while the
+            // item has no approval with an approver.
             if (!String.IsNullOrEmpty(approvalContactType) && !String.IsNullOrEmpty(approvalChannelType) && !String.IsNullOrEmpty(approvalLocator))
             {
-                var approval = _item.Approvals.First();
+                var approval = _item.Approvals?.FirstOrDefault();
                 var approvalParamsNode = jdfIntent.WithInput().ApprovalParams();
                 approvalParamsNode.With()
                     .Attribute("Class", "Parameter")
@@ -304,7 +305,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                             .With()
                                 .Attribute("ChannelType", "Email")
                                 .Attribute("Class", "Parameter")
-                                .Attribute("Locator", approval.ApproverUser.Email);
+                                .Attribute("Locator", approval?.ApproverUser?.Email ?? approvalLocator);
               
             }
             var processColorModel = GetItemAttributeValue("jdf_processcolormodel", "");
@@ -379,7 +380,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 .AddNode(Element.Company)
                     .With()
                     .Attribute("Class", "Parameter")
-                    .Attribute("OrganizationalName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : _item.ShipTo.Business)
+                    .Attribute("OrganizationName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : _item.ShipTo.Business)
                     .AddNode(Element.OrganizationalUnit)
                         .With()
                         .Attribute("OrganizationalUnit", _order.OrderedBy.UserSiteCust != null ? _order.OrderedBy.UserSiteCust.DepartmentName : "");
@@ -425,7 +426,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     .AddNode(Element.Company)
                         .With()
                             .Attribute("Class", "Parameter")
-                            .Attribute("OrganizationName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : "");
+                            .Attribute("OrganizationName", _order.BillTo.Business);
             contactBilling
                 .With()
                     .AddNode(Element.Person)
@@ -690,10 +691,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 // "media1". Any other value leaves the PageCell without a media reference.
                 if (mediaCollection.TryGetValue(mediaid.ToLower(), out flatMedia))
                 {
-                    layoutPrepNode.With()
-                        .AddNode(Element.Media)
-                            .With()
-                                .Attribute("rRef", flatMedia.Element.GetAttributeValueOrNull("ID"));
+                    layoutPrepNode.Element.Element(Element.PageCell)
+                        .Add(new XElement(Element.MediaRef, new XAttribute("rRef", flatMedia.Element.GetAttributeValueOrNull("ID"))));
                 }
 
             //RunList
