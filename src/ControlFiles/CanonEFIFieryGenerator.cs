@@ -145,11 +145,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     var sourcefile = generatedFileNames[index].Replace(EXT, "");
                     var fileInfo = new FileInfo(sourcefile);
 
-                    // Substring(1) removes the dot of the extension, so every name must still
-                    // carry an extension once ".tempAWI" is removed; an empty extension throws
-                    // here.
+                    // TrimStart removes the dot of the extension; a name with no extension once
+                    // ".tempAWI" is removed gives "application/".
                     _layoutElementNode.AddNode(Element.FileSpec).With()
-                   .Attribute("MimeType", string.Format("application/" + fileInfo.Extension.Substring(1)))
+                   .Attribute("MimeType", string.Format("application/" + fileInfo.Extension.TrimStart('.')))
                    .Attribute("URL", fileInfo.FullName);
                 }
             }
@@ -169,7 +168,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     var fileInfo = new FileInfo(sourcefile);
 
                     _layoutElementNode.AddNode(Element.FileSpec).With()
-                        .Attribute("MimeType", string.Format("application/" + fileInfo.Extension.Substring(1)))
+                        .Attribute("MimeType", string.Format("application/" + fileInfo.Extension.TrimStart('.')))
                         .Attribute("URL", fileInfo.FullName);
                 }
             }
@@ -189,7 +188,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     var fileInfo = new FileInfo(sourcefile);
 
                     _layoutElementNode.AddNode(Element.FileSpec).With()
-                    .Attribute("MimeType", string.Format("application/" + fileInfo.Extension.Substring(1)))
+                    .Attribute("MimeType", string.Format("application/" + fileInfo.Extension.TrimStart('.')))
                     .Attribute("URL", fileInfo.FullName);
                 }
             }
@@ -286,10 +285,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             RegionInfo region = new RegionInfo(siteCulture.LCID);
 
-            // Instruction and OperatorInstruction are first added empty and get a second comment
-            // only when the attribute has a value.
-            intentTicket.AddComment("Instruction", "");
-            intentTicket.AddComment("OperatorInstruction", "");
+            // Instruction and OperatorInstruction are added empty here only when the attribute has
+            // no value; otherwise they are added below with the value.
+            if (string.IsNullOrEmpty(GetItemAttributeValue("jdf_instruction", ""))) intentTicket.AddComment("Instruction", "");
+            if (string.IsNullOrEmpty(GetItemAttributeValue("jdf_operatorinstruction", ""))) intentTicket.AddComment("OperatorInstruction", "");
             intentTicket.AddComment("TicketVersion", "1.0");
             intentTicket.AddComment("Currency", region.ISOCurrencySymbol);
             // Price and total are rounded to two decimals before formatting, so 12.345 becomes
@@ -328,12 +327,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             string jdf_approval_contacttype = GetItemAttributeValue("jdf_approval_contacttype", "");
             string jdf_approval_channeltype = GetItemAttributeValue("jdf_approval_channeltype", "");
             string jdf_approval_locator = GetItemAttributeValue("jdf_approval_locator", "");
-            // The three attributes only decide whether this block runs. The Locator is the first
-            // approval's approver email, not jdf_approval_locator, and First() throws when the
-            // item has no approvals.
+            // The three attributes decide whether this block runs. The Locator is the first
+            // approval's approver email, or jdf_approval_locator while the item has no approval
+            // with an approver.
             if (!string.IsNullOrEmpty(jdf_approval_contacttype) && !string.IsNullOrEmpty(jdf_approval_channeltype) && !string.IsNullOrEmpty(jdf_approval_locator))
             {
-                var approval = _item.Approvals.First();
+                var approval = _item.Approvals?.FirstOrDefault();
                 var approvalParams = intentTicket.WithInput().ApprovalParams();
                 approvalParams.With()
                        .Attribute("Class", "Parameter")
@@ -345,7 +344,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .AddNode(Element.ComChannel).With()
                            .Attribute("ChannelType", "Email")
                            .Attribute("Class", "Parameter")
-                           .Attribute("Locator", approval.ApproverUser.Email);
+                           .Attribute("Locator", approval?.ApproverUser?.Email ?? jdf_approval_locator);
             }
 
             //Process Color Model
@@ -422,7 +421,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // exists.
             deliveryContact.With()
               .AddNode(Element.Company)
-              .With().Attribute("Class", "Parameter").Attribute("OrganizationalName",
+              .With().Attribute("Class", "Parameter").Attribute("OrganizationName",
                 string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : _item.ShipTo.Business)
                 . AddNode(Element.OrganizationalUnit).With()
                             .Attribute("OrganizationalUnit", _order.OrderedBy.UserSiteCust != null ? _order.OrderedBy.UserSiteCust.DepartmentName : "");
@@ -457,11 +456,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             //Bill to
             var billToContact = intentTicket.WithInput().Contact();
             billToContact.With().Attribute("Class", "Parameter").Attribute("ContactTypes", "Billing").Attribute("Status", "Available");
-            // The billing organization name is the bill-to business only when the ship-to business
-            // is empty; otherwise it is "".
+            // The billing organization name is the bill-to business.
             billToContact.With()
                       .AddNode(Element.Company)
-                           .With().Attribute("Class", "Parameter").Attribute("OrganizationName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business : "");
+                           .With().Attribute("Class", "Parameter").Attribute("OrganizationName", _order.BillTo.Business);
 
             billToContact.With().AddNode(Element.Person)
                            .With().Attribute("FirstName", _order.BillTo.FirstName)
@@ -693,8 +691,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // "media2".
             if (availableMedia.TryGetValue(jdf_layout_mediaid.ToLower(), out jdf_layout_availableMediaTemp))
             {
-                layoutPreparationParamsNode.With().AddNode(Element.Media)
-                           .With().Attribute("rRef", jdf_layout_availableMediaTemp.Element.GetAttributeValueOrNull("ID"));
+                layoutPreparationParamsNode.Element.Element(Element.PageCell)
+                           .Add(new XElement(Element.MediaRef, new XAttribute("rRef", jdf_layout_availableMediaTemp.Element.GetAttributeValueOrNull("ID"))));
             }
 
 
