@@ -141,9 +141,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
                 contents.AppendLine(string.Format("[{0}]", section));
 
+                // Line breaks in a value would start a new key or section, so they become spaces.
                 foreach (var variable in _data[section])
                 {
-                    contents.AppendLine(string.Format("{0}={1}", variable.Key, variable.Value));
+                    contents.AppendLine(string.Format("{0}={1}", variable.Key, variable.Value?.Replace('\r', ' ').Replace('\n', ' ')));
                 }
 
                 // An extra setting is written only when its name starts with a section name and a
@@ -154,7 +155,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 foreach (var item1 in sectionData)
                 {
                     contents.AppendLine(string.Format("{0}={1}", item1.Substring(item1.IndexOf(".") + 1),
-                        _additionalData[item1]));
+                        _additionalData[item1]?.Replace('\r', ' ').Replace('\n', ' ')));
                 }
             }
 
@@ -165,8 +166,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 contents.AppendLine("[files]");
                 contents.AppendLine(string.Format("File={0}", file));
                 // The format is the extension without its dot, in upper case, so "a.pdf" gives
-                // "PDF". A file name with no extension makes Substring(1) throw.
-                contents.AppendLine(string.Format("Format={0}", Path.GetExtension(file).Substring(1).ToUpper()));
+                // "PDF". A file name with no extension gives an empty format.
+                contents.AppendLine(string.Format("Format={0}", Path.GetExtension(file).TrimStart('.').ToUpper()));
             }
 
             // Any earlier ticket for this order item is replaced.
