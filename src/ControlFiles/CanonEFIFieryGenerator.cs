@@ -336,7 +336,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 var approvalParams = intentTicket.WithInput().ApprovalParams();
                 approvalParams.With()
                        .Attribute("Class", "Parameter")
-                       .Attribute("Status", "Avaliable");
+                       .Attribute("Status", "Available");
                 approvalParams.With()
                    .AddNode(Element.ApprovalPerson).AddNode(Element.Contact)
                        .With().Attribute("Class", "Parameter")
@@ -550,7 +550,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 string jdf_media_color = GetItemAttributeValue(string.Format("jdf_media{0}_color", availableMediaIndex), "White");
                 string jdf_media_type = GetItemAttributeValue(string.Format("jdf_media{0}_type", availableMediaIndex), "Paper");
                 string jdf_media_weight = GetItemAttributeValue(string.Format("jdf_media{0}_weight", availableMediaIndex), "65");
-                string jdf_media_status = GetItemAttributeValue(string.Format("jdf_media{0}_status", availableMediaIndex), "Avaliable");
+                string jdf_media_status = GetItemAttributeValue(string.Format("jdf_media{0}_status", availableMediaIndex), "Available");
 
                 if (!string.IsNullOrEmpty(jdf_media_dimension))
                 {
