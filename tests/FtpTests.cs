@@ -42,8 +42,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.Equal(FtpStatusCode.NotLoggedIn, ((FtpWebResponse)ex.Response).StatusCode);
         }
 
-        /// <summary>Stores the profile, runs Process with the rule, and checks the staging folders it uploaded from are gone.</summary>
-        static void Process(FtpProfile profile, Action<Rule, int> destination)
+        /// <summary>Stores the profile, runs Process with the rule, and checks the staging folders it uploaded from are gone (kept when the upload fails).</summary>
+        static List<string> Process(FtpProfile profile, Action<Rule, int> destination, bool uploads = true)
         {
             Server.Login();
             var db = SQLiteUtils.GetInstance();
@@ -61,7 +61,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             process.StatusChanged += (s, e) => { if (e.Status.StartsWith("Uploading ")) staged.Add(e.Status.Substring(10, e.Status.IndexOf(" to ") - 10)); };
             process.Process();
             Assert.NotEmpty(staged);
-            Assert.All(staged, f => Assert.False(Directory.Exists(Path.GetDirectoryName(f))));
+            if (uploads) Assert.All(staged, f => Assert.False(Directory.Exists(Path.GetDirectoryName(f))));
+            return staged;
         }
 
         static string[] Uploaded(FtpProfile profile) =>
@@ -89,6 +90,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             });
             Assert.NotEmpty(Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
             Assert.Contains(Uploaded(profile), f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void FailedUploadKeepsTheStagedFiles()
+        {
+            var staged = Process(Profile("wrong"), (r, id) => { r.DownloadFile = true; r.DestinationProfile = id; }, false);
+            Assert.All(staged, f => Assert.True(File.Exists(f)));
         }
     }
 }

@@ -137,5 +137,26 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
 
             Assert.Contains(SQLiteUtils.GetInstance().Table<Error>().ToList(), e => e.Message.Contains("/files/missing.pdf"));
         }
+
+        [Fact]
+        public void AllowedExtensionWithALeadingDotAcceptsItsFiles()
+        {
+            Server.Login();
+            var folder = Sample.Folder();
+            AddRule(folder, r => r.AllowedExtensions = ".pdf");
+            Process();
+            Assert.Equal(new[] { "1001-1-card.pdf" }, Files(folder));
+        }
+
+        [Fact]
+        public void RenameRemovesTheTemporarySuffixInSubfolders()
+        {
+            var folder = Sample.Folder();
+            Directory.CreateDirectory(Path.Combine(folder, "1001-2-flyer"));
+            File.WriteAllText(Path.Combine(folder, "a.pdf.tempAWI"), "");
+            File.WriteAllText(Path.Combine(folder, "1001-2-flyer", "flyer.pdf.tempAWI"), "");
+            new ProcessItems().FilesRename(folder, ".tempAWI");
+            Assert.Equal(new[] { Path.Combine("1001-2-flyer", "flyer.pdf"), "a.pdf" }, Files(folder));
+        }
     }
 }

@@ -92,5 +92,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.Equal(new[] { "6121-1.pdf" }, Files(rule));
             Assert.Contains(SQLiteUtils.GetInstance().Table<ProcessedItem>().ToList(), p => p.OrderNumber == 6121 && p.RuleName == rule.Name);
         }
+
+        [Fact]
+        public void MonthlyReleasesOnItsDayOfTheMonth()
+        {
+            Server.Login();
+            var rule = QueueRule(QueuingReleaseType.Monthly, 1, 24);
+            rule.TimePicker = 0;
+            rule.DayPicker = DateTime.Now.Day % 28 + 1;
+            SQLiteUtils.GetInstance().Update(rule);
+            Order(6131, tag, 5);
+            new ProcessItems().Process();
+            Assert.Single(Queue(rule));
+
+            rule.DayPicker = DateTime.Now.Day;
+            SQLiteUtils.GetInstance().Update(rule);
+            new ProcessItems().Process();
+            Assert.Empty(Queue(rule));
+            Assert.Equal(new[] { "6131-1.pdf" }, Files(rule));
+        }
     }
 }

@@ -101,7 +101,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
             var numberOfOrdersToFetch = Settings.Default.NumberOfOrdersToFetch;
             var mappedControlFiles = new List<RuleControlFile>();
-            var page = 0;
+            var page = 1;
             Site site = null;
             _UsedTempPathsForRules = new Dictionary<string, FtpProfile>();
 
@@ -784,7 +784,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                             case QueuingReleaseType.Monthly:
                                 var daysInMonth = DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month);
 
-                                if (rule.DayPicker >= daysInMonth)
+                                if (DateTime.Now.Day == Math.Min(rule.DayPicker.GetValueOrDefault(), daysInMonth))
                                 {
                                     if (DateTime.Now > DateTime.Now.Date.AddTicks(rule.TimePicker.GetValueOrDefault()))
                                     {
@@ -1002,13 +1002,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 var profile = _UsedTempPathsForRules[directory];
                 try
                 {
+                    FilesRename(directory, EXT);
                     UploadDirectoryRecursive(profile, directory, Path.Combine("/", profile.Path));
+                    Directory.Delete(directory, true);
                 }
                 catch (Exception ex)
                 {
-                    RaiseEvent("Ftp", Resources.FtpError + " " + ex.Message);
+                    RaiseEvent("Ftp", Resources.FtpError + " " + directory + ": " + ex.Message);
                 }
-                finally { Directory.Delete(directory, true); }
             }
             #endregion
 
@@ -1038,7 +1039,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         {
             // The suffix is removed with Replace, so every occurrence in the path goes, not just
             // the ending. For example, "a.tempAWI" becomes "a".
-            foreach (var fileConTemp in Directory.GetFiles(directoryPath))
+            foreach (var fileConTemp in Directory.GetFiles(directoryPath, "*", SearchOption.AllDirectories))
             {
                 if (fileConTemp.EndsWith(extension))
                 {
@@ -1097,7 +1098,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
             var q = selectedRule.DestinationProfile != null;
             // When an FTP profile is set, files are first written to a new GUID folder under the
-            // temp path, and that folder is uploaded and deleted at the end of Process.
+            // temp path, and that folder is uploaded at the end of Process and deleted once uploaded.
             var downloadPath = q ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.DestinationPath;
 
             var renameUploadedFiles = q;

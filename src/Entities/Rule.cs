@@ -200,9 +200,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Entities
                 foreach (var ex in exs)
                 {
                     var extPart = ex;
-                    // Only a dot after the first character cuts the token, so "*.pdf" becomes
-                    // "pdf" while ".pdf" is kept whole and then needs a file ending in "..pdf".
-                    if (extPart.IndexOf(".") > 0)
+                    // The token is cut after its first dot, so "*.pdf" and ".pdf" both become
+                    // "pdf".
+                    if (extPart.IndexOf(".") >= 0)
                     {
                         extPart = extPart.Substring(extPart.IndexOf(".") + 1);
                     }
