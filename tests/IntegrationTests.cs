@@ -39,6 +39,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.Equal(new[] { "40", "60" }, parts.Select(p => p.Element("qtyOrdered").Value));
             Assert.Equal("Business Cards - Item 2", parts[1].Element("description").Value);
             Assert.Equal("12.50", parts[0].Element("billedAmt").Value);
+            Assert.All(parts, p => Assert.NotNull(p.Element("itemTemplate")));
+            Assert.NotNull(xml.Element("itemTemplate"));
         }
 
         [Fact]

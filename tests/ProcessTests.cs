@@ -158,5 +158,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             new ProcessItems().FilesRename(folder, ".tempAWI");
             Assert.Equal(new[] { Path.Combine("1001-2-flyer", "flyer.pdf"), "a.pdf" }, Files(folder));
         }
+
+        [Fact]
+        public void DownloadDropsALegacyPrefixFromTheAddress()
+        {
+            var file = Path.Combine(Sample.Folder(), "card.pdf");
+            StaticFileDownloader.DownloadFile(Server.Url + "/http://storefront.example/files/files/card.pdf", file);
+            Assert.StartsWith("%PDF", File.ReadAllText(file));
+        }
     }
 }

@@ -88,16 +88,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.IntegrationFiles
                 xml.AddElement("foldPatternDesc", product.Folding, jobPartElm);
                 xml.AddElement("binderyWork", product.Binding, jobPartElm);
 
-                // For the second item (i == 1) the template goes on the estimate element, not on
-                // the part. Every other item gets it on its own jobPart.
-                if (i == 1)
+                // The first item (i == 0) also gives the template of the estimate element. Every
+                // item gets it on its own jobPart.
+                if (i == 0)
                 {
                         xml.AddElement("itemTemplate", product.MisId, jobElm);
                 }
-                else
-                {
-                    xml.AddElement("itemTemplate", product.MisId, jobPartElm);
-                }
+                xml.AddElement("itemTemplate", product.MisId, jobPartElm);
 
                 if (product.UploadDimension.Width > 0d)
                 {

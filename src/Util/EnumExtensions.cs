@@ -56,9 +56,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
                 {
                     description = Properties.Resources.ResourceManager.GetString(attributes[0].Description);
                 }
-                catch { }
-                // A missing resource key gives null, and a lookup exception leaves the member
-                // name. Both paths fall back to the attribute text when it is null.
+                catch { description = null; }
+                // A missing resource key and a lookup exception both give null, and fall back to
+                // the attribute text.
                 if (description == null)
                 {
                     description = attributes[0].Description;
@@ -107,7 +107,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
 
         public override int GetHashCode()
         {
-            return _info.GetHashCode();
+            return _info.Value.GetHashCode();
         }
     }
 }

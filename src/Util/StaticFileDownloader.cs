@@ -21,9 +21,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util {
             // attempt may change sourceURL for the next one.
             for (var attempt = 0; attempt < maxRetry; attempt++) {
                 try {
-                    if (sourceURL.ToLower(CultureInfo.InvariantCulture).Contains("/netsource/cyrorel/v4/ellalixw2pfiles2/")) sourceURL.ToLower(CultureInfo.InvariantCulture).Replace("/netsource/cyrorel/v4/ellalixw2pfiles2/", "");
-                    if (sourceURL.ToLower(CultureInfo.InvariantCulture).Contains("http://storefront.example/files/")) sourceURL.ToLower(CultureInfo.InvariantCulture).Replace("http://storefront.example/files/", "");
-                    if (sourceURL.ToLower(CultureInfo.InvariantCulture).Contains("http:/storefront.example/files/")) sourceURL.ToLower(CultureInfo.InvariantCulture).Replace("http:/storefront.example/files/", "");
+                    if (sourceURL.ToLower(CultureInfo.InvariantCulture).Contains("/netsource/cyrorel/v4/ellalixw2pfiles2/")) sourceURL = sourceURL.Remove(sourceURL.ToLower(CultureInfo.InvariantCulture).IndexOf("/netsource/cyrorel/v4/ellalixw2pfiles2/", StringComparison.Ordinal), "/netsource/cyrorel/v4/ellalixw2pfiles2/".Length);
+                    if (sourceURL.ToLower(CultureInfo.InvariantCulture).Contains("http://storefront.example/files/")) sourceURL = sourceURL.Remove(sourceURL.ToLower(CultureInfo.InvariantCulture).IndexOf("http://storefront.example/files/", StringComparison.Ordinal), "http://storefront.example/files/".Length);
+                    if (sourceURL.ToLower(CultureInfo.InvariantCulture).Contains("http:/storefront.example/files/")) sourceURL = sourceURL.Remove(sourceURL.ToLower(CultureInfo.InvariantCulture).IndexOf("http:/storefront.example/files/", StringComparison.Ordinal), "http:/storefront.example/files/".Length);
                     DownloadFileWeb(sourceURL, destinationPath);
                     // Forces the loop to exit after a success so the file is not downloaded again.
                     attempt = maxRetry;
@@ -75,7 +75,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util {
         public static void TestRequest() {
             try {
                 var webRequest = WebRequest.Create("http://www.google.com");
-                var rstream = webRequest.GetResponse();
+                using (var rstream = webRequest.GetResponse()) { }
             }
             catch (Exception ex) {
 
