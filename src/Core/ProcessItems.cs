@@ -181,6 +181,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             else
             {
                 RaiseEvent(Resources.MessageFetchingItems, Resources.NoItemsFound);
+                if (signalR) Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(T => T.OrderNumber == orderNumber.Value);
                 return;
             }
 
