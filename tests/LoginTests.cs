@@ -74,13 +74,29 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         [Fact]
         public void EmptyFieldsKeepConnectOffAndABadPasswordIsRefused()
         {
+            Ui.LoggedIn();
+            var domain = Settings.Default.AdminDomain;
+            Settings.Default.AdminDomain = "";
             var dlg = Open();
+            Settings.Default.AdminDomain = domain;
+            Assert.StartsWith("https://", Ui.Run(() => Ui.Field<TextBox>(dlg, "adminUrlBox").Text));
             Assert.False(Type(dlg, "anna", ""));
             Assert.False(Type(dlg, "", "anna123"));
             Assert.Equal("Login failed. Check your login and password.", Ui.Answer(() => Type(dlg, "anna", "wrong", true)));
             Assert.True(Ui.Run(() => dlg.Visible));
             Assert.Equal(Guid.Empty, Subscriber);
-            Connect(dlg);
+            Type(dlg, "anna", "anna123");
+            // An edit while the login runs keeps Connect off.
+            Assert.False(Ui.Run(() =>
+            {
+                Ui.Field<Button>(dlg, "connectButton").PerformClick();
+                Ui.Field<PasswordBox>(dlg, "passwordBox").Text = "anna12";
+                return Ui.Field<Button>(dlg, "connectButton").Enabled;
+            }));
+            Ui.Wait(() => !Ui.Run(() => dlg.Visible));
+            // Without Remember the password is not kept.
+            var sid = Subscriber.ToString();
+            Assert.True(string.IsNullOrEmpty(SQLiteUtils.GetInstance().Table<CustomerInfo>().First(c => c.SubscriberID == sid).Password));
         }
 
         [Fact]

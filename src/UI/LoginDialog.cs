@@ -93,7 +93,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             adminUrlLabel.Text = Resources.AdminURL;
             cancelButton.Text = Resources.Cancel;
             connectButton.Text = Resources.Connect;
-            adminUrlBox.Text = string.IsNullOrEmpty (Settings.Default.AdminDomain)? "http://admin.v6.example": Settings.Default.AdminDomain.ToLower().Contains("admin.example")? "http://admin.v6.example":Settings.Default.AdminDomain;
+            adminUrlBox.Text = string.IsNullOrEmpty (Settings.Default.AdminDomain)? "https://admin.v6.example": Settings.Default.AdminDomain.ToLower().Contains("admin.example")? "https://admin.v6.example":Settings.Default.AdminDomain;
             rememberMeCheck.Text = Resources.Remember;
             rememberMeCheck.Checked = Settings.Default.RememberMe;
             domainOptions.Items.Clear ();
@@ -158,7 +158,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
       private void LoginBox_TextChanged (object sender, EventArgs e)
       {
-         connectButton.Enabled = !string.IsNullOrEmpty (loginBox.Text) && !string.IsNullOrEmpty (passwordBox.Text);
+         connectButton.Enabled = !_worker.IsBusy && !string.IsNullOrEmpty (loginBox.Text) && !string.IsNullOrEmpty (passwordBox.Text);
       }
       private void DomainOptions_SelectedIndexChanged (object sender, EventArgs e)
       {
@@ -205,7 +205,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             {
                ApplicationContext.CurrentCustomerInfo = new CustomerInfo
                                                         {
-                                                           Password = ApplicationCredentials.Instance.Credentials.Password,
+                                                           Password = Settings.Default.RememberMe ? ApplicationCredentials.Instance.Credentials.Password : null,
                                                            Username = ApplicationCredentials.Instance.Credentials.UserName,
                                                            SubscriberID = ApplicationCredentials.Instance.Credentials.SubscriberId.ToString (),
                                                            CyrorelServer = ApplicationCredentials.Instance.Credentials.AdminDomain,
@@ -217,7 +217,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             else
             {
                ApplicationContext.CurrentCustomerInfo.SubscriberID = ApplicationCredentials.Instance.Credentials.SubscriberId.ToString ();
-               ApplicationContext.CurrentCustomerInfo.Password = ApplicationCredentials.Instance.Credentials.Password;
+               ApplicationContext.CurrentCustomerInfo.Password = Settings.Default.RememberMe ? ApplicationCredentials.Instance.Credentials.Password : null;
                ApplicationContext.CurrentCustomerInfo.Username = ApplicationCredentials.Instance.Credentials.UserName;
                ApplicationContext.CurrentCustomerInfo.CyrorelServer = ApplicationCredentials.Instance.Credentials.AdminDomain;
                ApplicationContext.CurrentCustomerInfo.AppVersion = subscriberData > 5 ? CyrorelVersion.V6 : CyrorelVersion.V5;
