@@ -24,9 +24,6 @@ namespace Ellalix.Cyrorel.Tools.AWI
       try
       {
         base.OnInitialized(e);
-        // The form is built before the culture switch, so only text read after this point follows
-        // en-US; Show comes last.
-        var c = new MainForm(helper);
         // Any culture whose parent is "zh" is swapped for en-US, so the whole UI runs in US
         // English on Chinese systems.
         if (Thread.CurrentThread.CurrentCulture.Parent != null && Thread.CurrentThread.CurrentCulture.Parent.Name.Equals("zh", StringComparison.InvariantCultureIgnoreCase))
@@ -38,11 +35,15 @@ namespace Ellalix.Cyrorel.Tools.AWI
           Thread.CurrentThread.CurrentCulture = culture;
           Thread.CurrentThread.CurrentUICulture = culture;
         }
+        // The form is built after the culture switch, so all its text follows en-US; Show comes
+        // last.
+        var c = new MainForm(helper);
         c.Show();
       }
-      catch (InvalidOperationException)
+      catch (InvalidOperationException ex)
       {
-        
+        MessageBox.Show(ex.Message, MessageBoxType.Error);
+        Quit();
       }
     }
 

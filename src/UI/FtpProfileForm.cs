@@ -231,8 +231,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             _ftpProfile.Port = (int)portNumberField.Value;
             _ftpProfile.Path = pathField.Text.Trim();
             _ftpProfile.UserName = usernameField.Text.Trim();
-            // The password is trimmed here but was sent untrimmed during Test.
-            _ftpProfile.Password = passwordField.Text.Trim();
+            // The password is stored as it was sent during Test, untrimmed.
+            _ftpProfile.Password = passwordField.Text;
             // Stamps the profile with the current customer's subscriber;
             // ApplicationContext.CurrentCustomerInfo must be set before saving.
             _ftpProfile.SubscriberID = ApplicationContext.CurrentCustomerInfo.SubscriberID;

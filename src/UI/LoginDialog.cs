@@ -184,6 +184,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
          _urlDomain = Settings.Default.AdminDomain;
          connectButton.Enabled = false;
          _domains.Clear ();
+         _error = "";
          bar.Indeterminate = true;
          _worker.RunWorkerAsync ();
       }
@@ -243,12 +244,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             if (_domains.Count >= 1 && string.IsNullOrEmpty (_message))
             {
+               var chosen = _subscriberId;
+               domainOptions.Items.Clear ();
                foreach (var domain in _domains)
                {
-                  domainOptions.Items.Add (domain.Key,domain.Value);
+                  domainOptions.Items.Add (domain.Value,domain.Key);
                }
                domainOptions.Enabled = true;
-               domainOptions.SelectedIndex = 0;
+               domainOptions.SelectedIndex = Math.Max (0, _domains.Keys.ToList ().IndexOf (chosen));
             }
             else if (!string.IsNullOrEmpty (_message))
             {
@@ -267,7 +270,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             {
                foreach (var subscriberData in subscribers.Subscribers)
                {
-                  _domains.Add (subscriberData.SubscriberName, subscriberData.SubscriberId.ToString ());
+                  _domains.Add (subscriberData.SubscriberId.ToString (), subscriberData.SubscriberName);
                }
             }
             else
@@ -294,7 +297,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                   using (var client = new WebClient ())
                      client.DownloadFile (string.Format ("{0}/files/brands/{1}/logo.png", Settings.Default.AdminDomain, ApplicationContext.BrandInfo.BrandId.ToString ()), tempFile);
                   
-                  ApplicationContext.BrandLogo = new Bitmap (tempFile);
+                  ApplicationContext.BrandLogo = new Bitmap (File.ReadAllBytes (tempFile));
+                  File.Delete (tempFile);
                   ApplicationContext.CustomWorkflowStage = CyrorelRestAPI.GetCustomWorkflowStages (Guid.Parse (_subscriberId)); 
                   ApplicationContext.CurrentSubscriber = CyrorelRestAPI.GetSubscriberInfo (Guid.Parse (_subscriberId));
                   _loggedIn = true;

@@ -747,9 +747,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 form.ShowModal(this);
                 if (DialogResult.Ok == form.DialogResult)
                 {
-                    // A new rule is appended after all existing rows. Order equals the total rule
-                    // count, for example 0 for the first rule and 3 when three rules exist.
-                    newRule.Order = SQLiteUtils.GetInstance().Table<Rule>().Count();
+                    // A new rule is appended after all existing rows. Order is one above the highest
+                    // stored Order, for example 0 for the first rule and 3 when the highest is 2.
+                    newRule.Order = SQLiteUtils.GetInstance().Table<Rule>().ToList().Select(r => r.Order + 1).DefaultIfEmpty(0).Max();
                     SQLiteUtils.GetInstance().Insert(newRule);
                     refreshRules();
                 }

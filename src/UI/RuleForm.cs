@@ -1193,6 +1193,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             if (!string.IsNullOrEmpty(_rule.CustomWorkFlowId))
             {
                 changeToCustomStatusField.SelectedKey = _rule.CustomWorkFlowId;
+                // The status handler skips the load, so the loaded custom status is shown here.
+                changeToCustomStatusField.Visible = changeToCustomStatusField.Enabled = changeToStatusField.SelectedIndex == 7 && changeToCustomStatusField.Items.Count > 0;
             }
             // This is set directly because assigning Checked here may happen before the
             // CheckedChanged handler reflects the loaded value.
