@@ -1228,6 +1228,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                             VerticalContentAlignment = VerticalAlignment.Center,
                             Items =
                             {
+                                new StackLayoutItem{Control= pollEveryLabel},
+                                new StackLayoutItem{Control= pollingIntervalOptions},
+                                new StackLayoutItem{Control= minutesLabel},
                                 new StackLayoutItem{Control= null,Expand=true},
                                 new StackLayoutItem{Control= settingsButton},
                                 new StackLayoutItem{Control= processButton},
