@@ -185,6 +185,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
          connectButton.Enabled = false;
          _domains.Clear ();
          _error = "";
+         _message = "";
          bar.Indeterminate = true;
          _worker.RunWorkerAsync ();
       }
