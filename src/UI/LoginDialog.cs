@@ -93,7 +93,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             adminUrlLabel.Text = Resources.AdminURL;
             cancelButton.Text = Resources.Cancel;
             connectButton.Text = Resources.Connect;
-            adminUrlBox.Text = string.IsNullOrEmpty (Settings.Default.AdminDomain)? "http://admin.v6.example": Settings.Default.AdminDomain.ToLower().Contains("admin.example")? "http://admin.v6.example":Settings.Default.AdminDomain;
+            adminUrlBox.Text = string.IsNullOrEmpty (Settings.Default.AdminDomain)? "https://admin.v6.example": Settings.Default.AdminDomain.ToLower().Contains("admin.example")? "https://admin.v6.example":Settings.Default.AdminDomain;
             rememberMeCheck.Text = Resources.Remember;
             rememberMeCheck.Checked = Settings.Default.RememberMe;
             domainOptions.Items.Clear ();
@@ -158,7 +158,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
       private void LoginBox_TextChanged (object sender, EventArgs e)
       {
-         connectButton.Enabled = !string.IsNullOrEmpty (loginBox.Text) && !string.IsNullOrEmpty (passwordBox.Text);
+         connectButton.Enabled = !_worker.IsBusy && !string.IsNullOrEmpty (loginBox.Text) && !string.IsNullOrEmpty (passwordBox.Text);
       }
       private void DomainOptions_SelectedIndexChanged (object sender, EventArgs e)
       {
@@ -184,6 +184,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
          _urlDomain = Settings.Default.AdminDomain;
          connectButton.Enabled = false;
          _domains.Clear ();
+         _error = "";
+         _message = "";
          bar.Indeterminate = true;
          _worker.RunWorkerAsync ();
       }
@@ -205,7 +207,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             {
                ApplicationContext.CurrentCustomerInfo = new CustomerInfo
                                                         {
-                                                           Password = ApplicationCredentials.Instance.Credentials.Password,
+                                                           Password = Settings.Default.RememberMe ? ApplicationCredentials.Instance.Credentials.Password : null,
                                                            Username = ApplicationCredentials.Instance.Credentials.UserName,
                                                            SubscriberID = ApplicationCredentials.Instance.Credentials.SubscriberId.ToString (),
                                                            CyrorelServer = ApplicationCredentials.Instance.Credentials.AdminDomain,
@@ -217,7 +219,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             else
             {
                ApplicationContext.CurrentCustomerInfo.SubscriberID = ApplicationCredentials.Instance.Credentials.SubscriberId.ToString ();
-               ApplicationContext.CurrentCustomerInfo.Password = ApplicationCredentials.Instance.Credentials.Password;
+               ApplicationContext.CurrentCustomerInfo.Password = Settings.Default.RememberMe ? ApplicationCredentials.Instance.Credentials.Password : null;
                ApplicationContext.CurrentCustomerInfo.Username = ApplicationCredentials.Instance.Credentials.UserName;
                ApplicationContext.CurrentCustomerInfo.CyrorelServer = ApplicationCredentials.Instance.Credentials.AdminDomain;
                ApplicationContext.CurrentCustomerInfo.AppVersion = subscriberData > 5 ? CyrorelVersion.V6 : CyrorelVersion.V5;
@@ -243,12 +245,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
             if (_domains.Count >= 1 && string.IsNullOrEmpty (_message))
             {
+               var chosen = _subscriberId;
+               domainOptions.Items.Clear ();
                foreach (var domain in _domains)
                {
-                  domainOptions.Items.Add (domain.Key,domain.Value);
+                  domainOptions.Items.Add (domain.Value,domain.Key);
                }
                domainOptions.Enabled = true;
-               domainOptions.SelectedIndex = 0;
+               domainOptions.SelectedIndex = Math.Max (0, _domains.Keys.ToList ().IndexOf (chosen));
             }
             else if (!string.IsNullOrEmpty (_message))
             {
@@ -267,7 +271,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             {
                foreach (var subscriberData in subscribers.Subscribers)
                {
-                  _domains.Add (subscriberData.SubscriberName, subscriberData.SubscriberId.ToString ());
+                  _domains.Add (subscriberData.SubscriberId.ToString (), subscriberData.SubscriberName);
                }
             }
             else
@@ -294,7 +298,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                   using (var client = new WebClient ())
                      client.DownloadFile (string.Format ("{0}/files/brands/{1}/logo.png", Settings.Default.AdminDomain, ApplicationContext.BrandInfo.BrandId.ToString ()), tempFile);
                   
-                  ApplicationContext.BrandLogo = new Bitmap (tempFile);
+                  ApplicationContext.BrandLogo = new Bitmap (File.ReadAllBytes (tempFile));
+                  File.Delete (tempFile);
                   ApplicationContext.CustomWorkflowStage = CyrorelRestAPI.GetCustomWorkflowStages (Guid.Parse (_subscriberId)); 
                   ApplicationContext.CurrentSubscriber = CyrorelRestAPI.GetSubscriberInfo (Guid.Parse (_subscriberId));
                   _loggedIn = true;
