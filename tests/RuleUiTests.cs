@@ -137,29 +137,5 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
                 Refresh(main, "refreshRules");
             }
         }
-
-        [Fact]
-        public void ThePollIntervalChosenSetsTheNextTimedRun()
-        {
-            var main = Ui.LoggedIn();
-            var poll = Ui.Field<DropDown>(main, "pollingIntervalOptions");
-            var console = Ui.Field<TextArea>(main, "consoleArea");
-            var saved = Ui.Run(() => poll.SelectedKey);
-            try
-            {
-                var next = Ui.Run(() =>
-                {
-                    poll.SelectedKey = "5";
-                    var line = console.Text.Split('\n').Last(l => l.Contains(Resources.NextOn));
-                    return DateTime.Parse(line.Substring(line.IndexOf(Resources.NextOn) + Resources.NextOn.Length).Trim());
-                });
-                Assert.Equal("5", Settings.Default.PollInterval);
-                Assert.InRange(next, DateTime.Now.AddMinutes(4), DateTime.Now.AddMinutes(6));
-            }
-            finally
-            {
-                Ui.Run(() => poll.SelectedKey = saved);
-            }
-        }
     }
 }

@@ -87,7 +87,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://admin.chi.v6.example")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://admin.chi.v6.example")]
         public string AdminDomain {
             get {
                 return ((string)(this["AdminDomain"]));

@@ -35,10 +35,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         private Thread _processData;
         private readonly System.Threading.Timer _timer;
         /// <summary>
-        /// Poll period, 1000 * 60 * 60 = 3,600,000 ms (one hour) until the saved poll interval
-        /// sets it. Every timer restart in this form uses this value.
+        /// Fixed poll period of 1000 * 60 * 60 = 3,600,000 ms, one hour. Every timer restart in
+        /// this form uses this value.
         /// </summary>
-        private int intervalInMiliseconds = 1000 * 60 * 60;
+        private readonly int intervalInMiliseconds = 1000 * 60 * 60;
 
         public bool _ascendingRule = true;
         public bool _ascendingQueued = true;
@@ -582,7 +582,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             refreshedQueuedIems();
 
             // Applying the poll setting also arms the timer, so data loaded on the
-            // stored-credentials path still gets polling at the saved interval.
+            // stored-credentials path still gets hourly polling.
             PollingIntervalOptions_SelectedValueChanged(null, null);//set timer
         }
 
@@ -911,7 +911,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 if (!string.IsNullOrEmpty(Settings.Default.PollInterval))
                 {
                     var minutes = long.Parse(Settings.Default.PollInterval);
-                    intervalInMiliseconds = (int)(minutes * 60 * 1000);
                 }
 
                 // After an automatic start the first poll runs immediately (due time 0). Otherwise
@@ -969,10 +968,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             if (!string.IsNullOrEmpty(Settings.Default.PollInterval))
             {
                 var minutes = long.Parse(Settings.Default.PollInterval);
-                intervalInMiliseconds = (int)(minutes * 60 * 1000);
             }
-            // The dropdown value is saved to settings and the timer is re-armed with its period.
-            // The console shows the next run time based on that period.
+            // The dropdown value is saved to settings, but the timer is always re-armed with the
+            // fixed one-hour period. The console shows the next run time based on that period.
             _timer.Change(intervalInMiliseconds, intervalInMiliseconds);
             consoleArea.Append("[" + DateTime.Now.ToShortDateString() + " " +
                                        DateTime.Now.ToString("HH:mm:ss") + "] " +
@@ -1228,9 +1226,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                             VerticalContentAlignment = VerticalAlignment.Center,
                             Items =
                             {
-                                new StackLayoutItem{Control= pollEveryLabel},
-                                new StackLayoutItem{Control= pollingIntervalOptions},
-                                new StackLayoutItem{Control= minutesLabel},
                                 new StackLayoutItem{Control= null,Expand=true},
                                 new StackLayoutItem{Control= settingsButton},
                                 new StackLayoutItem{Control= processButton},
