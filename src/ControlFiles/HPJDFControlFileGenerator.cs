@@ -63,13 +63,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             _item = item;
             _product = product;
 
-            // Strips line breaks, tabs, quotes, colons and pipes so the item name can sit inside a
-            // Windows file name. A null or empty name is kept as is, and string.Format renders
-            // null as empty, giving "{order}-{seq}-.JDF".
+            // Strips line breaks, tabs, quotes, colons, pipes and every other character not allowed
+            // in a file name, path separators included, so the file stays in the control folder. A
+            // null or empty name is kept as is, and string.Format renders null as empty, giving
+            // "{order}-{seq}-.JDF".
             string itemName = item.ItemName;
             if (!string.IsNullOrEmpty(itemName))
             {
-                itemName = itemName
+                itemName = string.Concat(itemName.Split(Path.GetInvalidFileNameChars()))
                     .Replace("\n", string.Empty)
                     .Replace("\r", string.Empty)
                     .Replace("\t", string.Empty)
@@ -96,7 +97,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             //NMTOKEN values can contain the colon ":", but should not be used with namespaces 
             //NMTOKEN values cannot contain blanks.
 
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("[^a-zA-Z0-9 -_]");
+            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("[^a-zA-Z0-9 _-]");
             // Characters outside the regex class are dropped, then each remaining space becomes a
             // hyphen, because NMTOKEN values cannot contain blanks.
             string result = regex.Replace(source, string.Empty).Replace(" ", "-");
@@ -345,7 +346,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             //Input - LayoutPreparationParams
             ResourceNodeBuilder layoutPreparationParamsNodeBuilder = jdf.WithInput().LayoutPreparationParams();
-            layoutPreparationParamsNodeBuilder.With().Attribute("Class", "Consumable");
+            layoutPreparationParamsNodeBuilder.With().Attribute("Class", "Parameter");
             layoutPreparationParamsNodeBuilder.With().Attribute("Status", "Available");
 
             // The template name is sent as a "urn:" reference after NMTOKEN conversion.
@@ -420,8 +421,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                             .Attribute("CustomerJobName", ConvertToNMTOKEN(strJobName));
             GenericJdfBuilder contactNode = customerInfoNode.With().AddNode(Element.Contact);
             contactNode.With().Attribute("ContactTypes", "Customer");
-            Address shipToAddress = null;
-            // Uses the order's ship-to first, otherwise the first order item's ship-to.
+            Address shipToAddress = new Address();
+            // Uses the order's ship-to first, otherwise the first order item's ship-to; with
+            // neither, an empty address leaves every field to the fallbacks below.
             if (_order.OrderShipTo == null)
             {
                 var orderItem = _order.OrderItems.FirstOrDefault();

@@ -40,17 +40,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
 			string itemName = item.ItemName;
 			if (!string.IsNullOrEmpty(itemName)) {
-				itemName = itemName.Replace("\n", string.Empty)
+				itemName = string.Concat(itemName.Split(Path.GetInvalidFileNameChars())).Replace("\n", string.Empty)
 								   .Replace("\r", string.Empty)
 								   .Replace("\t", string.Empty)
 								   .Replace("\"", string.Empty)
 								   .Replace(":", string.Empty)
 								   .Replace("|","").Trim();
 			}
-			// The item name is stripped of line breaks, tabs, quotes, colons and pipes before
-			// going into the file name. For example, order 1001, seq 2 and item "Flyer: A5" give
-			// "MinoltaFlux_1001-2-Flyer A5.xml". An empty item name leaves the name ending in
-			// "-.xml".
+			// The item name is stripped of line breaks, tabs, quotes, colons, pipes and every other
+			// character not allowed in a file name, path separators included, before going into
+			// the file name, so the file stays in the control folder. For example, order 1001,
+			// seq 2 and item "Flyer: A5" give "MinoltaFlux_1001-2-Flyer A5.xml". An empty item
+			// name leaves the name ending in "-.xml".
 			ControlFilePath = Path.Combine(controlFilePath, string.Format("MinoltaFlux_{0}-{1}-{2}.xml", order.OrderNumber, item.Seq, itemName));
 			GenerateFile();
 		}
