@@ -75,7 +75,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             // Spaces are kept by the regex and then turned into hyphens, so "Order 12" becomes
             // "Order-12".
-            var regex = new Regex("[^a-zA-Z0-9 -_]");
+            var regex = new Regex("[^a-zA-Z0-9 _-]");
             return regex.Replace(source, string.Empty).Replace(" ", "-");
         }
 

@@ -74,7 +74,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             // Characters outside the class are removed. A name made only of such characters
             // becomes an empty string.
-            Regex r = new Regex("[^a-zA-Z0-9 -_]");
+            Regex r = new Regex("[^a-zA-Z0-9 _-]");
             return r.Replace(source, string.Empty);
         }
 
@@ -93,16 +93,20 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             for (int i = 0; i < generatedFileNames.Length; i++)
             {
                 FileInfo generatedFileInfo = new FileInfo(generatedFileNames[i]);
-                try
+                for (int j = 0; j < numberTries; j++)
                 {
-                    // An existing file of the same name in the content folder is overwritten.
-                    File.Copy(generatedFileInfo.FullName, Path.Combine(contentFolder, generatedFileInfo.Name), true);
-                }
-                catch
-                {
-                    if (i == numberTries)
-                        throw;
-                    Thread.Sleep(sleepTime);
+                    try
+                    {
+                        // An existing file of the same name in the content folder is overwritten.
+                        File.Copy(generatedFileInfo.FullName, Path.Combine(contentFolder, generatedFileInfo.Name), true);
+                        break;
+                    }
+                    catch
+                    {
+                        if (j == numberTries - 1)
+                            throw;
+                        Thread.Sleep(sleepTime);
+                    }
                 }
                 AddLayoutElement(generatedFileInfo.Name);
             }
@@ -123,7 +127,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             {
                 FileInfo generatedFileInfo = new FileInfo(generatedFileNames[i]);
                 // Each copy is tried up to numberTries times, with sleepTime between attempts. A
-                // successful copy breaks out early.
+                // successful copy breaks out early; the last failure is thrown, so no layout
+                // element is added for a file missing from the content folder.
                 for (int j = 0; j < numberTries; j++)
                 {
                     try
@@ -133,7 +138,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     }
                     catch
                     {
-                        if (i == numberTries)
+                        if (j == numberTries - 1)
                             throw;
                         Thread.Sleep(sleepTime);
                     }
@@ -155,15 +160,19 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             for (int i = 0; i < generatedFileNames.Length; i++)
             {
                 FileInfo generatedFileInfo = new FileInfo(generatedFileNames[i]);
-                try
+                for (int j = 0; j < numberTries; j++)
                 {
-                    File.Copy(generatedFileInfo.FullName, Path.Combine(contentFolder, generatedFileInfo.Name), true);
-                }
-                catch
-                {
-                    if (i == numberTries)
-                        throw;
-                    Thread.Sleep(sleepTime);
+                    try
+                    {
+                        File.Copy(generatedFileInfo.FullName, Path.Combine(contentFolder, generatedFileInfo.Name), true);
+                        break;
+                    }
+                    catch
+                    {
+                        if (j == numberTries - 1)
+                            throw;
+                        Thread.Sleep(sleepTime);
+                    }
                 }
                 AddLayoutElement(generatedFileInfo.Name);
             }

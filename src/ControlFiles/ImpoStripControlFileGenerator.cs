@@ -78,13 +78,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 _xml.Load(_tempFilePath);
                 redirection = (XmlElement)_xml.SelectSingleNode("//UltimateImposition/Redirection");
 
-                var queue = (XmlElement)_xml.SelectSingleNode(String.Format("//UltimateImposition/Redirection/PrintJob/QueueName/Name[.='{0}']", queueName));
+                var queue = (XmlElement)_xml.SelectSingleNode(String.Format("//UltimateImposition/Redirection/PrintJob" + (batched ? "[CustomValues/CustomValue[@key='Order' and @value='{1}']]" : "") + "/QueueName/Name[.='{0}']", queueName, orderKey));
                 var jobOrderKeyNode = (XmlElement)_xml.SelectSingleNode(String.Format("//UltimateImposition/Redirection/PrintJob/CustomValues/CustomValue[@key='Order' and @value='{0}']", orderKey));
 
                 if (queue != null)
                 {
-                    // In batched mode the order-key match may come from any PrintJob, but the job
-                    // reused is always the one owning the matched queue.
+                    // In batched mode the queue is matched only on a PrintJob carrying the order
+                    // key, so the job reused is the one owning both.
                     if (!batched || jobOrderKeyNode != null)
                     {
                         // Goes from Name up through QueueName to the PrintJob element.
@@ -163,8 +163,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             if (File.Exists(_tempFilePath))
             {
                 // File.Move throws if a file with that name already exists at ControlFilePath. If
-                // no file was ever processed, nothing is moved.
+                // no file was ever processed, nothing is moved and nothing is reported.
                 File.Move(_tempFilePath, ControlFilePath);
+                return new[] { ControlFilePath };
             }
             return null;
         }
@@ -188,7 +189,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         }
         private string RemoveSpecialCharacters(string source)
         {
-            Regex reg = new Regex(@"[^a-zA-Z0-9 -_]");
+            Regex reg = new Regex(@"[^a-zA-Z0-9 _-]");
             return reg.Replace(source, String.Empty).Replace(" ", "-").Replace("'","");
         }
 
