@@ -33,16 +33,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             foreach (var f in generatedFileNames)
             {
                 // Columns: file, quantity, grain direction, product name, notes, earliest ship
-                // date as dd-MM-yyyy. Values are not quoted. With no shipments the date column is
-                // empty, because string.Join writes null as an empty string.
+                // date as dd-MM-yyyy. A value holding a comma, a quote or a line break is quoted.
+                // With no shipments the date column is empty, because string.Join writes null as
+                // an empty string.
                 line.Add(string.Join(
                     ","
                     , new object[] {
-                            f
+                            CsvValue(f)
                             , _item.Quantity
-                            , GetItemAttributeValue("metamation_grainDirection","")
-                            , String.Join("-", new string[]{_product.ProductName})
-                            , _item.Notes
+                            , CsvValue(GetItemAttributeValue("metamation_grainDirection",""))
+                            , CsvValue(String.Join("-", new string[]{_product.ProductName}))
+                            , CsvValue(_item.Notes)
                             , _item.Shipments.OrderBy(x=>x.ShipDate).Select(x=>(x.ShipDate).ToString("dd-MM-yyyy")).FirstOrDefault()
                         }));
             }
@@ -59,11 +60,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 line.Add(string.Join(
                     ","
                     , new object[] {
-                            f
+                            CsvValue(f)
                             , _item.Quantity
-                            , GetItemAttributeValue("metamation_grainDirection","")
-                            , String.Join("-", new string[]{_product.ProductName})
-                            , _item.Notes
+                            , CsvValue(GetItemAttributeValue("metamation_grainDirection",""))
+                            , CsvValue(String.Join("-", new string[]{_product.ProductName}))
+                            , CsvValue(_item.Notes)
                             , _item.Shipments.OrderBy(x=>x.ShipDate).Select(x=>(x.ShipDate).ToString("dd-MM-yyyy")).FirstOrDefault()
                         }));
             }
@@ -79,11 +80,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 line.Add(string.Join(
                     ","
                     , new object[] {
-                            f
+                            CsvValue(f)
                             , _item.Quantity
-                            , GetItemAttributeValue("metamation_grainDirection","")
-                            , String.Join("-", new string[]{_product.ProductName})
-                            , _item.Notes
+                            , CsvValue(GetItemAttributeValue("metamation_grainDirection",""))
+                            , CsvValue(String.Join("-", new string[]{_product.ProductName}))
+                            , CsvValue(_item.Notes)
                             , _item.Shipments.OrderBy(x=>x.ShipDate).Select(x=>(x.ShipDate).ToString("dd-MM-yyyy")).FirstOrDefault()
                         }));
             }
@@ -99,11 +100,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 line.Add(string.Join(
                     ","
                     , new object[] {
-                            f
+                            CsvValue(f)
                             , _item.Quantity
-                            , GetItemAttributeValue("metamation_grainDirection","")
-                            , String.Join("-", new string[]{_product.ProductName})
-                            , _item.Notes
+                            , CsvValue(GetItemAttributeValue("metamation_grainDirection",""))
+                            , CsvValue(String.Join("-", new string[]{_product.ProductName}))
+                            , CsvValue(_item.Notes)
                             , _item.Shipments.OrderBy(x=>x.ShipDate).Select(x=>(x.ShipDate).ToString("dd-MM-yyyy")).FirstOrDefault()
                         }));
             }
@@ -121,6 +122,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         public string[] ExecutionFinished(Guid executionID)
         {
             return null;
+        }
+
+        /// <summary>
+        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes, so it
+        /// stays in its own column.
+        /// </summary>
+        private static string CsvValue(string value)
+        {
+            if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>

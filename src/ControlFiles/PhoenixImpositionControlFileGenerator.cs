@@ -66,23 +66,23 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             foreach(string generatedFileName in generatedFileNames)
             {
-                // The product name has commas removed so it cannot shift columns; other fields are
-                // not escaped.
+                // The product name has commas removed so it cannot shift columns; other values
+                // holding a comma, a quote or a line break are quoted.
                 string csvLine = string.Join(",", new object[] {
                     $"{this._order.OrderNumber}-{this._item.Seq}",
                     this._product.ProductName.Replace(",", ""),
                     Convert.ToInt32(this._item.Quantity),
-                    this.GetItemAttributeValue("JDF_Substrate_Name"),
-                    this.GetItemAttributeValue("JDF_Substrate_Grade"),
-                    generatedFileName,
-                    this._item.Notes ?? this._order.Notes
+                    CsvValue(this.GetItemAttributeValue("JDF_Substrate_Name")),
+                    CsvValue(this.GetItemAttributeValue("JDF_Substrate_Grade")),
+                    CsvValue(generatedFileName),
+                    CsvValue(this._item.Notes ?? this._order.Notes)
                 });
                 // A trailing comma is dropped or added to keep six separators, e.g. a row ending
-                // in empty notes still gets its last column; a comma inside another field breaks
-                // this count.
-                if (csvLine.Count(T => T == ',') > 6)
+                // in empty notes still gets its last column; commas inside quoted values are not
+                // counted.
+                if (CsvSeparators(csvLine) > 6)
                     csvLine = csvLine.Remove(csvLine.Length - 1);
-                else if (csvLine.Count(T => T == ',') < 6)
+                else if (CsvSeparators(csvLine) < 6)
                     csvLine += ",";
                 // Exact duplicate rows are skipped, so re-running an item does not repeat its
                 // lines.
@@ -99,14 +99,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     $"{this._order.OrderNumber}-{this._item.Seq}",
                     this._product.ProductName.Replace(",", ""),
                     Convert.ToInt32(this._item.Quantity),
-                    this.GetItemAttributeValue("JDF_Substrate_Name"),
-                    this.GetItemAttributeValue("JDF_Substrate_Grade"),
-                    generatedFileName,
-                    this._item.Notes ?? this._order.Notes
+                    CsvValue(this.GetItemAttributeValue("JDF_Substrate_Name")),
+                    CsvValue(this.GetItemAttributeValue("JDF_Substrate_Grade")),
+                    CsvValue(generatedFileName),
+                    CsvValue(this._item.Notes ?? this._order.Notes)
                 });
-                if (csvLine.Count(T => T == ',') > 6)
+                if (CsvSeparators(csvLine) > 6)
                     csvLine = csvLine.Remove(csvLine.Length - 1);
-                else if (csvLine.Count(T => T == ',') < 6)
+                else if (CsvSeparators(csvLine) < 6)
                     csvLine += ",";
                 if (!this.lines.Contains(csvLine))
                     this.lines.Add(csvLine);
@@ -121,18 +121,37 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     $"{this._order.OrderNumber}-{this._item.Seq}",
                     this._product.ProductName.Replace(",", ""),
                     Convert.ToInt32(this._item.Quantity),
-                    this.GetItemAttributeValue("JDF_Substrate_Name"),
-                    this.GetItemAttributeValue("JDF_Substrate_Grade"),
-                    generatedFileName,
-                    this._item.Notes ?? this._order.Notes                   
+                    CsvValue(this.GetItemAttributeValue("JDF_Substrate_Name")),
+                    CsvValue(this.GetItemAttributeValue("JDF_Substrate_Grade")),
+                    CsvValue(generatedFileName),
+                    CsvValue(this._item.Notes ?? this._order.Notes)                   
                 });
-                if (csvLine.Count(T => T == ',') > 6)
+                if (CsvSeparators(csvLine) > 6)
                     csvLine = csvLine.Remove(csvLine.Length - 1);
-                else if (csvLine.Count(T => T == ',') < 6)
+                else if (CsvSeparators(csvLine) < 6)
                     csvLine += ",";
                 if (!this.lines.Contains(csvLine))
                     this.lines.Add(csvLine);
             }
+        }
+
+        /// <summary>
+        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes, so it
+        /// stays in its own column.
+        /// </summary>
+        private static string CsvValue(string value)
+        {
+            if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>
+        /// Counts the separators of a row, leaving out commas inside quoted values.
+        /// </summary>
+        private static int CsvSeparators(string line)
+        {
+            return line.Split('"').Where((part, index) => index % 2 == 0).Sum(part => part.Count(T => T == ','));
         }
 
         private string GetItemAttributeValue(string key, string defaultValue = "")
