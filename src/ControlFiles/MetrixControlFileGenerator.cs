@@ -58,7 +58,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             if (!File.Exists(ControlFilePath))
             {
-                XmlElement xmlElemMetrixXML = this._xml.CreateElement("MetrixXML");
+                XmlElement xmlElemMetrixXML = this.CreateElement("MetrixXML");
                 xmlElemMetrixXML.Attributes.Append(this.CreateAttribute("xmlns", "http://www.lithotechnics.com"));
                 xmlElemMetrixXML.Attributes.Append(this.CreateAttribute("SchemaVersion", "1.5"));
                 xmlElemMetrixXML.Attributes.Append(this.CreateAttribute("DocumentVersion", System.Guid.NewGuid().ToString()));
@@ -67,12 +67,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 // converted to the chosen unit.
                 xmlElemMetrixXML.Attributes.Append(this.CreateAttribute("Units", _culture.Name.Equals("en-US") ? "Inches" : "Millimeters"));
 
-                this._resourcePool = this._xml.CreateElement("ResourcePool");
+                this._resourcePool = this.CreateElement("ResourcePool");
                 xmlElemMetrixXML.AppendChild(this._resourcePool);
 
-                this._productPool = this._xml.CreateElement("ProductPool");
+                this._productPool = this.CreateElement("ProductPool");
 
-                XmlElement xmlElemProject = this._xml.CreateElement("Project");
+                XmlElement xmlElemProject = this.CreateElement("Project");
                 // The timestamp is in UTC and is taken only when the file is first created.
                 xmlElemProject.Attributes.Append(this.CreateAttribute("ProjectID", string.Format("MXML-{0}-{1:yyyy-MM-dd-HH-mm-ss}", ApplicationContext.BrandInfo.BrandName, DateTime.UtcNow)));
                 xmlElemProject.AppendChild(_productPool);
@@ -84,10 +84,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             else
             {
                 // A reopened file keeps its original units, project ID and document version. New
-                // products and resources are added to its existing pools. Its xmlns is read back
-                // as a plain attribute, as in a new file, so added elements share the namespace.
-                this._xml.LoadXml(File.ReadAllText(ControlFilePath).Replace(" xmlns=\"http://www.lithotechnics.com\"", ""));
-                this._xml.DocumentElement.Attributes.Prepend(this.CreateAttribute("xmlns", "http://www.lithotechnics.com"));
+                // products and resources are added to its existing pools, in its namespace like
+                // every element created here.
+                this._xml.Load(ControlFilePath);
 
                 this._resourcePool = (XmlElement)this._xml.GetElementsByTagName("ResourcePool")[0];
                 this._productPool = (XmlElement)this._xml.GetElementsByTagName("ProductPool")[0];
@@ -95,8 +94,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             // resources for each product parsed from options
             var rgbColors = this.GetItemAttributeValue("metrix_DisplayColor", "255,255,0").Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
-            // The colour option needs at least three comma-separated parts, and any beyond the
-            // third are ignored. For example "255, 128,0" gives the ID RGB_255_128_0.
+            // The colour option needs at least three comma-separated parts, else the default
+            // yellow is used, and any beyond the third are ignored. For example "255, 128,0"
+            // gives the ID RGB_255_128_0.
+            if (rgbColors.Length < 3)
+                rgbColors = new[] { "255", "255", "0" };
             this._rgbColorRef = string.Format("RGB_{0}_{1}_{2}", rgbColors[0], rgbColors[1], rgbColors[2]);
 
             var xmlNodeIs = this._xml.SelectNodes(string.Format("//*[@ID='{0}']", this._rgbColorRef));
@@ -105,7 +107,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var rgbColorNode = xmlNodeIs.Count > 0 && xmlNodeIs[0].Name.Equals("RGBColor") ? (XmlElement)xmlNodeIs[0] : null;
             if (rgbColorNode == null)
             {
-                rgbColorNode = this._xml.CreateElement("RGBColor");
+                rgbColorNode = this.CreateElement("RGBColor");
                 rgbColorNode.Attributes.Append(this.CreateAttribute("ID", this._rgbColorRef));
                 rgbColorNode.Attributes.Append(this.CreateAttribute("Red", rgbColors[0]));
                 rgbColorNode.Attributes.Append(this.CreateAttribute("Green", rgbColors[1]));
@@ -114,10 +116,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             }
 
             var cmykInk = this.GetItemAttributeValue("metrix_CMYKInk");
-            if (!string.IsNullOrEmpty(cmykInk))
+            if (cmykInk.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Length >= 4)
             {
-                // A custom ink needs four values and becomes a single spot ink. For example
-                // "0,100,50,0" gives CMYK_0_100_50_0 and INK_0_100_50_0.
+                // A custom ink needs four values and becomes a single spot ink; with fewer the
+                // process inks below are used. For example "0,100,50,0" gives CMYK_0_100_50_0
+                // and INK_0_100_50_0.
                 var cmyk = cmykInk.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
                 var cmykColorRef = string.Format("CMYK_{0}_{1}_{2}_{3}", cmyk[0], cmyk[1], cmyk[2], cmyk[3]);
                 var inkId = string.Format("INK_{0}_{1}_{2}_{3}", cmyk[0], cmyk[1], cmyk[2], cmyk[3]);
@@ -127,7 +130,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 // always appear together.
                 if (cmykInkNode == null)
                 {
-                    XmlElement xmlElemCMYKColor = this._xml.CreateElement("CMYKColor");
+                    XmlElement xmlElemCMYKColor = this.CreateElement("CMYKColor");
                     xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("ID", cmykColorRef));
                     xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("Cyan", cmyk[0]));
                     xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("Magenta", cmyk[1]));
@@ -135,10 +138,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("Black", cmyk[3]));
                     this._resourcePool.AppendChild(xmlElemCMYKColor);
 
-                    XmlElement xmlElemCMYKColorRef = this._xml.CreateElement("CMYKColorRef");
+                    XmlElement xmlElemCMYKColorRef = this.CreateElement("CMYKColorRef");
                     xmlElemCMYKColorRef.Attributes.Append(this.CreateAttribute("rRef", cmykColorRef));
 
-                    cmykInkNode = this._xml.CreateElement("Ink");
+                    cmykInkNode = this.CreateElement("Ink");
                     cmykInkNode.Attributes.Append(this.CreateAttribute("ID", inkId));
                     cmykInkNode.Attributes.Append(this.CreateAttribute("Name", inkId));
                     cmykInkNode.Attributes.Append(this.CreateAttribute("Type", "SpotColor"));
@@ -162,7 +165,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     XmlElement inkNode = nodeList.Count > 0 && nodeList[0].Name.Equals("Ink") ? (XmlElement)nodeList[0] : null;
                     if (inkNode == null)
                     {
-                        XmlElement xmlElemCMYKColor = this._xml.CreateElement("CMYKColor");
+                        XmlElement xmlElemCMYKColor = this.CreateElement("CMYKColor");
                         xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("ID", cmykColorRef));
                         xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("Cyan", "Cyan".Equals(color) ? "100" : "0"));
                         xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("Magenta", "Magenta".Equals(color) ? "100" : "0"));
@@ -170,10 +173,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         xmlElemCMYKColor.Attributes.Append(this.CreateAttribute("Black", "Black".Equals(color) ? "100" : "0"));
                         this._resourcePool.AppendChild(xmlElemCMYKColor);
 
-                        XmlElement xmlElemCMYKColorRef = this._xml.CreateElement("CMYKColorRef");
+                        XmlElement xmlElemCMYKColorRef = this.CreateElement("CMYKColorRef");
                         xmlElemCMYKColorRef.Attributes.Append(this.CreateAttribute("rRef", cmykColorRef));
 
-                        inkNode = this._xml.CreateElement("Ink");
+                        inkNode = this.CreateElement("Ink");
                         inkNode.Attributes.Append(this.CreateAttribute("ID", inkId));
                         inkNode.Attributes.Append(this.CreateAttribute("Name", color));
                         inkNode.Attributes.Append(this.CreateAttribute("Type", string.Format("Process{0}", color)));
@@ -205,7 +208,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var stockItem = nodList.Count > 0 && nodList[0].Name.Equals("Stock") ? (XmlElement)nodList[0] : null;
             if (stockItem == null)
             {
-                stockItem = this._xml.CreateElement("Stock");
+                stockItem = this.CreateElement("Stock");
                 stockItem.Attributes.Append(this.CreateAttribute("ID", this._stockRef));
                 stockItem.Attributes.Append(this.CreateAttribute("DryingTimeMultiplier", stockDryingTimeMultiplier));
                 stockItem.Attributes.Append(this.CreateAttribute("Grade", stockGrade));
@@ -272,7 +275,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         private void AddProduct(string fileName, string fileType)
         {
 
-            XmlElement product = this._xml.CreateElement("Product");
+            XmlElement product = this.CreateElement("Product");
             // The product number is the ProductPool child count plus one, read before the append
             // at the end. The pool holds the products of every item in this file, so numbering
             // runs on across items. With three products already present, the next ID ends in "-4".
@@ -290,26 +293,26 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // If no delivery date was requested, the order date is used as the due date.
             product.Attributes.Append(this.CreateAttribute("DueDate", _item.RequestedDelivery.HasValue ? _item.RequestedDelivery.Value.ToString("yyyy-MM-dd") : _order.OrderDate.ToString("yyyy-MM-dd")));
 
-            XmlElement displayColor = this._xml.CreateElement("DisplayColor");
-            XmlElement rgbRef = this._xml.CreateElement("RGBColorRef");
+            XmlElement displayColor = this.CreateElement("DisplayColor");
+            XmlElement rgbRef = this.CreateElement("RGBColorRef");
             rgbRef.Attributes.Append(this.CreateAttribute("rRef", this._rgbColorRef));
             displayColor.AppendChild(rgbRef);
             product.AppendChild(displayColor);
 
-            XmlElement componentPool = this._xml.CreateElement("ComponentPool");
+            XmlElement componentPool = this.CreateElement("ComponentPool");
 
-            XmlElement component = this._xml.CreateElement("Component");
+            XmlElement component = this.CreateElement("Component");
             // A fresh GUID is used here, so the same input never produces identical files.
             component.Attributes.Append(this.CreateAttribute("ID", System.Guid.NewGuid().ToString()));
 
-            XmlElement stockRef = this._xml.CreateElement("StockRef");
+            XmlElement stockRef = this.CreateElement("StockRef");
             stockRef.Attributes.Append(this.CreateAttribute("rRef", this._stockRef));
             component.AppendChild(stockRef);
             componentPool.AppendChild(component);
             product.AppendChild(componentPool);
 
-            XmlElement pagePool = this._xml.CreateElement("PagePool");
-            XmlElement pageDefaults = this._xml.CreateElement("PageDefaults");
+            XmlElement pagePool = this.CreateElement("PagePool");
+            XmlElement pageDefaults = this.CreateElement("PageDefaults");
             pageDefaults.Attributes.Append(this.CreateAttribute("BleedTop", this.GetItemAttributeValue("metrix_BleedTop", "0")));
             pageDefaults.Attributes.Append(this.CreateAttribute("BleedLeft", this.GetItemAttributeValue("metrix_BleedLeft", "0")));
             pageDefaults.Attributes.Append(this.CreateAttribute("BleedBottom", this.GetItemAttributeValue("metrix_BleedBottom", "0")));
@@ -318,7 +321,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             foreach (var inkRef in this._inkRefs)
             {
-                XmlElement inkRef2 = this._xml.CreateElement("InkRef");
+                XmlElement inkRef2 = this.CreateElement("InkRef");
                 inkRef2.Attributes.Append(this.CreateAttribute("rRef", inkRef));
                 pageDefaults.AppendChild(inkRef2);
             }
@@ -335,12 +338,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             for (var cnt = 0; cnt < pageCount; ++cnt)
             {
-                XmlElement pageRef = this._xml.CreateElement("Page");
+                XmlElement pageRef = this.CreateElement("Page");
                 pageRef.Attributes.Append(this.CreateAttribute("Number", string.Format("{0}", cnt + 1)));
                 pagePool.AppendChild(pageRef);
             }
             product.AppendChild(pagePool);
             _productPool.AppendChild(product);
+        }
+
+        private XmlElement CreateElement(string name)
+        {
+            return this._xml.CreateElement(name, "http://www.lithotechnics.com");
         }
 
         private XmlAttribute CreateAttribute(string name, string value)

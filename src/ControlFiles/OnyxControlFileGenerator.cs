@@ -121,9 +121,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             {
                 foreach (string file in _downloadedFiles[key])
                 {
-                    // The suffix is added only when more than one source kind was collected, so
-                    // several files of a single kind all share the same job name.
-                    string customJobName = $"{order.OrderNumber}-{item.Seq}" + (_downloadedFiles.Keys.Count > 1 ? $"-{counter}" : "");
+                    // The suffix is added only when more than one file was collected, so each
+                    // file sent gets its own job name.
+                    string customJobName = $"{order.OrderNumber}-{item.Seq}" + (_downloadedFiles.Values.Sum(f => f.Length) > 1 ? $"-{counter}" : "");
 
                     XmlDocument doc = new XmlDocument();
 
@@ -179,8 +179,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     try
                     {
                         webResponse = FormUpload.MultipartFormDataPost(HotFolderURI, "AWI", postParameters);
-                        var sr = new StreamReader(webResponse.GetResponseStream());
-                        responseMessage = sr.ReadToEnd();
+                        using (var sr = new StreamReader(webResponse.GetResponseStream()))
+                            responseMessage = sr.ReadToEnd();
                         webResponse.Close();
                     }
                     catch (Exception ex)
@@ -251,8 +251,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // Check Attributes of Product
             if (string.IsNullOrEmpty(result))
             {
-                // Assumes the product attribute list is non-null and every name is non-null.
-                result = _product.Attributes.Where(x => x.AttributeName.Equals(key, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.AttributeValue).FirstOrDefault();
+                // A null product attribute list, or an attribute with a null name, finds nothing.
+                result = _product.Attributes?.Where(x => key.Equals(x.AttributeName, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.AttributeValue).FirstOrDefault();
             }
 
             return result ?? defaultValue;
