@@ -69,14 +69,96 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.Equal("Center", image.Element(ns + "Position").Value);
         }
 
+        [Fact]
+        public void HpJdfTicketKeepsAnItemNameWithPunctuationInItsFolder()
+        {
+            var folder = Sample.Folder();
+            var order = Sample.Order();
+            order.OrderItems[0].ItemName = "Banner 24/36 (matt) & more";
+            var generator = Run(ControlFileType.HPJDF, order, folder);
+
+            Assert.Equal(Path.Combine(folder, "41017-2-Banner 2436 (matt) & more.JDF"), generator.ControlFilePath);
+            var jdf = XDocument.Load(generator.ControlFilePath).Root;
+            Assert.Equal("Banner-2436-matt--more", (string)jdf.Attribute("DescriptiveName"));
+        }
+
+        [Fact]
+        public void HpJdfTicketWithoutShipToTakesTheOrderer()
+        {
+            var folder = Sample.Folder();
+            var order = Sample.Order();
+            order.OrderShipTo = null;
+            var generator = Run(ControlFileType.HPJDF, order, folder);
+
+            var jdf = XDocument.Load(generator.ControlFilePath).Root;
+            Assert.Equal("shop.test", (string)jdf.Descendants(Jdf + "Company").Single().Attribute("OrganizationName"));
+            Assert.Equal("Ann", (string)jdf.Descendants(Jdf + "Person").Single().Attribute("FirstName"));
+        }
+
+        [Fact]
+        public void FujiJdfStopsOnAFileItCannotCopy()
+        {
+            Server.Login();
+            var folder = Sample.Folder();
+            var order = Sample.Order();
+            order.OrderedBy.UserId = new Guid("c0000000-0000-4000-8000-000000000001");
+            order.SiteDomain = "shop.northwind.example";
+            order.BillTo = order.OrderItems[0].ShipTo = order.OrderShipTo;
+            var generator = ControlFileGeneratorFactory.GetControlFile((long)ControlFileType.FujiJDF, order, order.OrderItems[0], Sample.Product(order.OrderItems[0]), folder,
+                new CultureInfo("en-US"), Guid.NewGuid(), new DTO.ControlFileParameters(), null, null);
+            var missing = new[] { Path.Combine(folder, "missing.pdf") };
+
+            Assert.ThrowsAny<IOException>(() => generator.ProcessGeneratedFile("missing.pdf", missing, missing));
+            Assert.ThrowsAny<IOException>(() => generator.ProcessUploadedFile("missing.pdf", missing, missing));
+            Assert.ThrowsAny<IOException>(() => generator.ProcessProductAsset("missing.pdf", missing, missing));
+            Assert.False(File.Exists(generator.ControlFilePath));
+        }
+
+        [Fact]
+        public void ImpoStripAddsFilesToTheJobOfTheirItemAndReportsTheFile()
+        {
+            var folder = Sample.Folder();
+            var order = Sample.Order();
+            var execution = Guid.NewGuid();
+            IControlFileGenerator generator = null;
+            foreach (var (seq, file) in new[] { (1, "a.pdf"), (2, "b.pdf"), (2, "c.pdf") })
+            {
+                order.OrderItems[0].Seq = seq;
+                generator = ControlFileGeneratorFactory.GetControlFile((long)ControlFileType.ImpoStrip, order, order.OrderItems[0], Sample.Product(order.OrderItems[0]), folder,
+                    new CultureInfo("en-US"), execution, new DTO.ControlFileParameters(), null, null);
+                generator.ProcessGeneratedFile(file, new[] { file }, new[] { file });
+            }
+
+            Assert.Equal(new[] { generator.ControlFilePath }, generator.ExecutionFinished(execution));
+            var jobs = XDocument.Load(generator.ControlFilePath).Descendants("PrintJob")
+                .ToDictionary(j => (string)j.Descendants("CustomValue").Single().Attribute("value"), j => j.Descendants("FullPathName").Select(f => f.Value).ToList());
+            Assert.Equal(new[] { "a.pdf" }, jobs["41017-1"]);
+            Assert.Equal(new[] { "b.pdf", "c.pdf" }, jobs["41017-2"]);
+        }
+
+        [Fact]
+        public void OnyxTellsOfAMissingDeviceName()
+        {
+            var order = Sample.Order();
+            var item = order.OrderItems[0];
+            var product = Sample.Product(item);
+            product.Attributes = null;
+            var generator = new OnyxControlFileGenerator(order, item, product, new DTO.Site { SiteName = "Test Site", SiteType = "CustomerStore" }, Sample.Folder(), "http://127.0.0.1:1");
+
+            var error = Assert.Throws<Exception>(() => generator.OrderItemProcessed(order, item, "Job", "Order"));
+            Assert.Contains("OnyxDeviceName", error.Message);
+        }
+
         /// <summary>
         /// Runs ProcessItems.Process on one server order with a stored rule of the type (1001: PDF
-        /// upload, 500, and zipped flyer, 1000; 1701, Contoso's: banner, 3, with a proof preview). A check
-        /// "Element@Attribute=value" or "Element=value" is sought in an XML file's root namespace,
-        /// else as text, in the rule's control folder and in what the server received meanwhile.
+        /// upload, 500, and zipped flyer, 1000; 1701, Contoso's: banner, 3, with a proof preview and
+        /// notes holding a comma). A check "Element@Attribute=value" or "Element=value" is sought in
+        /// an XML file's root namespace, else as text, in the rule's control folder and in what the
+        /// server received meanwhile.
         /// </summary>
         [Theory]
         [InlineData(ControlFileType.Metamation, 1001, "flyer.pdf,1000,,Flyers A5")]
+        [InlineData(ControlFileType.Metamation, 1701, "banner.pdf,3,,Roll-up Banner,\"Trim, then fold\",")]
         [InlineData(ControlFileType.Metrix, 1001, "Product@RequiredQuantity=500", "Product@RequiredQuantity=1000")]
         [InlineData(ControlFileType.ImpoStrip, 1001, "CustomValue@value=1001-2", "Quantity=1000")]
         [InlineData(ControlFileType.ImpoStripBatched, 1001, "CustomValue@value=1001-1", "Quantity=500")]
@@ -85,6 +167,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         [InlineData(ControlFileType.TucannaApproval, 1701, "JobName=Job 1701-1", "Proof@URL={url}/files/card.pdf")]
         [InlineData(ControlFileType.CanonPrismaDirectJDF, 1001, "ComponentLink@Amount=500", "FileSpec@URL={url}/files/card.pdf")]
         [InlineData(ControlFileType.PhoenixImposition, 1001, "1001-1,Business Cards,500,")]
+        [InlineData(ControlFileType.PhoenixImposition, 1701, "banner.pdf,\"Trim, then fold\"")]
         [InlineData(ControlFileType.MinoltaFlux, 1001, "Quantity=1000", "Name=UPS Ground")]
         [InlineData(ControlFileType.EFIFiery, 1701, "ComponentLink@Amount=3", "Address@Street=200 Clarendon Street")]
         [InlineData(ControlFileType.CanonPrismaSync, 1001, "Response@ReturnCode=0", "ComponentLink@Amount=1000")]
@@ -96,7 +179,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             if (order == 1701)
             {
                 Server.AddOrder(1701, @"{""OrderNumber"": 1701, ""SiteID"": ""51000000-0000-4000-8000-000000000002"", ""UserId"": ""c0000000-0000-4000-8000-000000000002"",
-                  ""OrderItems"": [{""Seq"": 1, ""ProductId"": ""9d000000-0000-4000-8000-000000000003"", ""ItemName"": ""Expo banner"", ""Quantity"": 3,
+                  ""OrderItems"": [{""Seq"": 1, ""ProductId"": ""9d000000-0000-4000-8000-000000000003"", ""ItemName"": ""Expo banner"", ""Quantity"": 3, ""Notes"": ""Trim, then fold"",
                   ""IsApproved"": true, ""Files"": {""Uploads"": [""banner.pdf""], ""ProductionPreviews"": [""card.pdf""]}}]}");
             }
             var folder = Sample.Folder();
