@@ -96,6 +96,20 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
         }
 
         [Fact]
+        public void MinoltaFluxTicketKeepsAnItemNameWithASlashInItsFolder()
+        {
+            var folder = Sample.Folder();
+            var order = Sample.Order();
+            order.BillTo = order.OrderItems[0].ShipTo = order.OrderShipTo;
+            order.OrderItems[0].ShippingMethod = new DTO.ShippingMethod { ServiceName = "UPS Ground" };
+            order.OrderItems[0].ItemName = "Flyer 1/2";
+            var generator = Run(ControlFileType.MinoltaFlux, order, folder);
+
+            Assert.Equal(Path.Combine(folder, "MinoltaFlux_41017-2-Flyer 12.xml"), generator.ControlFilePath);
+            Assert.True(File.Exists(generator.ControlFilePath));
+        }
+
+        [Fact]
         public void FujiJdfStopsOnAFileItCannotCopy()
         {
             Server.Login();
