@@ -93,21 +93,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             for (int i = 0; i < generatedFileNames.Length; i++)
             {
                 FileInfo generatedFileInfo = new FileInfo(generatedFileNames[i]);
-                for (int j = 0; j < numberTries; j++)
-                {
-                    try
-                    {
-                        // An existing file of the same name in the content folder is overwritten.
-                        File.Copy(generatedFileInfo.FullName, Path.Combine(contentFolder, generatedFileInfo.Name), true);
-                        break;
-                    }
-                    catch
-                    {
-                        if (j == numberTries - 1)
-                            throw;
-                        Thread.Sleep(sleepTime);
-                    }
-                }
+                CopyToContent(generatedFileInfo, contentFolder);
                 AddLayoutElement(generatedFileInfo.Name);
             }
 
@@ -126,23 +112,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             for (int i = 0; i < generatedFileNames.Length; i++)
             {
                 FileInfo generatedFileInfo = new FileInfo(generatedFileNames[i]);
-                // Each copy is tried up to numberTries times, with sleepTime between attempts. A
-                // successful copy breaks out early; the last failure is thrown, so no layout
-                // element is added for a file missing from the content folder.
-                for (int j = 0; j < numberTries; j++)
-                {
-                    try
-                    {
-                        File.Copy(generatedFileInfo.FullName, Path.Combine(contentFolder, generatedFileInfo.Name), true);
-                        break;
-                    }
-                    catch
-                    {
-                        if (j == numberTries - 1)
-                            throw;
-                        Thread.Sleep(sleepTime);
-                    }
-                }
+                CopyToContent(generatedFileInfo, contentFolder);
                 AddLayoutElement(generatedFileInfo.Name);
             }
             SaveJdfTicket();
@@ -160,24 +130,34 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             for (int i = 0; i < generatedFileNames.Length; i++)
             {
                 FileInfo generatedFileInfo = new FileInfo(generatedFileNames[i]);
-                for (int j = 0; j < numberTries; j++)
-                {
-                    try
-                    {
-                        File.Copy(generatedFileInfo.FullName, Path.Combine(contentFolder, generatedFileInfo.Name), true);
-                        break;
-                    }
-                    catch
-                    {
-                        if (j == numberTries - 1)
-                            throw;
-                        Thread.Sleep(sleepTime);
-                    }
-                }
+                CopyToContent(generatedFileInfo, contentFolder);
                 AddLayoutElement(generatedFileInfo.Name);
             }
 
             SaveJdfTicket();
+        }
+
+        /// <summary>
+        /// Copies a file into the content folder, overwriting one of the same name. Each copy is
+        /// tried up to numberTries times, with sleepTime between attempts; the last failure is
+        /// thrown, so no layout element is added for a file missing from the content folder.
+        /// </summary>
+        private void CopyToContent(FileInfo file, string contentFolder)
+        {
+            for (int j = 0; j < numberTries; j++)
+            {
+                try
+                {
+                    File.Copy(file.FullName, Path.Combine(contentFolder, file.Name), true);
+                    break;
+                }
+                catch
+                {
+                    if (j == numberTries - 1)
+                        throw;
+                    Thread.Sleep(sleepTime);
+                }
+            }
         }
 
         public void OrderItemProcessed(OrderInfo order, OrderInfoItem item, string options, string orderName)
