@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using static Ellalix.Cyrorel.Tools.AWI.Util.GenericMethod;
 
 namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 {
@@ -122,17 +123,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         public string[] ExecutionFinished(Guid executionID)
         {
             return null;
-        }
-
-        /// <summary>
-        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes, so it
-        /// stays in its own column.
-        /// </summary>
-        private static string CsvValue(string value)
-        {
-            if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
-                return value;
-            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using Ellalix.Cyrorel.Tools.AWI.DTO;
 using Ellalix.Cyrorel.Tools.AWI.Entities;
+using static Ellalix.Cyrorel.Tools.AWI.Util.GenericMethod;
 
 namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 {
@@ -133,17 +134,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 if (!this.lines.Contains(csvLine))
                     this.lines.Add(csvLine);
             }
-        }
-
-        /// <summary>
-        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes, so it
-        /// stays in its own column.
-        /// </summary>
-        private static string CsvValue(string value)
-        {
-            if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
-                return value;
-            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>

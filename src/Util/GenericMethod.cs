@@ -58,6 +58,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
         }
 
         /// <summary>
+        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes, so it
+        /// stays in its own column.
+        /// </summary>
+        public static string CsvValue(string value)
+        {
+            if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>
         /// clazz must be the namespace-qualified type name. GetType returns null for an unknown
         /// name, and CreateInstance then throws.
         /// </summary>
