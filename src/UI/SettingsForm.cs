@@ -77,8 +77,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             });
             _integrationsGridView.AddEntryButton.Click += AddIntegrationButton_Click;
             _integrationsGridView.EditEntryButton.Click += EditIntegrationButton_Click;
-            _integrationsGridView.RemoveEntryButton.Click += RemoveEntryButton_Click;
-            _integrationsGridView.GridView.CellDoubleClick += GridView_CellDoubleClick;
+            _integrationsGridView.RemoveEntryButton.Click += RemoveIntegrationButton_Click;
+            _integrationsGridView.GridView.CellDoubleClick += IntegrationsGridView_CellDoubleClick;
             ftpProfilesTab.Content = _ftpProfilesGridView;
             _ftpProfilesGridView.GridView.Columns.Add(new GridColumn()
             {
@@ -97,8 +97,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             });
             _ftpProfilesGridView.AddEntryButton.Click += AddFtpProfileButton_Click;
             _ftpProfilesGridView.EditEntryButton.Click += EditFtpProfileButton_Click;
-            _ftpProfilesGridView.RemoveEntryButton.Click += RemoveEntryButton_Click1;
-            _ftpProfilesGridView.GridView.CellDoubleClick += GridView_CellDoubleClick1;
+            _ftpProfilesGridView.RemoveEntryButton.Click += RemoveFtpProfileButton_Click;
+            _ftpProfilesGridView.GridView.CellDoubleClick += FtpProfilesGridView_CellDoubleClick;
             cancelButton.Click += CancelButton_Click;
             saveButton.Click += SaveButton_Click;
             LoadResources();
@@ -108,7 +108,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             AbortButton = cancelButton;
         }
 
-        void GridView_CellDoubleClick1(object sender, GridCellMouseEventArgs e)
+        void FtpProfilesGridView_CellDoubleClick(object sender, GridCellMouseEventArgs e)
         {
             if (_ftpProfilesGridView.GridView.SelectedRows.Count() > 0)
             {
@@ -116,7 +116,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
         }
 
-        void GridView_CellDoubleClick(object sender, GridCellMouseEventArgs e)
+        void IntegrationsGridView_CellDoubleClick(object sender, GridCellMouseEventArgs e)
         {
             if (_integrationsGridView.GridView.SelectedRows.Count() > 0)
             {
@@ -235,7 +235,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
         }
         
-        private void RemoveEntryButton_Click1(object sender, EventArgs e)
+        private void RemoveFtpProfileButton_Click(object sender, EventArgs e)
         {
             try
             {
@@ -321,7 +321,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             }
         }
         
-        private void RemoveEntryButton_Click(object sender, EventArgs e)
+        private void RemoveIntegrationButton_Click(object sender, EventArgs e)
         {
             try
             {
