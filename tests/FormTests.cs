@@ -30,7 +30,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             try
             {
                 var form = Open<IntegrationForm>(integrations.AddEntryButton.PerformClick, out var added);
-                Set(form, ("integrationOptions", "ePace"), ("fileDestPathField", folder), ("formatFilenamedOptions", "{order}.txt"));
+                Set(form, ("integrationOptions", "ePace"), ("fileDestPathField", folder), ("formatFilenameField", "{order}.txt"));
                 Ui.Run(Ui.Field<Button>(form, "saveButton").PerformClick);
                 Ui.Wait(added);
                 var stored = db.Table<Integration>().ToList().Single(i => i.DestinationPath == folder);

@@ -26,7 +26,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         TextBox fileDestPathField;
         Button fileDestPathButton;
         Label formatFilenameLabel;
-        TextBox formatFilenamedOptions;
+        TextBox formatFilenameField;
         Button saveButton;
         Button cancelButton;
         #endregion
@@ -48,7 +48,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             fileDestPathField = new TextBox { Width = 200 };
             fileDestPathButton = new Button { Text = "..." };
             formatFilenameLabel = new Label { Text = "Format Filename:" };
-            formatFilenamedOptions = new TextBox();
+            formatFilenameField = new TextBox();
             saveButton = new Button { Text = "Save" };
             cancelButton = new Button { Text = "&Cancel" };
 
@@ -66,7 +66,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // Both fields share one handler so Save is enabled only while both the path and the
             // pattern are non-empty.
             fileDestPathField.TextChanged += FileDestPathField_TextChanged;
-            formatFilenamedOptions.TextChanged += FileDestPathField_TextChanged;
+            formatFilenameField.TextChanged += FileDestPathField_TextChanged;
             saveButton.Click += SaveButton_Click;
             DialogResult = DialogResult.Cancel;
 
@@ -81,7 +81,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             _integrationItem.Type = (IntegrationFileType)Enum.Parse(typeof(IntegrationFileType), integrationOptions.SelectedKey.ToString(), true);
             // Path comes only from the folder picker because the field is read-only.
             _integrationItem.DestinationPath = fileDestPathField.Text;
-            _integrationItem.FilenamePattern = formatFilenamedOptions.Text;
+            _integrationItem.FilenamePattern = formatFilenameField.Text;
             _integrationItem.SubscriberID = ApplicationContext.CurrentCustomerInfo.SubscriberID;
 
             DialogResult = DialogResult.Ok;
@@ -90,7 +90,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
         void FileDestPathField_TextChanged(object sender, EventArgs e)
         {
-            if (!string.IsNullOrEmpty(fileDestPathField.Text) && !string.IsNullOrEmpty(formatFilenamedOptions.Text))
+            if (!string.IsNullOrEmpty(fileDestPathField.Text) && !string.IsNullOrEmpty(formatFilenameField.Text))
             {
                 saveButton.Enabled = true;
             }
@@ -134,8 +134,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
             // Keys are enum names and values are their descriptions, so the list shows
             // descriptions but stores names.
-            var options = EnumExtensions.GetDescriptionList<IntegrationFileType>();
-            foreach (var item in options.ToArray())
+            foreach (var item in EnumExtensions.GetDescriptionList<IntegrationFileType>().ToArray())
             {
                 integrationOptions.Items.Add(item.Key, item.Value.ToString());
 
@@ -148,7 +147,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // loaded.
             if (!string.IsNullOrEmpty(_integrationItem.DestinationPath))
             {
-                formatFilenamedOptions.Text = _integrationItem.FilenamePattern;
+                formatFilenameField.Text = _integrationItem.FilenamePattern;
                 fileDestPathField.Text = _integrationItem.DestinationPath;
                 integrationOptions.SelectedKey = _integrationItem.Type.ToString();
             }
@@ -187,7 +186,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                                                       },true)
                                 }
                             },
-                            new TableRow(new TableCell(formatFilenameLabel,false),new TableCell(formatFilenamedOptions,true)),
+                            new TableRow(new TableCell(formatFilenameLabel,false),new TableCell(formatFilenameField,true)),
                         }
                     },
                     new TableRow
