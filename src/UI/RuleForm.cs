@@ -368,8 +368,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // Index 0 is always the "SYSTEM" entry, which has no profile id. Every later entry's
             // key is an FtpProfile.Id, so Int32.Parse only runs on keys added from the profiles
             // list.
-            var FtpProfile = profiles.FirstOrDefault(T => T.Id == Int32.Parse(((DropDown)sender).SelectedKey));
-            reportsDestPathField.Text = FtpProfile.Path;
+            var profile = profiles.FirstOrDefault(p => p.Id == Int32.Parse(((DropDown)sender).SelectedKey));
+            reportsDestPathField.Text = profile.Path;
         }
 
         private void DownloadToOptionField_SelectedIndexChanged(object sender, EventArgs e)
@@ -385,8 +385,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             downloadToPathButton.Enabled = false;
             // The key is the Id of a profile in the profiles list. FirstOrDefault gives null if
             // none matches, and the next line then dereferences it.
-            var FtpProfile = profiles.FirstOrDefault(T => T.Id == Int32.Parse(((DropDown)sender).SelectedKey));
-            downloadToPathField.Text = FtpProfile.Path;
+            var profile = profiles.FirstOrDefault(p => p.Id == Int32.Parse(((DropDown)sender).SelectedKey));
+            downloadToPathField.Text = profile.Path;
         }
 
         private void ControlFileTypeDestTypesField_SelectedIndexChanged(object sender, EventArgs e)
@@ -403,8 +403,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // The path field is read-only here and is filled from the selected profile's Path.
             // SaveButton_Click stores the profile id instead of this path whenever the index is
             // not 0.
-            var FtpProfile = profiles.FirstOrDefault(T => T.Id == Int32.Parse(((DropDown)sender).SelectedKey));
-            controlFileTypeDestPathField.Text = FtpProfile.Path;
+            var profile = profiles.FirstOrDefault(p => p.Id == Int32.Parse(((DropDown)sender).SelectedKey));
+            controlFileTypeDestPathField.Text = profile.Path;
         }
 
         private void QueuingReleaseTypeField_SelectedIndexChanged(object sender, EventArgs e)
@@ -875,7 +875,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 allowedExtensionsField.Text = "*.pdf, *.ps";
 
                 ApplicationContext.SaveConsoleLog("GetDescriptionList<RuleType> foreach started");
-                foreach (EnumItemInfo item in EnumExtensions.GetDescriptionList<RuleType>().OrderBy(T => Convert.ToInt32(T.Value)).ToArray())
+                foreach (EnumItemInfo item in EnumExtensions.GetDescriptionList<RuleType>().OrderBy(x => Convert.ToInt32(x.Value)).ToArray())
                     ruleTypeField.Items.Add(item.Key, item.Value.ToString());
                 ApplicationContext.SaveConsoleLog("GetDescriptionList<RuleType> foreach finished");
 
@@ -940,7 +940,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 controlFileTypeOptionsField.Items.Clear();
                 ApplicationContext.SaveConsoleLog("controlFileTypeOptionsField.Items.Add() function foreach started");
 
-                List<EnumItemInfo> list = EnumExtensions.GetDescriptionList<ControlFileType>().OrderBy(T => Convert.ToInt32(T.Value)).ToList();
+                List<EnumItemInfo> list = EnumExtensions.GetDescriptionList<ControlFileType>().OrderBy(x => Convert.ToInt32(x.Value)).ToList();
                 // Single throws unless exactly one None entry exists. None is added first, so it
                 // is the default at index 0 whatever the permission filtering below removes.
                 EnumItemInfo none = list.Single(x => (ControlFileType)x.Value == ControlFileType.None);
@@ -950,18 +950,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 {
                     // First throws if the enum has no such member. The removed types are left out
                     // of the dropdown, so a stored rule using them can no longer be selected.
-                    list.Remove(list.First(T => (ControlFileType)T.Value == ControlFileType.EFIFiery));
-                    list.Remove(list.First(T => (ControlFileType)T.Value == ControlFileType.EFIFieryJMF));
+                    list.Remove(list.First(x => (ControlFileType)x.Value == ControlFileType.EFIFiery));
+                    list.Remove(list.First(x => (ControlFileType)x.Value == ControlFileType.EFIFieryJMF));
                 }
 
                 if (!ApplicationContext.CurrentSubscriber.Permissions.CanUseCanon)
                 {
-                    list.Remove(list.First(T => (ControlFileType)T.Value == ControlFileType.CanonPrismaSync));
+                    list.Remove(list.First(x => (ControlFileType)x.Value == ControlFileType.CanonPrismaSync));
                 }
 
                 // The other types are sorted by their display key, not by their enum value, so
                 // they appear alphabetically after None.
-                foreach (EnumItemInfo item in list.Where(T => (ControlFileType)T.Value != ControlFileType.None).OrderBy(T => T.Key).ToArray())
+                foreach (EnumItemInfo item in list.Where(x => (ControlFileType)x.Value != ControlFileType.None).OrderBy(x => x.Key).ToArray())
                     controlFileTypeOptionsField.Items.Add(item.Key, item.Value.ToString());
 
                 controlFileTypeOptionsField.SelectedIndex = 0;
@@ -985,7 +985,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 queuingReleaseTypeField.Items.Clear();
                 ApplicationContext.SaveConsoleLog("queuingReleaseTypeField.Items.Add() function foreach started");
 
-                foreach (var item in EnumExtensions.GetDescriptionList<QueuingReleaseType>().OrderBy(T => Convert.ToInt32(T.Value)).ToArray())
+                foreach (var item in EnumExtensions.GetDescriptionList<QueuingReleaseType>().OrderBy(x => Convert.ToInt32(x.Value)).ToArray())
                     queuingReleaseTypeField.Items.Add(item.Key, item.Value.ToString());
 
                 ApplicationContext.SaveConsoleLog("queuingReleaseTypeField.Items.Add() function foreach started");
@@ -994,7 +994,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 queuingDayOfTheWeekOption.Items.Clear();
                 ApplicationContext.SaveConsoleLog("queuingTimePickerOption.Items.Add() function foreach started");
 
-                foreach (var item in EnumExtensions.GetDescriptionList<DayOfWeek>().OrderBy(T => Convert.ToInt32(T.Value)).ToArray())
+                foreach (var item in EnumExtensions.GetDescriptionList<DayOfWeek>().OrderBy(x => Convert.ToInt32(x.Value)).ToArray())
                     queuingDayOfTheWeekOption.Items.Add(item.Key, item.Value.ToString());
                 ApplicationContext.SaveConsoleLog("queuingDayOfTheWeekOption.Items.Add() function foreach finished");
 
@@ -1025,7 +1025,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 changeToStatusField.Items.Clear();
                 ApplicationContext.SaveConsoleLog("changeToStatusField.Items.Add() function foreach started");
 
-                foreach (var item in EnumExtensions.GetDescriptionList<WorkFlowStatus>().OrderBy(T => Convert.ToInt32(T.Value)).ToArray())
+                foreach (var item in EnumExtensions.GetDescriptionList<WorkFlowStatus>().OrderBy(x => Convert.ToInt32(x.Value)).ToArray())
                     changeToStatusField.Items.Add(item.Key, item.Value.ToString());
 
                 ApplicationContext.SaveConsoleLog("changeToStatusField.Items.Add() function foreach finished");
@@ -1056,8 +1056,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 // positions 0 and 1.
                 optionsGrid.DataStore = EnumExtensions
                     .GetDescriptionList<RuleAttribute>()
-                        .OrderBy(T => Convert.ToInt32(T.Value))
-                        .Select(T => new OptionsAttribute { Check = false, Attribute = (RuleAttribute)T.Value, Description = T.Key }).ToArray();
+                        .OrderBy(x => Convert.ToInt32(x.Value))
+                        .Select(x => new OptionsAttribute { Check = false, Attribute = (RuleAttribute)x.Value, Description = x.Key }).ToArray();
 
 
                 // Start with a preset...
@@ -1247,8 +1247,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // ToList loads the whole table before filtering, so the subscriber filter and the name
             // sort run in memory.
             var profilesSqlite = SQLiteUtils.GetInstance().Table<FtpProfile>().ToList()
-                .Where(T => T.SubscriberID == ApplicationContext.CurrentCustomerInfo.SubscriberID)
-                .OrderBy(T => T.Name);
+                .Where(p => p.SubscriberID == ApplicationContext.CurrentCustomerInfo.SubscriberID)
+                .OrderBy(p => p.Name);
 
             profiles = new List<FtpProfile>();
 
