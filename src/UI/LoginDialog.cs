@@ -108,7 +108,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // Get the last user login / password
             ApplicationContext.CurrentCustomerInfo = SQLiteUtils.GetInstance ().Table<CustomerInfo> ().
                                                                 ToArray ().
-                                                                OrderByDescending (T => T.LastLogin).
+                                                                OrderByDescending (x => x.LastLogin).
                                                                 FirstOrDefault ();
             DefaultButton = connectButton;
             AbortButton = cancelButton;
@@ -201,7 +201,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             ApplicationContext.CurrentCustomerInfo = SQLiteUtils.GetInstance ().Table<CustomerInfo> ().SingleOrDefault (x => x.SubscriberID == ApplicationCredentials.Instance.Credentials.SubscriberId.ToString ());
 
             // exists only to determine if the users is login into v5 or v6
-            var subscriberData = subscribers.Subscribers.First (T => T.SubscriberId == Guid.Parse (_subscriberId)).Version;
+            var subscriberVersion = subscribers.Subscribers.First (x => x.SubscriberId == Guid.Parse (_subscriberId)).Version;
                                                    
             if (ApplicationContext.CurrentCustomerInfo == null)
             {
@@ -212,7 +212,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                                                            SubscriberID = ApplicationCredentials.Instance.Credentials.SubscriberId.ToString (),
                                                            CyrorelServer = ApplicationCredentials.Instance.Credentials.AdminDomain,
                                                            LastLogin = DateTime.UtcNow,
-                                                           AppVersion = subscriberData>5? CyrorelVersion.V6:CyrorelVersion.V5
+                                                           AppVersion = subscriberVersion>5? CyrorelVersion.V6:CyrorelVersion.V5
                                                         };
                SQLiteUtils.GetInstance ().Insert (ApplicationContext.CurrentCustomerInfo);
             }
@@ -222,7 +222,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                ApplicationContext.CurrentCustomerInfo.Password = Settings.Default.RememberMe ? ApplicationCredentials.Instance.Credentials.Password : null;
                ApplicationContext.CurrentCustomerInfo.Username = ApplicationCredentials.Instance.Credentials.UserName;
                ApplicationContext.CurrentCustomerInfo.CyrorelServer = ApplicationCredentials.Instance.Credentials.AdminDomain;
-               ApplicationContext.CurrentCustomerInfo.AppVersion = subscriberData > 5 ? CyrorelVersion.V6 : CyrorelVersion.V5;
+               ApplicationContext.CurrentCustomerInfo.AppVersion = subscriberVersion > 5 ? CyrorelVersion.V6 : CyrorelVersion.V5;
                ApplicationContext.CurrentCustomerInfo.LastLogin = DateTime.UtcNow;
                SQLiteUtils.GetInstance ().Update (ApplicationContext.CurrentCustomerInfo);
 
