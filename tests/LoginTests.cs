@@ -48,7 +48,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Assert.True(Ui.Run(() => Ui.Field<ImageView>(main, "brandLogo").Image != null));
             Assert.Equal("support@northwind.example", Ui.Run(() => Ui.Field<Label>(main, "supportEmailLabel").Text));
             Assert.Equal("+1 555 0100", Ui.Run(() => Ui.Field<Label>(main, "supportPhoneLabel").Text));
-            Assert.True(Ui.Run(() => new[] { "_rulesGridView", "_processedItemsGridView", "_processedQueuedGridView" }.All(f => Ui.Field<EnhancedGridView>(main, f).GridView.DataStore != null)));
+            Assert.True(Ui.Run(() => new[] { "_rulesGridView", "_processedItemsGridView", "_queuedItemsGridView" }.All(f => Ui.Field<EnhancedGridView>(main, f).GridView.DataStore != null)));
             Assert.Equal(typeof(Program).Assembly.GetName().Version.ToString(), SQLiteUtils.GetInstance().Table<AppVersioning>().First().Version);
         }
 

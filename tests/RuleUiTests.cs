@@ -117,7 +117,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Tests
             Refresh(main, "refreshRules");
             var process = Ui.Field<Button>(main, "processButton");
             var processed = Ui.Field<EnhancedGridView>(main, "_processedItemsGridView").GridView;
-            var queued = Ui.Field<EnhancedGridView>(main, "_processedQueuedGridView").GridView;
+            var queued = Ui.Field<EnhancedGridView>(main, "_queuedItemsGridView").GridView;
             try
             {
                 Ui.Run(process.PerformClick);

@@ -31,7 +31,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
         private readonly EnhancedGridView _rulesGridView = new EnhancedGridView();
         private readonly EnhancedGridView _processedItemsGridView = new EnhancedGridView(false);
-        private readonly EnhancedGridView _processedQueuedGridView = new EnhancedGridView(false);
+        private readonly EnhancedGridView _queuedItemsGridView = new EnhancedGridView(false);
         private Thread _processData;
         private readonly System.Threading.Timer _timer;
         /// <summary>
@@ -42,7 +42,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
         public bool _ascendingRule = true;
         public bool _ascendingQueued = true;
-        public bool _ascendingProcessced = true;
+        public bool _ascendingProcessed = true;
 
         #endregion Private Fields
 
@@ -118,60 +118,60 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
             #region queue
 
-            queuedItemsTabPage.Content = _processedQueuedGridView;
+            queuedItemsTabPage.Content = _queuedItemsGridView;
 
-            _processedQueuedGridView.ShowToolBar = false;
+            _queuedItemsGridView.ShowToolBar = false;
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.Rule,
                 DataCell = new TextBoxCell("RuleName"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.OrderNumber,
                 DataCell = new TextBoxCell("OrderNumber"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.ItemSeq,
                 DataCell = new TextBoxCell("OrderItemSeq"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.OrderDate,
                 DataCell = new TextBoxCell("OrderDate"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.TotalQuantity,
                 DataCell = new TextBoxCell("Quantity"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.ReleaseType,
                 DataCell = new TextBoxCell("QueuType"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.QueuedDate,
                 DataCell = new TextBoxCell("Date"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.ColumnHeaderClick += GridView_ColumnHeaderQueuedClick;
+            _queuedItemsGridView.GridView.ColumnHeaderClick += GridView_ColumnHeaderQueuedClick;
 
             #endregion queue
 
@@ -326,10 +326,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             if (column != null)
             {
                 _processedItemsGridView.SortData<ProcessedItem>((((PropertyBinding<string>) column.Binding).Property),
-                    _ascendingProcessced);
+                    _ascendingProcessed);
                 // One direction flag is shared by all columns of this grid and flips on every
                 // sort. The first click on a new column may therefore sort it descending.
-                _ascendingProcessced = !_ascendingProcessced;
+                _ascendingProcessed = !_ascendingProcessed;
             }
         }
 
@@ -337,7 +337,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         {
             // Every queue column is a TextBoxCell, so the direct casts hold as long as only text
             // columns are added to that grid.
-            _processedQueuedGridView.SortData<QueuedGrid>((((PropertyBinding<string>)((TextBoxCell)e.Column.DataCell).Binding).Property),
+            _queuedItemsGridView.SortData<QueuedGrid>((((PropertyBinding<string>)((TextBoxCell)e.Column.DataCell).Binding).Property),
                     _ascendingQueued);
             _ascendingQueued = !_ascendingQueued;
         }
@@ -413,7 +413,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                     Eto.Forms.Application.Instance.Invoke(new Action(() =>
                     {
                         refreshProcessedItems();
-                        refreshedQueuedIems();
+                        refreshQueuedItems();
                         //Append message on displayed console
                         if (!string.IsNullOrEmpty(e.Message))
                         {
@@ -579,7 +579,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
             refreshProcessedItems();
             refreshRules();
-            refreshedQueuedIems();
+            refreshQueuedItems();
 
             // Applying the poll setting also arms the timer, so data loaded on the
             // stored-credentials path still gets hourly polling.
@@ -619,12 +619,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                                                                     .ToList().Take(maxRecords);
         }
 
-        private void refreshedQueuedIems()
+        private void refreshQueuedItems()
         {
             // Pending items are cross-joined with rules and filtered on RuleId, which acts as an
             // inner join. Pending items whose rule no longer exists do not appear in the queue
             // grid.
-            _processedQueuedGridView.GridView.DataStore = SQLiteUtils.GetInstance()
+            _queuedItemsGridView.GridView.DataStore = SQLiteUtils.GetInstance()
                 .Table<PendingItem>()
                 .SelectMany(i => (SQLiteUtils.GetInstance()
                 .Table<Rule>()), (i, r) => new { i, r })
