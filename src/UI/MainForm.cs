@@ -32,7 +32,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         private readonly EnhancedGridView _rulesGridView = new EnhancedGridView();
         private readonly EnhancedGridView _processedItemsGridView = new EnhancedGridView(false);
         private readonly EnhancedGridView _queuedItemsGridView = new EnhancedGridView(false);
-        private Thread _processData;
+        private Thread _processThread;
         private readonly System.Threading.Timer _timer;
         /// <summary>
         /// Fixed poll period of 1000 * 60 * 60 = 3,600,000 ms, one hour. Every timer restart in
@@ -406,7 +406,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // Status messages are dropped once the worker is being aborted on shutdown, so nothing
             // is invoked on a form that is closing. A NullReferenceException from Invoke during
             // teardown is swallowed for the same reason.
-            if (_processData != null && _processData.ThreadState != ThreadState.AbortRequested && _processData.ThreadState != ThreadState.Aborted)
+            if (_processThread != null && _processThread.ThreadState != ThreadState.AbortRequested && _processThread.ThreadState != ThreadState.Aborted)
             {
                 try
                 {
@@ -471,7 +471,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 processButton.Enabled = false;
             }
             //set thread
-            _processData = new Thread(() =>
+            _processThread = new Thread(() =>
             {
                 try
                 {
@@ -483,8 +483,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 {
                     try
                     {
-                        if (_processData.ThreadState != ThreadState.AbortRequested &&
-                            _processData.ThreadState != ThreadState.Aborted)
+                        if (_processThread.ThreadState != ThreadState.AbortRequested &&
+                            _processThread.ThreadState != ThreadState.Aborted)
                         {
                             try
                             {
@@ -539,7 +539,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                     }
                 }
             });
-            _processData.Start();
+            _processThread.Start();
         }
 
         #endregion Events
@@ -1016,7 +1016,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         {
             // The worker is aborted only on WPF, and only while it is running. Abort errors are
             // ignored so shutdown always continues.
-            if (_processData != null && _processData.ThreadState == ThreadState.Running)
+            if (_processThread != null && _processThread.ThreadState == ThreadState.Running)
             {
                 if (Platform.Instance.IsWpf)
                 {
@@ -1024,7 +1024,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                     //don't work of GTK, GTK doesn't supported
                     try
                     {
-                        _processData.Abort();
+                        _processThread.Abort();
                     }
                     catch (Exception)
                     {
