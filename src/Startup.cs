@@ -37,8 +37,7 @@ namespace Ellalix.Cyrorel.Tools.AWI
         }
         // The form is built after the culture switch, so all its text follows en-US; Show comes
         // last.
-        var c = new MainForm(helper);
-        c.Show();
+        new MainForm(helper).Show();
       }
       catch (InvalidOperationException ex)
       {

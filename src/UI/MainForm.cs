@@ -1121,11 +1121,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             #region BrandInformation
 
             brandLogo = new ImageView();
-            brandLabel = new Label { Text = "" }; ;
-            var font = brandLabel.Font;
-            brandLabel.Font = new Eto.Drawing.Font(font.Family, 20, FontStyle.Bold);
-            supportEmailLabel = new Label { Text = "" }; ;
-            supportPhoneLabel = new Label { Text = "" }; ; ;
+            brandLabel = new Label { Text = "" };
+            brandLabel.Font = new Eto.Drawing.Font(brandLabel.Font.Family, 20, FontStyle.Bold);
+            supportEmailLabel = new Label { Text = "" };
+            supportPhoneLabel = new Label { Text = "" };
 
             brandInformationControl = new TableLayout
             {

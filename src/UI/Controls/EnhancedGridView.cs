@@ -27,8 +27,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI.Controls
         public EnhancedGridView(bool allowMoveUpAndDown)
         {
             InitializeComponent(allowMoveUpAndDown);
-            var entryType = typeof(EnhancedGridView);
-            var assembly = entryType.Assembly;
+            var assembly = typeof(EnhancedGridView).Assembly;
             // Clears the placeholder letters from InitializeComponent so the buttons show only
             // their images.
             AddEntryButton.Text = "";
