@@ -652,7 +652,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // is chosen, any earlier custom id is cleared.
             if (changeToCustomStatusField.Items.Count > 0 && !string.IsNullOrEmpty(changeToCustomStatusField.SelectedKey) && _rule.WorkFlowStage == WorkFlowStatus.None)
             {
-                _rule.CustomWorkFlowId = changeToCustomStatusField.SelectedKey.ToString();
+                _rule.CustomWorkFlowId = changeToCustomStatusField.SelectedKey;
             }
             else
             {
