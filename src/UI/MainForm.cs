@@ -31,8 +31,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
         private readonly EnhancedGridView _rulesGridView = new EnhancedGridView();
         private readonly EnhancedGridView _processedItemsGridView = new EnhancedGridView(false);
-        private readonly EnhancedGridView _processedQueuedGridView = new EnhancedGridView(false);
-        private Thread _processData;
+        private readonly EnhancedGridView _queuedItemsGridView = new EnhancedGridView(false);
+        private Thread _processThread;
         private readonly System.Threading.Timer _timer;
         /// <summary>
         /// Fixed poll period of 1000 * 60 * 60 = 3,600,000 ms, one hour. Every timer restart in
@@ -42,7 +42,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
         public bool _ascendingRule = true;
         public bool _ascendingQueued = true;
-        public bool _ascendingProcessced = true;
+        public bool _ascendingProcessed = true;
 
         #endregion Private Fields
 
@@ -118,60 +118,60 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
             #region queue
 
-            queuedItemsTabPage.Content = _processedQueuedGridView;
+            queuedItemsTabPage.Content = _queuedItemsGridView;
 
-            _processedQueuedGridView.ShowToolBar = false;
+            _queuedItemsGridView.ShowToolBar = false;
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.Rule,
                 DataCell = new TextBoxCell("RuleName"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.OrderNumber,
                 DataCell = new TextBoxCell("OrderNumber"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.ItemSeq,
                 DataCell = new TextBoxCell("OrderItemSeq"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.OrderDate,
                 DataCell = new TextBoxCell("OrderDate"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.TotalQuantity,
                 DataCell = new TextBoxCell("Quantity"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.ReleaseType,
                 DataCell = new TextBoxCell("QueuType"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.Columns.Add(new GridColumn
+            _queuedItemsGridView.GridView.Columns.Add(new GridColumn
             {
                 HeaderText = Resources.QueuedDate,
                 DataCell = new TextBoxCell("Date"),
                 Sortable = true
             });
 
-            _processedQueuedGridView.GridView.ColumnHeaderClick += GridView_ColumnHeaderQueuedClick;
+            _queuedItemsGridView.GridView.ColumnHeaderClick += GridView_ColumnHeaderQueuedClick;
 
             #endregion queue
 
@@ -326,10 +326,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             if (column != null)
             {
                 _processedItemsGridView.SortData<ProcessedItem>((((PropertyBinding<string>) column.Binding).Property),
-                    _ascendingProcessced);
+                    _ascendingProcessed);
                 // One direction flag is shared by all columns of this grid and flips on every
                 // sort. The first click on a new column may therefore sort it descending.
-                _ascendingProcessced = !_ascendingProcessced;
+                _ascendingProcessed = !_ascendingProcessed;
             }
         }
 
@@ -337,7 +337,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         {
             // Every queue column is a TextBoxCell, so the direct casts hold as long as only text
             // columns are added to that grid.
-            _processedQueuedGridView.SortData<QueuedGrid>((((PropertyBinding<string>)((TextBoxCell)e.Column.DataCell).Binding).Property),
+            _queuedItemsGridView.SortData<QueuedGrid>((((PropertyBinding<string>)((TextBoxCell)e.Column.DataCell).Binding).Property),
                     _ascendingQueued);
             _ascendingQueued = !_ascendingQueued;
         }
@@ -406,14 +406,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             // Status messages are dropped once the worker is being aborted on shutdown, so nothing
             // is invoked on a form that is closing. A NullReferenceException from Invoke during
             // teardown is swallowed for the same reason.
-            if (_processData != null && _processData.ThreadState != ThreadState.AbortRequested && _processData.ThreadState != ThreadState.Aborted)
+            if (_processThread != null && _processThread.ThreadState != ThreadState.AbortRequested && _processThread.ThreadState != ThreadState.Aborted)
             {
                 try
                 {
                     Eto.Forms.Application.Instance.Invoke(new Action(() =>
                     {
                         refreshProcessedItems();
-                        refreshedQueuedIems();
+                        refreshQueuedItems();
                         //Append message on displayed console
                         if (!string.IsNullOrEmpty(e.Message))
                         {
@@ -471,7 +471,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 processButton.Enabled = false;
             }
             //set thread
-            _processData = new Thread(() =>
+            _processThread = new Thread(() =>
             {
                 try
                 {
@@ -483,8 +483,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                 {
                     try
                     {
-                        if (_processData.ThreadState != ThreadState.AbortRequested &&
-                            _processData.ThreadState != ThreadState.Aborted)
+                        if (_processThread.ThreadState != ThreadState.AbortRequested &&
+                            _processThread.ThreadState != ThreadState.Aborted)
                         {
                             try
                             {
@@ -539,7 +539,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                     }
                 }
             });
-            _processData.Start();
+            _processThread.Start();
         }
 
         #endregion Events
@@ -579,7 +579,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
 
             refreshProcessedItems();
             refreshRules();
-            refreshedQueuedIems();
+            refreshQueuedItems();
 
             // Applying the poll setting also arms the timer, so data loaded on the
             // stored-credentials path still gets hourly polling.
@@ -619,12 +619,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                                                                     .ToList().Take(maxRecords);
         }
 
-        private void refreshedQueuedIems()
+        private void refreshQueuedItems()
         {
             // Pending items are cross-joined with rules and filtered on RuleId, which acts as an
             // inner join. Pending items whose rule no longer exists do not appear in the queue
             // grid.
-            _processedQueuedGridView.GridView.DataStore = SQLiteUtils.GetInstance()
+            _queuedItemsGridView.GridView.DataStore = SQLiteUtils.GetInstance()
                 .Table<PendingItem>()
                 .SelectMany(i => (SQLiteUtils.GetInstance()
                 .Table<Rule>()), (i, r) => new { i, r })
@@ -1016,7 +1016,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
         {
             // The worker is aborted only on WPF, and only while it is running. Abort errors are
             // ignored so shutdown always continues.
-            if (_processData != null && _processData.ThreadState == ThreadState.Running)
+            if (_processThread != null && _processThread.ThreadState == ThreadState.Running)
             {
                 if (Platform.Instance.IsWpf)
                 {
@@ -1024,7 +1024,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
                     //don't work of GTK, GTK doesn't supported
                     try
                     {
-                        _processData.Abort();
+                        _processThread.Abort();
                     }
                     catch (Exception)
                     {
@@ -1121,11 +1121,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.UI
             #region BrandInformation
 
             brandLogo = new ImageView();
-            brandLabel = new Label { Text = "" }; ;
-            var font = brandLabel.Font;
-            brandLabel.Font = new Eto.Drawing.Font(font.Family, 20, FontStyle.Bold);
-            supportEmailLabel = new Label { Text = "" }; ;
-            supportPhoneLabel = new Label { Text = "" }; ; ;
+            brandLabel = new Label { Text = "" };
+            brandLabel.Font = new Eto.Drawing.Font(brandLabel.Font.Family, 20, FontStyle.Bold);
+            supportEmailLabel = new Label { Text = "" };
+            supportPhoneLabel = new Label { Text = "" };
 
             brandInformationControl = new TableLayout
             {
