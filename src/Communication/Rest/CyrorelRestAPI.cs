@@ -115,7 +115,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 {
                     if (item.ProductImageURLs != null)
                     {
-                        if (!item.ProductImageURLs.Any(T => T.StartsWith("https://s3")))
+                        if (!item.ProductImageURLs.Any(url => url.StartsWith("https://s3")))
                         {
                             item.ProductImageURLs = item.ProductImageURLs.Select(a => ApplicationCredentials.Instance.Credentials.AdminDomain + a).ToArray();
                         }
@@ -242,7 +242,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                             orderfileInfo.Files.Uploads = orderfileInfo.Files.Uploads.Union(orderfileInfo.Files.UploadPreviews).ToArray();
                         }
 
-                        if (!orderfileInfo.Files.AllFiles.Any(T => T.StartsWith("https://s3")))
+                        if (!orderfileInfo.Files.AllFiles.Any(url => url.StartsWith("https://s3")))
                         {
                             orderfileInfo.Files.ProductionFiles = orderfileInfo.Files.ProductionFiles.Select(x => ApplicationCredentials.Instance.Credentials.AdminDomain + new Uri(x).PathAndQuery).ToArray();
                             orderfileInfo.Files.ProductionPreviews = orderfileInfo.Files.ProductionPreviews.Select(x => ApplicationCredentials.Instance.Credentials.AdminDomain + new Uri(x).PathAndQuery).ToArray();
