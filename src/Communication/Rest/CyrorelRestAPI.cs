@@ -346,14 +346,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
             return CallApi<WorkflowStage>($"/api/AWI/WorkflowStage?orderItemId={orderItemId.ToString()}&meaningID={meaningID.ToString()}", null, true);
         }
 
-        public static void GetReportItem(Guid orderId, ReportTypeExport reportType, string fileName)
+        public static void GetReportItem(Guid itemId, ReportTypeExport reportType, string fileName)
         {
-            DownloadApi($"/api/Reports/?itemId={orderId.ToString()}&reportType={reportType.ToString()}", fileName);
+            DownloadApi($"/api/Reports/?itemId={itemId.ToString()}&reportType={reportType.ToString()}", fileName);
         }
 
-        public static void GetReportOrder(int orderId, ReportTypeExport reportType, string fileName)
+        public static void GetReportOrder(int orderNumber, ReportTypeExport reportType, string fileName)
         {
-            DownloadApi($"/api/Reports/?orderNumber={orderId.ToString()}&reportType={reportType.ToString()}", fileName);
+            DownloadApi($"/api/Reports/?orderNumber={orderNumber.ToString()}&reportType={reportType.ToString()}", fileName);
         }
         /// <summary>
         /// Makes up to 4 attempts. Success sets i to 3 so the loop ends after deserializing. On a
