@@ -331,9 +331,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
 
         public static Brand GetBrandInfo(Guid subscriberId)
         {
-            var result = CallApi<Brand>($"/api/AWI?subscriberId={subscriberId.ToString()}", null, true);
-
-            return result;
+            return CallApi<Brand>($"/api/AWI?subscriberId={subscriberId.ToString()}", null, true);
         }
 
         public static WorkflowStage[] GetCustomWorkflowStages(Guid subscriberId)
