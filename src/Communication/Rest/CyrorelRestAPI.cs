@@ -298,11 +298,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
             return result;
         }
 
-        public static PagedResult<OrderInfo> GetOrderData(DateTime date, int pageNumber, int pageSize, int? orderNumber)
+        public static PagedResult<OrderInfo> GetOrderData(DateTime endDate, int pageNumber, int pageSize, int? orderNumber)
         {
             // The start date is always now (UTC) minus the configured number of days. Only the end
             // date comes from the caller.
-            return GetOrderData(DateTime.UtcNow.AddDays(-Settings.Default.NumberOfDaysToQuery), date, pageNumber, pageSize, orderNumber);
+            return GetOrderData(DateTime.UtcNow.AddDays(-Settings.Default.NumberOfDaysToQuery), endDate, pageNumber, pageSize, orderNumber);
         }
 
         public static ItemFiles GetItemFiles(Guid itemId, Guid orderId, string domain)
