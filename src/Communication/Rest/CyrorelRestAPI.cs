@@ -505,14 +505,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
         /// Returns 64 lowercase hex characters. ASCII encoding turns any non-ASCII character into
         /// '?' before hashing.
         /// </summary>
-        private static string SHA256(string randomString)
+        private static string SHA256(string text)
         {
-            SHA256Managed crypt = new SHA256Managed();
+            SHA256Managed sha256 = new SHA256Managed();
             String hash = String.Empty;
-            byte[] crypto = crypt.ComputeHash(Encoding.ASCII.GetBytes(randomString), 0, Encoding.ASCII.GetByteCount(randomString));
-            foreach (byte bit in crypto)
+            byte[] hashBytes = sha256.ComputeHash(Encoding.ASCII.GetBytes(text), 0, Encoding.ASCII.GetByteCount(text));
+            foreach (byte hashByte in hashBytes)
             {
-                hash += bit.ToString("x2");
+                hash += hashByte.ToString("x2");
             }
 
             return hash;
