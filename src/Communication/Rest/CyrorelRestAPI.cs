@@ -484,11 +484,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 }
                 catch (System.Exception ex)
                 {
-                    Exception seriaisedException = new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" , ex);
+                    Exception exceptionWithUrl = new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" , ex);
                     // The request body is written to the log only for authenticated calls. Login
                     // and token payloads carry passwords and are logged as an empty string.
                     string payLoadString = payload != null && authenticate ? JsonConvert.SerializeObject(payload) : "";
-                    var customException = new Error(seriaisedException, payLoadString) {Date = DateTime.UtcNow};
+                    var customException = new Error(exceptionWithUrl, payLoadString) {Date = DateTime.UtcNow};
                     SQLiteUtils.GetInstance().Insert(customException);
                     if (i + 1 >= 4)
                     {
@@ -634,8 +634,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 }
                 catch (WebException ex)
                 {
-                    Exception seriaisedException = new Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex);
-                    var customException = new Error(seriaisedException);
+                    Exception exceptionWithUrl = new Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex);
+                    var customException = new Error(exceptionWithUrl);
                     SQLiteUtils.GetInstance().Insert(customException);
                     if (i + 1 >= 3)
                     {
