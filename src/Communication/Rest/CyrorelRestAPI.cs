@@ -413,8 +413,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                         // taken here so the status switch below can read it. It is null for
                         // network failures, which leads to the "Unable to check" exception.
                         response = (HttpWebResponse)ex.Response;
-                        var customException = new Error(ex, message) {Date = DateTime.UtcNow};
-                        SQLiteUtils.GetInstance().Insert(customException);
+                        var error = new Error(ex, message) {Date = DateTime.UtcNow};
+                        SQLiteUtils.GetInstance().Insert(error);
                     
                         // ProtocolError covers every non-success HTTP status that HttpWebRequest
                         // reports. The user-facing text replaces the raw message, but the raw one
@@ -488,8 +488,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                     // The request body is written to the log only for authenticated calls. Login
                     // and token payloads carry passwords and are logged as an empty string.
                     string payLoadString = payload != null && authenticate ? JsonConvert.SerializeObject(payload) : "";
-                    var customException = new Error(exceptionWithUrl, payLoadString) {Date = DateTime.UtcNow};
-                    SQLiteUtils.GetInstance().Insert(customException);
+                    var error = new Error(exceptionWithUrl, payLoadString) {Date = DateTime.UtcNow};
+                    SQLiteUtils.GetInstance().Insert(error);
                     if (i + 1 >= 4)
                     {
                         throw;
@@ -583,8 +583,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                     {
                         message = $"{ex.Message} ({ex.Status})";
                         response = (HttpWebResponse)ex.Response;
-                        var customException = new Error(ex, message) {Date = DateTime.UtcNow};
-                        SQLiteUtils.GetInstance().Insert(customException);
+                        var error = new Error(ex, message) {Date = DateTime.UtcNow};
+                        SQLiteUtils.GetInstance().Insert(error);
                         if (ex.Status == WebExceptionStatus.ProtocolError || ex.Status == WebExceptionStatus.ServerProtocolViolation)
                         {
                             message = $"[{ex.Status}] The application access to Cyrorel API was blocked. Please try again in a few minutes, but if the error persists please contact the support team and provide your external IP. ({GetExternalIP()})";
@@ -635,8 +635,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 catch (WebException ex)
                 {
                     Exception exceptionWithUrl = new Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex);
-                    var customException = new Error(exceptionWithUrl);
-                    SQLiteUtils.GetInstance().Insert(customException);
+                    var error = new Error(exceptionWithUrl);
+                    SQLiteUtils.GetInstance().Insert(error);
                     if (i + 1 >= 3)
                     {
                         throw;
@@ -645,8 +645,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 }
                 catch (Exception ex)
                 {
-                    var customException = new Error(new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex), "Failed to get Report") {Date = DateTime.UtcNow};
-                    SQLiteUtils.GetInstance().Insert(customException);
+                    var error = new Error(new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex), "Failed to get Report") {Date = DateTime.UtcNow};
+                    SQLiteUtils.GetInstance().Insert(error);
                     if (i + 1 >= 3)
                     {
                         throw;
