@@ -181,7 +181,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
         {
             // The stage change is sent as PUT with the notes "AWI2" both in the query and as the
             // body. The reply is ignored.
-            CallApi<object>($"/api/site/{domain}/orders/?orderItemId={orderItemId.ToString()}&workflowStageId={stageId.ToString()}&Notes={"AWI2"}", "AWI2", true, HttpVerb.Put);
+            CallApi<object>($"/api/site/{domain}/orders/?orderItemId={orderItemId.ToString()}&workflowStageId={stageId.ToString()}&Notes=AWI2", "AWI2", true, HttpVerb.Put);
         }
 
         public static PagedResult<OrderInfo> GetOrderData(DateTime startDate, DateTime endDate, int pageNumber, int pageSize, int? orderNumber)
