@@ -3,7 +3,7 @@ using System;
 namespace Ellalix.Cyrorel.Tools.AWI.Communication.SignalR
 {
     /// <summary>
-    /// Used to serialize the data portion of SignalR messages
+    /// Used to deserialize the data portion of SignalR messages
     /// </summary>
     public class OrderItemApprovalData
     {
