@@ -115,7 +115,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 {
                     if (item.ProductImageURLs != null)
                     {
-                        if (!item.ProductImageURLs.Any(T => T.StartsWith("https://s3")))
+                        if (!item.ProductImageURLs.Any(url => url.StartsWith("https://s3")))
                         {
                             item.ProductImageURLs = item.ProductImageURLs.Select(a => ApplicationCredentials.Instance.Credentials.AdminDomain + a).ToArray();
                         }
@@ -181,7 +181,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
         {
             // The stage change is sent as PUT with the notes "AWI2" both in the query and as the
             // body. The reply is ignored.
-            CallApi<object>($"/api/site/{domain}/orders/?orderItemId={orderItemId.ToString()}&workflowStageId={stageId.ToString()}&Notes={"AWI2"}", "AWI2", true, HttpVerb.Put);
+            CallApi<object>($"/api/site/{domain}/orders/?orderItemId={orderItemId.ToString()}&workflowStageId={stageId.ToString()}&Notes=AWI2", "AWI2", true, HttpVerb.Put);
         }
 
         public static PagedResult<OrderInfo> GetOrderData(DateTime startDate, DateTime endDate, int pageNumber, int pageSize, int? orderNumber)
@@ -242,7 +242,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                             orderfileInfo.Files.Uploads = orderfileInfo.Files.Uploads.Union(orderfileInfo.Files.UploadPreviews).ToArray();
                         }
 
-                        if (!orderfileInfo.Files.AllFiles.Any(T => T.StartsWith("https://s3")))
+                        if (!orderfileInfo.Files.AllFiles.Any(url => url.StartsWith("https://s3")))
                         {
                             orderfileInfo.Files.ProductionFiles = orderfileInfo.Files.ProductionFiles.Select(x => ApplicationCredentials.Instance.Credentials.AdminDomain + new Uri(x).PathAndQuery).ToArray();
                             orderfileInfo.Files.ProductionPreviews = orderfileInfo.Files.ProductionPreviews.Select(x => ApplicationCredentials.Instance.Credentials.AdminDomain + new Uri(x).PathAndQuery).ToArray();
@@ -298,11 +298,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
             return result;
         }
 
-        public static PagedResult<OrderInfo> GetOrderData(DateTime date, int pageNumber, int pageSize, int? orderNumber)
+        public static PagedResult<OrderInfo> GetOrderData(DateTime endDate, int pageNumber, int pageSize, int? orderNumber)
         {
             // The start date is always now (UTC) minus the configured number of days. Only the end
             // date comes from the caller.
-            return GetOrderData(DateTime.UtcNow.AddDays(-Settings.Default.NumberOfDaysToQuery), date, pageNumber, pageSize, orderNumber);
+            return GetOrderData(DateTime.UtcNow.AddDays(-Settings.Default.NumberOfDaysToQuery), endDate, pageNumber, pageSize, orderNumber);
         }
 
         public static ItemFiles GetItemFiles(Guid itemId, Guid orderId, string domain)
@@ -331,9 +331,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
 
         public static Brand GetBrandInfo(Guid subscriberId)
         {
-            var result = CallApi<Brand>($"/api/AWI?subscriberId={subscriberId.ToString()}", null, true);
-
-            return result;
+            return CallApi<Brand>($"/api/AWI?subscriberId={subscriberId.ToString()}", null, true);
         }
 
         public static WorkflowStage[] GetCustomWorkflowStages(Guid subscriberId)
@@ -346,14 +344,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
             return CallApi<WorkflowStage>($"/api/AWI/WorkflowStage?orderItemId={orderItemId.ToString()}&meaningID={meaningID.ToString()}", null, true);
         }
 
-        public static void GetReportItem(Guid orderId, ReportTypeExport reportType, string fileName)
+        public static void GetReportItem(Guid itemId, ReportTypeExport reportType, string fileName)
         {
-            DownloadApi($"/api/Reports/?itemId={orderId.ToString()}&reportType={reportType.ToString()}", fileName);
+            DownloadApi($"/api/Reports/?itemId={itemId.ToString()}&reportType={reportType.ToString()}", fileName);
         }
 
-        public static void GetReportOrder(int orderId, ReportTypeExport reportType, string fileName)
+        public static void GetReportOrder(int orderNumber, ReportTypeExport reportType, string fileName)
         {
-            DownloadApi($"/api/Reports/?orderNumber={orderId.ToString()}&reportType={reportType.ToString()}", fileName);
+            DownloadApi($"/api/Reports/?orderNumber={orderNumber.ToString()}&reportType={reportType.ToString()}", fileName);
         }
         /// <summary>
         /// Makes up to 4 attempts. Success sets i to 3 so the loop ends after deserializing. On a
@@ -415,8 +413,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                         // taken here so the status switch below can read it. It is null for
                         // network failures, which leads to the "Unable to check" exception.
                         response = (HttpWebResponse)ex.Response;
-                        var customException = new Error(ex, message) {Date = DateTime.UtcNow};
-                        SQLiteUtils.GetInstance().Insert(customException);
+                        var error = new Error(ex, message) {Date = DateTime.UtcNow};
+                        SQLiteUtils.GetInstance().Insert(error);
                     
                         // ProtocolError covers every non-success HTTP status that HttpWebRequest
                         // reports. The user-facing text replaces the raw message, but the raw one
@@ -486,12 +484,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 }
                 catch (System.Exception ex)
                 {
-                    Exception seriaisedException = new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" , ex);
+                    Exception exceptionWithUrl = new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" , ex);
                     // The request body is written to the log only for authenticated calls. Login
                     // and token payloads carry passwords and are logged as an empty string.
                     string payLoadString = payload != null && authenticate ? JsonConvert.SerializeObject(payload) : "";
-                    var customException = new Error(seriaisedException, payLoadString) {Date = DateTime.UtcNow};
-                    SQLiteUtils.GetInstance().Insert(customException);
+                    var error = new Error(exceptionWithUrl, payLoadString) {Date = DateTime.UtcNow};
+                    SQLiteUtils.GetInstance().Insert(error);
                     if (i + 1 >= 4)
                     {
                         throw;
@@ -507,14 +505,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
         /// Returns 64 lowercase hex characters. ASCII encoding turns any non-ASCII character into
         /// '?' before hashing.
         /// </summary>
-        private static string SHA256(string randomString)
+        private static string SHA256(string text)
         {
-            SHA256Managed crypt = new SHA256Managed();
+            SHA256Managed sha256 = new SHA256Managed();
             String hash = String.Empty;
-            byte[] crypto = crypt.ComputeHash(Encoding.ASCII.GetBytes(randomString), 0, Encoding.ASCII.GetByteCount(randomString));
-            foreach (byte bit in crypto)
+            byte[] hashBytes = sha256.ComputeHash(Encoding.ASCII.GetBytes(text), 0, Encoding.ASCII.GetByteCount(text));
+            foreach (byte hashByte in hashBytes)
             {
-                hash += bit.ToString("x2");
+                hash += hashByte.ToString("x2");
             }
 
             return hash;
@@ -585,8 +583,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                     {
                         message = $"{ex.Message} ({ex.Status})";
                         response = (HttpWebResponse)ex.Response;
-                        var customException = new Error(ex, message) {Date = DateTime.UtcNow};
-                        SQLiteUtils.GetInstance().Insert(customException);
+                        var error = new Error(ex, message) {Date = DateTime.UtcNow};
+                        SQLiteUtils.GetInstance().Insert(error);
                         if (ex.Status == WebExceptionStatus.ProtocolError || ex.Status == WebExceptionStatus.ServerProtocolViolation)
                         {
                             message = $"[{ex.Status}] The application access to Cyrorel API was blocked. Please try again in a few minutes, but if the error persists please contact the support team and provide your external IP. ({GetExternalIP()})";
@@ -636,9 +634,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 }
                 catch (WebException ex)
                 {
-                    Exception seriaisedException = new Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex);
-                    var customException = new Error(seriaisedException);
-                    SQLiteUtils.GetInstance().Insert(customException);
+                    Exception exceptionWithUrl = new Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex);
+                    var error = new Error(exceptionWithUrl);
+                    SQLiteUtils.GetInstance().Insert(error);
                     if (i + 1 >= 3)
                     {
                         throw;
@@ -647,8 +645,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Communication.Rest
                 }
                 catch (Exception ex)
                 {
-                    var customException = new Error(new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex), "Failed to get Report") {Date = DateTime.UtcNow};
-                    SQLiteUtils.GetInstance().Insert(customException);
+                    var error = new Error(new System.Exception($"Url: {Settings.Default.AdminDomain}{path} {ex.Message}" ,ex), "Failed to get Report") {Date = DateTime.UtcNow};
+                    SQLiteUtils.GetInstance().Insert(error);
                     if (i + 1 >= 3)
                     {
                         throw;
