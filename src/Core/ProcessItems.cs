@@ -110,7 +110,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             // this call returns without doing anything.
             if (signalR)
             {
-                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(T => T.OrderNumber == orderNumber.Value) == 0)
+                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(x => x.OrderNumber == orderNumber.Value) == 0)
                 {
                     try
                     {
@@ -165,7 +165,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 {
                     // The search window runs from one day before the stored order date up to now,
                     // so the order is found even when its time falls near a day boundary.
-                    var requeuedOrderDate = requeuedOrders.FirstOrDefault(T => T.OrderNumber == item.Key).OrderDate;
+                    var requeuedOrderDate = requeuedOrders.FirstOrDefault(x => x.OrderNumber == item.Key).OrderDate;
                     var orderToAdd = CyrorelRestAPI.GetOrderData(requeuedOrderDate.AddDays(-1), DateTime.UtcNow, page, numberOfOrdersToFetch, item.Key).Items;
                     if (orderToAdd != null)
                     {
@@ -181,7 +181,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             else
             {
                 RaiseEvent(Resources.MessageFetchingItems, Resources.NoItemsFound);
-                if (signalR) Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(T => T.OrderNumber == orderNumber.Value);
+                if (signalR) Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(x => x.OrderNumber == orderNumber.Value);
                 return;
             }
 
@@ -198,7 +198,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 var invalidItems = from o in ordersTemp from x in o.OrderItems from y in requeuedOrders orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) && x.IsApproved select x;
                 if (invalidItems != null && invalidItems.Any())
                 {
-                    var invalidList = string.Join(",", invalidItems.Select(T => string.Format("{0} - {1} ({2})", ordersTemp.First(a => a.OrderID == T.OrderID).OrderNumber, T.Seq, T.Status)));
+                    var invalidList = string.Join(",", invalidItems.Select(x => string.Format("{0} - {1} ({2})", ordersTemp.First(a => a.OrderID == x.OrderID).OrderNumber, x.Seq, x.Status)));
                     RaiseEvent(Resources.MessageFetchingItems, Resources.InvalidItems + invalidList);
                 }
                 orders.AddRange(ordersTemp);
@@ -282,14 +282,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                 if (site == null || site.SiteId != order.SiteID)
                 {
-                    if (!siteCache.Any(T => T.SiteId == order.SiteID))
+                    if (!siteCache.Any(x => x.SiteId == order.SiteID))
                     {
                         site = CyrorelRestAPI.GetSiteInfo(order.SiteID);
                         siteCache.Add(site);
                     }
                     else
                     {
-                        site = siteCache.First(T => T.SiteId == order.SiteID);
+                        site = siteCache.First(x => x.SiteId == order.SiteID);
                     }
                 }
 
@@ -305,24 +305,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 try
                 {
                     RaiseEvent("", string.Format(Resources.ProductInformation, item.ProductName, order.OrderNumber, item.Seq));
-                    if (!productCache.Any(T => T.ProductId == item.ProductId))
+                    if (!productCache.Any(x => x.ProductId == item.ProductId))
                     {
                         product = CyrorelRestAPI.GetProduct(order.SiteDomain, item.ProductId);
                         productCache.Add(product);
                     }
                     else
                     {
-                        product = productCache.First(T => T.ProductId == item.ProductId);
+                        product = productCache.First(x => x.ProductId == item.ProductId);
                     }
 
-                    if (!userCache.Any(T => T.UserId == order.OrderedBy.UserId))
+                    if (!userCache.Any(x => x.UserId == order.OrderedBy.UserId))
                     {
                         userInfo = CyrorelRestAPI.GetUserInfo(order.OrderedBy.UserId, order.SiteDomain);
                         userCache.Add(userInfo);
                     }
                     else
                     {
-                        userInfo = userCache.First(T => T.UserId == order.OrderedBy.UserId);
+                        userInfo = userCache.First(x => x.UserId == order.OrderedBy.UserId);
                     }
                 }
                 catch (Exception ex)
@@ -668,7 +668,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                             if (isNewItem)
                             {
                                 var existing =
-                          SQLiteUtils.GetInstance().Table<ProcessedItem>().FirstOrDefault(T => T.Id == processedItem.Id);
+                          SQLiteUtils.GetInstance().Table<ProcessedItem>().FirstOrDefault(x => x.Id == processedItem.Id);
                                 if (existing != null)
                                 {
                                     // If a row with this Id already exists, the rest of this
@@ -817,7 +817,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                         }
                         sw.Reset();
                         sw.Start();
-                        var reg = queue.FirstOrDefault(T => T.OrderNumber == queuedItemsByOrder.Key);
+                        var reg = queue.FirstOrDefault(x => x.OrderNumber == queuedItemsByOrder.Key);
                         // Each queued order is fetched again within a window of one day on either
                         // side of its stored order date.
                         ordersFinal.AddRange(CyrorelRestAPI.GetOrderData(reg.OrderDate.AddDays(-1), reg.OrderDate.AddDays(1), 1, numberOfOrdersToFetch, queuedItemsByOrder.Key).Items);
@@ -838,14 +838,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                     ProductData product = null;
 
 
-                                    if (!productCache.Any(T => T.ProductId == queuedOrderItem.ProductId))
+                                    if (!productCache.Any(x => x.ProductId == queuedOrderItem.ProductId))
                                     {
                                         product = CyrorelRestAPI.GetProduct(queuedOrder.SiteDomain, queuedOrderItem.ProductId);
                                         productCache.Add(product);
                                     }
                                     else
                                     {
-                                        product = productCache.First(T => T.ProductId == queuedOrderItem.ProductId);
+                                        product = productCache.First(x => x.ProductId == queuedOrderItem.ProductId);
 
                                     }
 
@@ -853,27 +853,27 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                     // than from the order.
                                     if (site == null || site.SiteId != product.SiteId)
                                     {
-                                        if (!siteCache.Any(T => T.SiteId == product.SiteId))
+                                        if (!siteCache.Any(x => x.SiteId == product.SiteId))
                                         {
                                             site = CyrorelRestAPI.GetSiteInfo(product.SiteId);
                                             siteCache.Add(site);
                                         }
                                         else
                                         {
-                                            site = siteCache.First(T => T.SiteId == product.SiteId);
+                                            site = siteCache.First(x => x.SiteId == product.SiteId);
                                         }
                                     }
 
                                     UserInfo userInfo = null;
 
-                                    if (!userCache.Any(T => T.UserId == queuedOrder.OrderedBy.UserId))
+                                    if (!userCache.Any(x => x.UserId == queuedOrder.OrderedBy.UserId))
                                     {
                                         userInfo = CyrorelRestAPI.GetUserInfo(queuedOrder.OrderedBy.UserId, queuedOrder.SiteDomain);
                                         userCache.Add(userInfo);
                                     }
                                     else
                                     {
-                                        userInfo = userCache.First(T => T.UserId == queuedOrder.OrderedBy.UserId);
+                                        userInfo = userCache.First(x => x.UserId == queuedOrder.OrderedBy.UserId);
                                     }
 
                                     var controlFileGenerator = ProcessRule(executionId, queuedOrderItem, queuedOrder, rule, product, site);
@@ -1022,9 +1022,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             }
             else
             {
-                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(T => T.OrderNumber == orderNumber.Value) != 0)
+                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(x => x.OrderNumber == orderNumber.Value) != 0)
                 {
-                    Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(T => T.OrderNumber == orderNumber.Value);
+                    Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(x => x.OrderNumber == orderNumber.Value);
                 }
             }
 
@@ -1877,7 +1877,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 // through the API from the rule's meaning.
                                 if (!string.IsNullOrEmpty(selectedRule.CustomWorkFlowId))
                                 {
-                                    stage = ApplicationContext.CustomWorkflowStage.FirstOrDefault(T => T.WorkflowStageId == Guid.Parse(selectedRule.CustomWorkFlowId));
+                                    stage = ApplicationContext.CustomWorkflowStage.FirstOrDefault(x => x.WorkflowStageId == Guid.Parse(selectedRule.CustomWorkFlowId));
                                 }
                                 else
                                 {
