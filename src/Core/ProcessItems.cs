@@ -1040,17 +1040,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         {
             // The suffix is removed with Replace, so every occurrence in the path goes, not just
             // the ending. For example, "a.tempAWI" becomes "a".
-            foreach (var fileConTemp in Directory.GetFiles(directoryPath, "*", SearchOption.AllDirectories))
+            foreach (var file in Directory.GetFiles(directoryPath, "*", SearchOption.AllDirectories))
             {
-                if (fileConTemp.EndsWith(extension))
+                if (file.EndsWith(extension))
                 {
-                    var newfileCon = fileConTemp.Replace(extension, "");
+                    var finalFile = file.Replace(extension, "");
                     // An existing target is deleted first, because File.Move throws if the
                     // destination exists.
-                    if (File.Exists(newfileCon))
-                        File.Delete(newfileCon);
+                    if (File.Exists(finalFile))
+                        File.Delete(finalFile);
 
-                    File.Move(fileConTemp, newfileCon);
+                    File.Move(file, finalFile);
                 }
             }
         }
@@ -1097,12 +1097,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         private ControlFiles.IControlFileGenerator ProcessRule(Guid executionId, OrderInfoItem item, OrderInfo order, Rule selectedRule, ProductData product, Site siteInfo)
         {
 
-            var q = selectedRule.DestinationProfile != null;
+            var viaFtp = selectedRule.DestinationProfile != null;
             // When an FTP profile is set, files are first written to a new GUID folder under the
             // temp path, and that folder is uploaded at the end of Process and deleted once uploaded.
-            var downloadPath = q ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.DestinationPath;
+            var downloadPath = viaFtp ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.DestinationPath;
 
-            var renameUploadedFiles = q;
+            var renameUploadedFiles = viaFtp;
             var downloadCount = 1;
 
             RaiseEvent(string.Format(Resources.ProcessingRule, selectedRule.Name, order.OrderNumber, item.Seq), string.Format(Resources.ProcessingRule, selectedRule.Name, order.OrderNumber, item.Seq));
@@ -1123,23 +1123,23 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     throw;
                 }
 
-                if (q)
+                if (viaFtp)
                 {
                     // The folder has a fresh GUID name, so this only clears leftovers. Its key
                     // cannot already be in the dictionary, so Add does not throw.
-                    foreach (var oldfileCon in Directory.EnumerateFiles(downloadPath))
+                    foreach (var oldFile in Directory.EnumerateFiles(downloadPath))
                     {
-                        File.Delete(oldfileCon);
+                        File.Delete(oldFile);
                     }
                     var profile = Util.SQLiteUtils.GetInstance().Table<FtpProfile>().Single(x => x.Id == selectedRule.DestinationProfile.Value);
                     _UsedTempPathsForRules.Add(downloadPath, profile);
                 }
             }
 
-            q = selectedRule.ControlFileDestinationProfile != null;
+            viaFtp = selectedRule.ControlFileDestinationProfile != null;
             // The same FTP staging as for downloads applies to control files, with a separate
             // temporary folder.
-            var controlFilePath = q ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ControlFilePath;
+            var controlFilePath = viaFtp ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ControlFilePath;
 
 
             CultureInfo culture = null;
@@ -1179,24 +1179,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     }
                 }
 
-                if (q)
+                if (viaFtp)
                 {
-                    foreach (var oldfileCon in Directory.EnumerateFiles(controlFilePath))
+                    foreach (var oldFile in Directory.EnumerateFiles(controlFilePath))
                     {
-                        File.Delete(oldfileCon);
+                        File.Delete(oldFile);
                     }
                 }
 
-                if (q)
+                if (viaFtp)
                 {
                     var profile = Util.SQLiteUtils.GetInstance().Table<FtpProfile>().Single(x => x.Id == selectedRule.ControlFileDestinationProfile.Value);
                     _UsedTempPathsForRules.Add(controlFilePath, profile);
                 }
             }
 
-            q = selectedRule.ReportFileDestinationProfile != null;
+            viaFtp = selectedRule.ReportFileDestinationProfile != null;
             // Report output follows the same FTP staging rule as downloads and control files.
-            var reportFilePath = q ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ReportFilePath;
+            var reportFilePath = viaFtp ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ReportFilePath;
 
             var reportsType = new List<ReportTypeExport>();
 
@@ -1238,11 +1238,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.CreatingFolderForReport + ": " + reportFilePath);
 
-                    if (q)
+                    if (viaFtp)
                     {
-                        foreach (var oldfileCon in Directory.EnumerateFiles(reportFilePath))
+                        foreach (var oldFile in Directory.EnumerateFiles(reportFilePath))
                         {
-                            File.Delete(oldfileCon);
+                            File.Delete(oldFile);
                         }
                         var profile = Util.SQLiteUtils.GetInstance().Table<FtpProfile>().Single(x => x.Id == selectedRule.ReportFileDestinationProfile.Value);
                         _UsedTempPathsForRules.Add(reportFilePath, profile);
@@ -1429,8 +1429,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessGeneratedFile(ppFile, localFileNameArray, remoteFileNameArray);
 
                                     }
@@ -1523,8 +1522,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessProductAsset(asset, localFileNameArray, remoteFileNameArray);
 
                                     }
@@ -1613,8 +1611,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessUploadedFile(uploaded, localFileNameArray, remoteFileNameArray);
 
                                     }
@@ -1702,8 +1699,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         // were downloaded.
                                         if (control != null)
                                         {
-                                            var logMessage = "";
-                                            RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                            RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                             control.ProcessGeneratedFile(ppFile, localFileNameArray, remoteFileNameArray);
 
                                         }
@@ -1787,8 +1783,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " (eDoc) " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " (eDoc) " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessEDocProofFile(ppFile, localFileNameArray, remoteFileNameArray);
                                     }
                                 }
