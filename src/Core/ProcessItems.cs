@@ -94,9 +94,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 WorkflowStageMeaning.OrderCancelled
             };
 
-            var requeuedOrders = Util.SQLiteUtils.GetInstance().Table<ProcessedItem>().Where(x => x.Requeue == true && x.SubscriberID == ApplicationContext.CurrentSubscriberSettings.SubscriberID).ToList();
+            var requeuedItems = Util.SQLiteUtils.GetInstance().Table<ProcessedItem>().Where(x => x.Requeue == true && x.SubscriberID == ApplicationContext.CurrentSubscriberSettings.SubscriberID).ToList();
             var orders = new List<OrderInfo>();
-            var ordersTemp = new List<OrderInfo>();
+            var requeuedOrders = new List<OrderInfo>();
             PagedResult<OrderInfo> response = new PagedResult<OrderInfo>();
 
             var numberOfOrdersToFetch = Settings.Default.NumberOfOrdersToFetch;
@@ -137,7 +137,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             // New orders are fetched only when no requeued items exist, or when the run is for a
             // SignalR order. With both operators bool, `|` evaluates both sides, which has no side
             // effect here.
-            if (requeuedOrders.Count() == 0 | signalR)
+            if (requeuedItems.Count() == 0 | signalR)
             {
                 if (orderNumber.HasValue)
                 {
@@ -159,22 +159,22 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 }
             }
 
-            foreach (var item in requeuedOrders.GroupBy(x => x.OrderNumber))
+            foreach (var itemsOfOrder in requeuedItems.GroupBy(x => x.OrderNumber))
             {
-                if (!orders.Any(o => o.OrderNumber == item.Key))
+                if (!orders.Any(o => o.OrderNumber == itemsOfOrder.Key))
                 {
                     // The search window runs from one day before the stored order date up to now,
                     // so the order is found even when its time falls near a day boundary.
-                    var requeuedOrderDate = requeuedOrders.FirstOrDefault(x => x.OrderNumber == item.Key).OrderDate;
-                    var orderToAdd = CyrorelRestAPI.GetOrderData(requeuedOrderDate.AddDays(-1), DateTime.UtcNow, page, numberOfOrdersToFetch, item.Key).Items;
-                    if (orderToAdd != null)
+                    var requeuedOrderDate = requeuedItems.FirstOrDefault(x => x.OrderNumber == itemsOfOrder.Key).OrderDate;
+                    var ordersToAdd = CyrorelRestAPI.GetOrderData(requeuedOrderDate.AddDays(-1), DateTime.UtcNow, page, numberOfOrdersToFetch, itemsOfOrder.Key).Items;
+                    if (ordersToAdd != null)
                     {
-                        ordersTemp.AddRange(orderToAdd);
+                        requeuedOrders.AddRange(ordersToAdd);
                     }
                 }
             }
 
-            if (orders.Count > 0 || ordersTemp.Count() > 0)
+            if (orders.Count > 0 || requeuedOrders.Count() > 0)
             {
                 RaiseEvent(Resources.MessageFetchingItems, Resources.ItemsAcquiredInitiatingProcessID + " " + executionId.ToString().ToUpper());
             }
@@ -191,18 +191,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             // freshly fetched orders.
             items.AddRange((from o in orders from x in o.OrderItems orderby o.OrderNumber, o.SiteID descending where invalidStatuses.Contains(x.StatusMeaning) == false && x.IsApproved select x));
 
-            if (ordersTemp.Count > 0)
+            if (requeuedOrders.Count > 0)
             {
                 // Requeued items whose status has since become invalid are only reported, not
                 // processed. `Guid.Parse` throws if a stored OrderId is not a valid GUID.
-                var invalidItems = from o in ordersTemp from x in o.OrderItems from y in requeuedOrders orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) && x.IsApproved select x;
+                var invalidItems = from o in requeuedOrders from x in o.OrderItems from y in requeuedItems orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) && x.IsApproved select x;
                 if (invalidItems != null && invalidItems.Any())
                 {
-                    var invalidList = string.Join(",", invalidItems.Select(x => string.Format("{0} - {1} ({2})", ordersTemp.First(a => a.OrderID == x.OrderID).OrderNumber, x.Seq, x.Status)));
+                    var invalidList = string.Join(",", invalidItems.Select(x => string.Format("{0} - {1} ({2})", requeuedOrders.First(a => a.OrderID == x.OrderID).OrderNumber, x.Seq, x.Status)));
                     RaiseEvent(Resources.MessageFetchingItems, Resources.InvalidItems + invalidList);
                 }
-                orders.AddRange(ordersTemp);
-                items.AddRange((from o in ordersTemp from x in o.OrderItems from y in requeuedOrders orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) == false && x.IsApproved select x));
+                orders.AddRange(requeuedOrders);
+                items.AddRange((from o in requeuedOrders from x in o.OrderItems from y in requeuedItems orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) == false && x.IsApproved select x));
             }
 
             _totalItems = items.Count();
@@ -417,7 +417,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                 #endregion
 
-                var ruleControlFile = new List<Rule>();
+                var matchedRules = new List<Rule>();
 
                 #region check rules
 
@@ -519,10 +519,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                             break;
                         case RuleType.UserProfileAttributeKeyMatches:
 
-                            Regex keyRegex2 = null;
+                            Regex profileKeyRegex = null;
                             try
                             {
-                                keyRegex2 = new Regex(rule.KeyMatches, RegexOptions.IgnoreCase);
+                                profileKeyRegex = new Regex(rule.KeyMatches, RegexOptions.IgnoreCase);
                             }
                             catch
                             {
@@ -535,7 +535,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 {
                                     if (valueRegex.IsMatch(Convert.ToString(attr.AttributeValue ?? "")))
                                     {
-                                        if (keyRegex2.IsMatch(Convert.ToString(attr.AttributeName ?? "")))
+                                        if (profileKeyRegex.IsMatch(Convert.ToString(attr.AttributeName ?? "")))
                                         {
                                             ruleResult = rule;
                                             break;
@@ -563,7 +563,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                     if (ruleResult != null)
                     {
-                        ruleControlFile.Add(ruleResult);
+                        matchedRules.Add(ruleResult);
                         // Rules run in ascending Order. The first match whose AllowSubsequetRules
                         // is false stops further matching; earlier matches that allow subsequent
                         // rules are still kept.
@@ -577,43 +577,43 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                 // An item that matches no rule is not recorded and will be evaluated again on
                 // every run.
-                if (!ruleControlFile.Any())
+                if (!matchedRules.Any())
                 {
                     RaiseEvent("", string.Format(Resources.NoRuleMatch, order.OrderNumber, item.Seq, item.ProductName));
                     continue;
                 }
                 else
                 {
-                    foreach (var rule in ruleControlFile)
+                    foreach (var rule in matchedRules)
                     {
                         if (rule.EnableQueuing)
                         {
                             // There is one PendingItem per item and rule. An existing row means
                             // the item is already waiting in this rule's queue.
-                            var queuedFiles =
+                            var pendingItem =
                             SQLiteUtils.GetInstance()
                               .Table<PendingItem>().SingleOrDefault(x => x.OrderItemId == item.ItemId.ToString() && x.RuleId == rule.Id);
-                            if (queuedFiles == null)
+                            if (pendingItem == null)
                             {
                                 var id = item.ItemId.ToString();
                                 var queued = SQLiteUtils.GetInstance().Table<PendingItem>().Where(x => x.OrderItemId == id).ToArray();
                                 if (queued != null && queued.Any())
                                 {
-                                    var reg = new StringBuilder();
+                                    var ruleNames = new StringBuilder();
                                     foreach (var row in queued)
                                     {
                                         var r = SQLiteUtils.GetInstance().Table<Rule>().SingleOrDefault(x => x.Id == row.RuleId);
-                                        reg.Append(r.Name + ",");
+                                        ruleNames.Append(r.Name + ",");
                                     }
                                     // This drops the trailing comma of the rule list. For example,
                                     // "A,B," becomes "A,B".
-                                    RaiseEvent("", string.Format(Resources.QueuingItemOrderRuleDuplicated, reg.ToString().Remove(reg.ToString().LastIndexOf(",")), item.Seq, order.OrderNumber, rule.Name));
+                                    RaiseEvent("", string.Format(Resources.QueuingItemOrderRuleDuplicated, ruleNames.ToString().Remove(ruleNames.ToString().LastIndexOf(",")), item.Seq, order.OrderNumber, rule.Name));
                                 }
                                 else
                                 {
                                     RaiseEvent("", string.Format(Resources.QueuingItemOrderRule, item.Seq, order.OrderNumber, rule.Name));
                                 }
-                                queuedFiles = new PendingItem
+                                pendingItem = new PendingItem
                                 {
                                     Date = DateTime.Now,
                                     OrderId = item.OrderID.ToString(),
@@ -625,7 +625,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                     Quantity = item.Quantity,
                                     SubscriberId = ApplicationContext.CurrentCustomerInfo.SubscriberID
                                 };
-                                Util.SQLiteUtils.GetInstance().Insert(queuedFiles);
+                                Util.SQLiteUtils.GetInstance().Insert(pendingItem);
 
                             }
                             // A new item gets no ProcessedItem row here. On later runs its
@@ -652,7 +652,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 });
                             }
 
-                            #region save eDocProcessed
+                            #region save processed item
 
                             processedItem.Date = DateTime.Now;
                             processedItem.ItemSequence = item.Seq;
@@ -817,10 +817,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                         }
                         sw.Reset();
                         sw.Start();
-                        var reg = queue.FirstOrDefault(x => x.OrderNumber == queuedItemsByOrder.Key);
+                        var firstPending = queue.FirstOrDefault(x => x.OrderNumber == queuedItemsByOrder.Key);
                         // Each queued order is fetched again within a window of one day on either
                         // side of its stored order date.
-                        ordersFinal.AddRange(CyrorelRestAPI.GetOrderData(reg.OrderDate.AddDays(-1), reg.OrderDate.AddDays(1), 1, numberOfOrdersToFetch, queuedItemsByOrder.Key).Items);
+                        ordersFinal.AddRange(CyrorelRestAPI.GetOrderData(firstPending.OrderDate.AddDays(-1), firstPending.OrderDate.AddDays(1), 1, numberOfOrdersToFetch, queuedItemsByOrder.Key).Items);
                         sw.Stop();
                     }
 
@@ -968,9 +968,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     var result = control.Control.ExecutionFinished(executionId);
                     if (result != null && result.Any())
                     {
-                        foreach (var statushandler in result)
+                        foreach (var statusMessage in result)
                         {
-                            RaiseEvent("", statushandler);
+                            RaiseEvent("", statusMessage);
                         }
                     }
 
@@ -1029,7 +1029,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             }
 
             orders.Clear();
-            ordersTemp.Clear();
+            requeuedOrders.Clear();
             RaiseEvent("", Resources.FinishedExecution + " " + executionId.ToString().ToUpper());
 
 
@@ -1109,7 +1109,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
             // The folder is created only if the rule downloads files, the item has files, and at
             // least one download attribute is set.
-            if (!Directory.Exists(downloadPath) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (!Directory.Exists(downloadPath) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 try
                 {
@@ -1282,7 +1282,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
             // The subfolders nest in the order user, order, item. For example,
             // "<dest>\buyer_login\1234\1234-2".
-            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForUser) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForUser) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 string loginFolder = order.OrderedBy.Login;
                 // If there is no login, the buyer's email is used as the folder name.
@@ -1307,7 +1307,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 }
             }
 
-            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForOrder) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForOrder) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 downloadPath = Path.Combine(downloadPath, order.OrderNumber.ToString());
                 if (!Directory.Exists(downloadPath))
@@ -1324,7 +1324,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     }
                 }
             }
-            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForItem) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForItem) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 downloadPath = Path.Combine(downloadPath, string.Format("{0}-{1}", order.OrderNumber, item.Seq));
                 if (!Directory.Exists(downloadPath))
@@ -1347,11 +1347,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             {
                 // Any failed download or report sets this flag, which blocks the status change at
                 // the end.
-                var hasDownloadGeneratedError = false;
-                var hasError = false;
+                var hasDownloadError = false;
+                var hadWebException = false;
 
 
-                #region Production Production
+                #region Production files
                 if (selectedRule.AttributesArray.Contains(RuleAttribute.DownloadGeneratedFiles))
                 {
                     if (item.Files != null && item.Files.ProductionFiles != null && item.Files.ProductionFiles.Count() > 0)
@@ -1437,13 +1437,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
                                     // Only an exception of exactly type WebException counts here;
                                     // subclasses do not.
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1530,11 +1530,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1619,11 +1619,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1709,10 +1709,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    hasDownloadGeneratedError = true;
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    hasDownloadError = true;
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
 
@@ -1790,11 +1790,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1845,7 +1845,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     catch (Exception ex)
                     {
                         Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                        hasDownloadGeneratedError = true;
+                        hasDownloadError = true;
                         RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.ErrorGettingReport + ": " + ex.Message);
                     }
                 }
@@ -1861,7 +1861,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     if ((selectedRule.ChangeStatusOnlyIfItemHasFile && item.Files.HasFiles) || (!selectedRule.ChangeStatusOnlyIfItemHasFile))
 
                     {
-                        if (!hasDownloadGeneratedError)
+                        if (!hasDownloadError)
                         {
 
                             WorkflowStage stage = null;
@@ -1929,7 +1929,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             return name;
         }
 
-        private static bool CreateFolderDownloadFile(RuleAttribute[] attributes)
+        private static bool HasDownloadAttribute(RuleAttribute[] attributes)
         {
             // Only the three download attributes count. DownloadProductionProof on its own does
             // not make a download folder.
