@@ -29,7 +29,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         /// </summary>
         internal static bool StartedAutomatically = Settings.Default.RememberMe;
 
-        public static void SaveError(Exception E)
+        public static void SaveError(Exception exception)
         {
             try
             {
@@ -50,10 +50,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 // original error is saved.
                 SQLiteUtils.GetInstance().Insert(new Error { Date = DateTime.UtcNow, Message = e.Message, StackTrace = e.StackTrace });
             }
-            if (E != null)
-                SQLiteUtils.GetInstance().Insert(new Error { Date = DateTime.UtcNow, Message = E.Message, StackTrace = E.StackTrace });
-            // This is reached even when E is null.
-            Logger.Error(E, "Application Error");
+            if (exception != null)
+                SQLiteUtils.GetInstance().Insert(new Error { Date = DateTime.UtcNow, Message = exception.Message, StackTrace = exception.StackTrace });
+            // This is reached even when exception is null.
+            Logger.Error(exception, "Application Error");
         }
         public static string GetAppVersion()
         {
@@ -93,9 +93,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         public static Dictionary<string, string> GetServers()
         {
             // Every appSettings entry in the exe config becomes a server name and URL pair.
-            System.Configuration.Configuration rootWebConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            System.Configuration.Configuration exeConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             Dictionary<string, string> result = new Dictionary<string, string>();
-            System.Configuration.AppSettingsSection appSettings = (AppSettingsSection)rootWebConfig.GetSection("appSettings");
+            System.Configuration.AppSettingsSection appSettings = (AppSettingsSection)exeConfig.GetSection("appSettings");
             if (appSettings.Settings.Count > 0)
             {
                 foreach (var key in appSettings.Settings.AllKeys)
@@ -109,8 +109,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
         public static string GetServerUrl(string serverLocation)
         {
-            System.Configuration.Configuration rootWebConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            System.Configuration.AppSettingsSection appSettings = (AppSettingsSection)rootWebConfig.GetSection("appSettings");
+            System.Configuration.Configuration exeConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            System.Configuration.AppSettingsSection appSettings = (AppSettingsSection)exeConfig.GetSection("appSettings");
             try
             {
                 // A missing key makes the indexer return null, and the resulting exception is
@@ -177,8 +177,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     SQLiteUtils.GetInstance().CreateTable<Error>();
                     // ToList loads every ProcessedItem, so the OrderId filter runs in memory and
                     // not in SQLite.
-                    var ErrorsProcessedItem = SQLiteUtils.GetInstance().Table<ProcessedItem>().ToList().Where(X => X.OrderId == null);
-                    foreach (var processedItem in ErrorsProcessedItem)
+                    var itemsWithoutOrder = SQLiteUtils.GetInstance().Table<ProcessedItem>().ToList().Where(x => x.OrderId == null);
+                    foreach (var processedItem in itemsWithoutOrder)
                     {
                         SQLiteUtils.GetInstance().Delete(processedItem);
                     }
@@ -192,10 +192,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             }
             // Only rows for the current subscriber are touched. A null or empty DownloadedToPath
             // becomes "/", and a failed update on one row does not stop the others.
-            var ItemsWithoutPath = SQLiteUtils.GetInstance().Table<ProcessedItem>().Where(i=>i.SubscriberID==CurrentCustomerInfo.SubscriberID && (i.DownloadedToPath == null || i.DownloadedToPath == "")).ToArray();
-            if (ItemsWithoutPath != null && ItemsWithoutPath.Count()>0)
+            var itemsWithoutPath = SQLiteUtils.GetInstance().Table<ProcessedItem>().Where(i=>i.SubscriberID==CurrentCustomerInfo.SubscriberID && (i.DownloadedToPath == null || i.DownloadedToPath == "")).ToArray();
+            if (itemsWithoutPath != null && itemsWithoutPath.Count()>0)
             {
-                foreach (var item in ItemsWithoutPath)
+                foreach (var item in itemsWithoutPath)
                 {
                     item.DownloadedToPath = "/";
                     try
@@ -218,7 +218,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 if (count > 30000)
                 {
                     var minDate = DateTime.Now.AddMonths(-4);
-                    SQLiteUtils.GetInstance().Table<ProcessedItem>().Delete(T => T.Date <= minDate);
+                    SQLiteUtils.GetInstance().Table<ProcessedItem>().Delete(x => x.Date <= minDate);
                 }
                 SQLiteUtils.GetInstance().DeleteAll<SignalRCache>();
             }
