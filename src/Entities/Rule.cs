@@ -193,9 +193,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Entities
 
             if (AllowedExtensions.Trim().Length > 0)
             {
-                Func<string, string> normalizeExtentions = p => p;
-
-                var exs = from p in AllowedExtensions.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) select normalizeExtentions(p);
+                var exs = AllowedExtensions.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 var validExs = new List<string>();
                 foreach (var ex in exs)
                 {
