@@ -1102,7 +1102,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             // temp path, and that folder is uploaded at the end of Process and deleted once uploaded.
             var downloadPath = viaFtp ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.DestinationPath;
 
-            var renameUploadedFiles = viaFtp;
+            var renameDownloadedFiles = viaFtp;
             var downloadCount = 1;
 
             RaiseEvent(string.Format(Resources.ProcessingRule, selectedRule.Name, order.OrderNumber, item.Seq), string.Format(Resources.ProcessingRule, selectedRule.Name, order.OrderNumber, item.Seq));
@@ -1161,7 +1161,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             }, siteInfo, selectedRule.ControlFileOptions) : null;
             // This overwrites the value set from the FTP check above. From here on, only a control
             // generator with RenameFiles set makes downloads carry the EXT suffix.
-            renameUploadedFiles = (control != null) && control.RenameFiles;
+            renameDownloadedFiles = (control != null) && control.RenameFiles;
 
             if (control != null)
             {
@@ -1393,7 +1393,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         // Zip files never get the EXT suffix, so the ".zip" check
                                         // below still matches them.
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1412,7 +1412,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1493,7 +1493,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1505,7 +1505,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1581,7 +1581,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1594,7 +1594,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1669,7 +1669,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1681,7 +1681,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1754,7 +1754,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1766,7 +1766,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
