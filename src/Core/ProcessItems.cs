@@ -94,9 +94,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 WorkflowStageMeaning.OrderCancelled
             };
 
-            var requeuedOrders = Util.SQLiteUtils.GetInstance().Table<ProcessedItem>().Where(x => x.Requeue == true && x.SubscriberID == ApplicationContext.CurrentSubscriberSettings.SubscriberID).ToList();
+            var requeuedItems = Util.SQLiteUtils.GetInstance().Table<ProcessedItem>().Where(x => x.Requeue == true && x.SubscriberID == ApplicationContext.CurrentSubscriberSettings.SubscriberID).ToList();
             var orders = new List<OrderInfo>();
-            var ordersTemp = new List<OrderInfo>();
+            var requeuedOrders = new List<OrderInfo>();
             PagedResult<OrderInfo> response = new PagedResult<OrderInfo>();
 
             var numberOfOrdersToFetch = Settings.Default.NumberOfOrdersToFetch;
@@ -110,7 +110,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             // this call returns without doing anything.
             if (signalR)
             {
-                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(T => T.OrderNumber == orderNumber.Value) == 0)
+                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(x => x.OrderNumber == orderNumber.Value) == 0)
                 {
                     try
                     {
@@ -137,7 +137,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             // New orders are fetched only when no requeued items exist, or when the run is for a
             // SignalR order. With both operators bool, `|` evaluates both sides, which has no side
             // effect here.
-            if (requeuedOrders.Count() == 0 | signalR)
+            if (requeuedItems.Count() == 0 | signalR)
             {
                 if (orderNumber.HasValue)
                 {
@@ -159,29 +159,29 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 }
             }
 
-            foreach (var item in requeuedOrders.GroupBy(x => x.OrderNumber))
+            foreach (var itemsOfOrder in requeuedItems.GroupBy(x => x.OrderNumber))
             {
-                if (!orders.Any(o => o.OrderNumber == item.Key))
+                if (!orders.Any(o => o.OrderNumber == itemsOfOrder.Key))
                 {
                     // The search window runs from one day before the stored order date up to now,
                     // so the order is found even when its time falls near a day boundary.
-                    var requeuedOrderDate = requeuedOrders.FirstOrDefault(T => T.OrderNumber == item.Key).OrderDate;
-                    var orderToAdd = CyrorelRestAPI.GetOrderData(requeuedOrderDate.AddDays(-1), DateTime.UtcNow, page, numberOfOrdersToFetch, item.Key).Items;
-                    if (orderToAdd != null)
+                    var requeuedOrderDate = requeuedItems.FirstOrDefault(x => x.OrderNumber == itemsOfOrder.Key).OrderDate;
+                    var ordersToAdd = CyrorelRestAPI.GetOrderData(requeuedOrderDate.AddDays(-1), DateTime.UtcNow, page, numberOfOrdersToFetch, itemsOfOrder.Key).Items;
+                    if (ordersToAdd != null)
                     {
-                        ordersTemp.AddRange(orderToAdd);
+                        requeuedOrders.AddRange(ordersToAdd);
                     }
                 }
             }
 
-            if (orders.Count > 0 || ordersTemp.Count() > 0)
+            if (orders.Count > 0 || requeuedOrders.Count() > 0)
             {
                 RaiseEvent(Resources.MessageFetchingItems, Resources.ItemsAcquiredInitiatingProcessID + " " + executionId.ToString().ToUpper());
             }
             else
             {
                 RaiseEvent(Resources.MessageFetchingItems, Resources.NoItemsFound);
-                if (signalR) Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(T => T.OrderNumber == orderNumber.Value);
+                if (signalR) Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(x => x.OrderNumber == orderNumber.Value);
                 return;
             }
 
@@ -191,18 +191,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             // freshly fetched orders.
             items.AddRange((from o in orders from x in o.OrderItems orderby o.OrderNumber, o.SiteID descending where invalidStatuses.Contains(x.StatusMeaning) == false && x.IsApproved select x));
 
-            if (ordersTemp.Count > 0)
+            if (requeuedOrders.Count > 0)
             {
                 // Requeued items whose status has since become invalid are only reported, not
                 // processed. `Guid.Parse` throws if a stored OrderId is not a valid GUID.
-                var invalidItems = from o in ordersTemp from x in o.OrderItems from y in requeuedOrders orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) && x.IsApproved select x;
+                var invalidItems = from o in requeuedOrders from x in o.OrderItems from y in requeuedItems orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) && x.IsApproved select x;
                 if (invalidItems != null && invalidItems.Any())
                 {
-                    var invalidList = string.Join(",", invalidItems.Select(T => string.Format("{0} - {1} ({2})", ordersTemp.First(a => a.OrderID == T.OrderID).OrderNumber, T.Seq, T.Status)));
+                    var invalidList = string.Join(",", invalidItems.Select(x => string.Format("{0} - {1} ({2})", requeuedOrders.First(a => a.OrderID == x.OrderID).OrderNumber, x.Seq, x.Status)));
                     RaiseEvent(Resources.MessageFetchingItems, Resources.InvalidItems + invalidList);
                 }
-                orders.AddRange(ordersTemp);
-                items.AddRange((from o in ordersTemp from x in o.OrderItems from y in requeuedOrders orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) == false && x.IsApproved select x));
+                orders.AddRange(requeuedOrders);
+                items.AddRange((from o in requeuedOrders from x in o.OrderItems from y in requeuedItems orderby o.OrderNumber, o.SiteID descending where x.Seq == y.ItemSequence && x.OrderID == Guid.Parse(y.OrderId) && invalidStatuses.Contains(x.StatusMeaning) == false && x.IsApproved select x));
             }
 
             _totalItems = items.Count();
@@ -282,14 +282,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                 if (site == null || site.SiteId != order.SiteID)
                 {
-                    if (!siteCache.Any(T => T.SiteId == order.SiteID))
+                    if (!siteCache.Any(x => x.SiteId == order.SiteID))
                     {
                         site = CyrorelRestAPI.GetSiteInfo(order.SiteID);
                         siteCache.Add(site);
                     }
                     else
                     {
-                        site = siteCache.First(T => T.SiteId == order.SiteID);
+                        site = siteCache.First(x => x.SiteId == order.SiteID);
                     }
                 }
 
@@ -305,24 +305,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 try
                 {
                     RaiseEvent("", string.Format(Resources.ProductInformation, item.ProductName, order.OrderNumber, item.Seq));
-                    if (!productCache.Any(T => T.ProductId == item.ProductId))
+                    if (!productCache.Any(x => x.ProductId == item.ProductId))
                     {
                         product = CyrorelRestAPI.GetProduct(order.SiteDomain, item.ProductId);
                         productCache.Add(product);
                     }
                     else
                     {
-                        product = productCache.First(T => T.ProductId == item.ProductId);
+                        product = productCache.First(x => x.ProductId == item.ProductId);
                     }
 
-                    if (!userCache.Any(T => T.UserId == order.OrderedBy.UserId))
+                    if (!userCache.Any(x => x.UserId == order.OrderedBy.UserId))
                     {
                         userInfo = CyrorelRestAPI.GetUserInfo(order.OrderedBy.UserId, order.SiteDomain);
                         userCache.Add(userInfo);
                     }
                     else
                     {
-                        userInfo = userCache.First(T => T.UserId == order.OrderedBy.UserId);
+                        userInfo = userCache.First(x => x.UserId == order.OrderedBy.UserId);
                     }
                 }
                 catch (Exception ex)
@@ -417,7 +417,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                 #endregion
 
-                var ruleControlFile = new List<Rule>();
+                var matchedRules = new List<Rule>();
 
                 #region check rules
 
@@ -519,10 +519,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                             break;
                         case RuleType.UserProfileAttributeKeyMatches:
 
-                            Regex keyRegex2 = null;
+                            Regex profileKeyRegex = null;
                             try
                             {
-                                keyRegex2 = new Regex(rule.KeyMatches, RegexOptions.IgnoreCase);
+                                profileKeyRegex = new Regex(rule.KeyMatches, RegexOptions.IgnoreCase);
                             }
                             catch
                             {
@@ -535,7 +535,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 {
                                     if (valueRegex.IsMatch(Convert.ToString(attr.AttributeValue ?? "")))
                                     {
-                                        if (keyRegex2.IsMatch(Convert.ToString(attr.AttributeName ?? "")))
+                                        if (profileKeyRegex.IsMatch(Convert.ToString(attr.AttributeName ?? "")))
                                         {
                                             ruleResult = rule;
                                             break;
@@ -563,7 +563,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                     if (ruleResult != null)
                     {
-                        ruleControlFile.Add(ruleResult);
+                        matchedRules.Add(ruleResult);
                         // Rules run in ascending Order. The first match whose AllowSubsequetRules
                         // is false stops further matching; earlier matches that allow subsequent
                         // rules are still kept.
@@ -577,43 +577,43 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                 // An item that matches no rule is not recorded and will be evaluated again on
                 // every run.
-                if (!ruleControlFile.Any())
+                if (!matchedRules.Any())
                 {
                     RaiseEvent("", string.Format(Resources.NoRuleMatch, order.OrderNumber, item.Seq, item.ProductName));
                     continue;
                 }
                 else
                 {
-                    foreach (var rule in ruleControlFile)
+                    foreach (var rule in matchedRules)
                     {
                         if (rule.EnableQueuing)
                         {
                             // There is one PendingItem per item and rule. An existing row means
                             // the item is already waiting in this rule's queue.
-                            var queuedFiles =
+                            var pendingItem =
                             SQLiteUtils.GetInstance()
                               .Table<PendingItem>().SingleOrDefault(x => x.OrderItemId == item.ItemId.ToString() && x.RuleId == rule.Id);
-                            if (queuedFiles == null)
+                            if (pendingItem == null)
                             {
                                 var id = item.ItemId.ToString();
                                 var queued = SQLiteUtils.GetInstance().Table<PendingItem>().Where(x => x.OrderItemId == id).ToArray();
                                 if (queued != null && queued.Any())
                                 {
-                                    var reg = new StringBuilder();
+                                    var ruleNames = new StringBuilder();
                                     foreach (var row in queued)
                                     {
                                         var r = SQLiteUtils.GetInstance().Table<Rule>().SingleOrDefault(x => x.Id == row.RuleId);
-                                        reg.Append(r.Name + ",");
+                                        ruleNames.Append(r.Name + ",");
                                     }
                                     // This drops the trailing comma of the rule list. For example,
                                     // "A,B," becomes "A,B".
-                                    RaiseEvent("", string.Format(Resources.QueuingItemOrderRuleDuplicated, reg.ToString().Remove(reg.ToString().LastIndexOf(",")), item.Seq, order.OrderNumber, rule.Name));
+                                    RaiseEvent("", string.Format(Resources.QueuingItemOrderRuleDuplicated, ruleNames.ToString().Remove(ruleNames.ToString().LastIndexOf(",")), item.Seq, order.OrderNumber, rule.Name));
                                 }
                                 else
                                 {
                                     RaiseEvent("", string.Format(Resources.QueuingItemOrderRule, item.Seq, order.OrderNumber, rule.Name));
                                 }
-                                queuedFiles = new PendingItem
+                                pendingItem = new PendingItem
                                 {
                                     Date = DateTime.Now,
                                     OrderId = item.OrderID.ToString(),
@@ -625,7 +625,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                     Quantity = item.Quantity,
                                     SubscriberId = ApplicationContext.CurrentCustomerInfo.SubscriberID
                                 };
-                                Util.SQLiteUtils.GetInstance().Insert(queuedFiles);
+                                Util.SQLiteUtils.GetInstance().Insert(pendingItem);
 
                             }
                             // A new item gets no ProcessedItem row here. On later runs its
@@ -652,7 +652,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 });
                             }
 
-                            #region save eDocProcessed
+                            #region save processed item
 
                             processedItem.Date = DateTime.Now;
                             processedItem.ItemSequence = item.Seq;
@@ -668,7 +668,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                             if (isNewItem)
                             {
                                 var existing =
-                          SQLiteUtils.GetInstance().Table<ProcessedItem>().FirstOrDefault(T => T.Id == processedItem.Id);
+                          SQLiteUtils.GetInstance().Table<ProcessedItem>().FirstOrDefault(x => x.Id == processedItem.Id);
                                 if (existing != null)
                                 {
                                     // If a row with this Id already exists, the rest of this
@@ -817,10 +817,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                         }
                         sw.Reset();
                         sw.Start();
-                        var reg = queue.FirstOrDefault(T => T.OrderNumber == queuedItemsByOrder.Key);
+                        var firstPending = queue.FirstOrDefault(x => x.OrderNumber == queuedItemsByOrder.Key);
                         // Each queued order is fetched again within a window of one day on either
                         // side of its stored order date.
-                        ordersFinal.AddRange(CyrorelRestAPI.GetOrderData(reg.OrderDate.AddDays(-1), reg.OrderDate.AddDays(1), 1, numberOfOrdersToFetch, queuedItemsByOrder.Key).Items);
+                        ordersFinal.AddRange(CyrorelRestAPI.GetOrderData(firstPending.OrderDate.AddDays(-1), firstPending.OrderDate.AddDays(1), 1, numberOfOrdersToFetch, queuedItemsByOrder.Key).Items);
                         sw.Stop();
                     }
 
@@ -838,14 +838,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                     ProductData product = null;
 
 
-                                    if (!productCache.Any(T => T.ProductId == queuedOrderItem.ProductId))
+                                    if (!productCache.Any(x => x.ProductId == queuedOrderItem.ProductId))
                                     {
                                         product = CyrorelRestAPI.GetProduct(queuedOrder.SiteDomain, queuedOrderItem.ProductId);
                                         productCache.Add(product);
                                     }
                                     else
                                     {
-                                        product = productCache.First(T => T.ProductId == queuedOrderItem.ProductId);
+                                        product = productCache.First(x => x.ProductId == queuedOrderItem.ProductId);
 
                                     }
 
@@ -853,27 +853,27 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                     // than from the order.
                                     if (site == null || site.SiteId != product.SiteId)
                                     {
-                                        if (!siteCache.Any(T => T.SiteId == product.SiteId))
+                                        if (!siteCache.Any(x => x.SiteId == product.SiteId))
                                         {
                                             site = CyrorelRestAPI.GetSiteInfo(product.SiteId);
                                             siteCache.Add(site);
                                         }
                                         else
                                         {
-                                            site = siteCache.First(T => T.SiteId == product.SiteId);
+                                            site = siteCache.First(x => x.SiteId == product.SiteId);
                                         }
                                     }
 
                                     UserInfo userInfo = null;
 
-                                    if (!userCache.Any(T => T.UserId == queuedOrder.OrderedBy.UserId))
+                                    if (!userCache.Any(x => x.UserId == queuedOrder.OrderedBy.UserId))
                                     {
                                         userInfo = CyrorelRestAPI.GetUserInfo(queuedOrder.OrderedBy.UserId, queuedOrder.SiteDomain);
                                         userCache.Add(userInfo);
                                     }
                                     else
                                     {
-                                        userInfo = userCache.First(T => T.UserId == queuedOrder.OrderedBy.UserId);
+                                        userInfo = userCache.First(x => x.UserId == queuedOrder.OrderedBy.UserId);
                                     }
 
                                     var controlFileGenerator = ProcessRule(executionId, queuedOrderItem, queuedOrder, rule, product, site);
@@ -968,9 +968,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     var result = control.Control.ExecutionFinished(executionId);
                     if (result != null && result.Any())
                     {
-                        foreach (var statushandler in result)
+                        foreach (var statusMessage in result)
                         {
-                            RaiseEvent("", statushandler);
+                            RaiseEvent("", statusMessage);
                         }
                     }
 
@@ -1022,14 +1022,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             }
             else
             {
-                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(T => T.OrderNumber == orderNumber.Value) != 0)
+                if (Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Count(x => x.OrderNumber == orderNumber.Value) != 0)
                 {
-                    Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(T => T.OrderNumber == orderNumber.Value);
+                    Util.SQLiteUtils.GetInstance().Table<SignalRCache>().Delete(x => x.OrderNumber == orderNumber.Value);
                 }
             }
 
             orders.Clear();
-            ordersTemp.Clear();
+            requeuedOrders.Clear();
             RaiseEvent("", Resources.FinishedExecution + " " + executionId.ToString().ToUpper());
 
 
@@ -1040,17 +1040,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         {
             // The suffix is removed with Replace, so every occurrence in the path goes, not just
             // the ending. For example, "a.tempAWI" becomes "a".
-            foreach (var fileConTemp in Directory.GetFiles(directoryPath, "*", SearchOption.AllDirectories))
+            foreach (var file in Directory.GetFiles(directoryPath, "*", SearchOption.AllDirectories))
             {
-                if (fileConTemp.EndsWith(extension))
+                if (file.EndsWith(extension))
                 {
-                    var newfileCon = fileConTemp.Replace(extension, "");
+                    var finalFile = file.Replace(extension, "");
                     // An existing target is deleted first, because File.Move throws if the
                     // destination exists.
-                    if (File.Exists(newfileCon))
-                        File.Delete(newfileCon);
+                    if (File.Exists(finalFile))
+                        File.Delete(finalFile);
 
-                    File.Move(fileConTemp, newfileCon);
+                    File.Move(file, finalFile);
                 }
             }
         }
@@ -1097,19 +1097,19 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
         private ControlFiles.IControlFileGenerator ProcessRule(Guid executionId, OrderInfoItem item, OrderInfo order, Rule selectedRule, ProductData product, Site siteInfo)
         {
 
-            var q = selectedRule.DestinationProfile != null;
+            var viaFtp = selectedRule.DestinationProfile != null;
             // When an FTP profile is set, files are first written to a new GUID folder under the
             // temp path, and that folder is uploaded at the end of Process and deleted once uploaded.
-            var downloadPath = q ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.DestinationPath;
+            var downloadPath = viaFtp ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.DestinationPath;
 
-            var renameUploadedFiles = q;
+            var renameDownloadedFiles = viaFtp;
             var downloadCount = 1;
 
             RaiseEvent(string.Format(Resources.ProcessingRule, selectedRule.Name, order.OrderNumber, item.Seq), string.Format(Resources.ProcessingRule, selectedRule.Name, order.OrderNumber, item.Seq));
 
             // The folder is created only if the rule downloads files, the item has files, and at
             // least one download attribute is set.
-            if (!Directory.Exists(downloadPath) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (!Directory.Exists(downloadPath) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 try
                 {
@@ -1123,23 +1123,23 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     throw;
                 }
 
-                if (q)
+                if (viaFtp)
                 {
                     // The folder has a fresh GUID name, so this only clears leftovers. Its key
                     // cannot already be in the dictionary, so Add does not throw.
-                    foreach (var oldfileCon in Directory.EnumerateFiles(downloadPath))
+                    foreach (var oldFile in Directory.EnumerateFiles(downloadPath))
                     {
-                        File.Delete(oldfileCon);
+                        File.Delete(oldFile);
                     }
                     var profile = Util.SQLiteUtils.GetInstance().Table<FtpProfile>().Single(x => x.Id == selectedRule.DestinationProfile.Value);
                     _UsedTempPathsForRules.Add(downloadPath, profile);
                 }
             }
 
-            q = selectedRule.ControlFileDestinationProfile != null;
+            viaFtp = selectedRule.ControlFileDestinationProfile != null;
             // The same FTP staging as for downloads applies to control files, with a separate
             // temporary folder.
-            var controlFilePath = q ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ControlFilePath;
+            var controlFilePath = viaFtp ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ControlFilePath;
 
 
             CultureInfo culture = null;
@@ -1161,7 +1161,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             }, siteInfo, selectedRule.ControlFileOptions) : null;
             // This overwrites the value set from the FTP check above. From here on, only a control
             // generator with RenameFiles set makes downloads carry the EXT suffix.
-            renameUploadedFiles = (control != null) && control.RenameFiles;
+            renameDownloadedFiles = (control != null) && control.RenameFiles;
 
             if (control != null)
             {
@@ -1179,24 +1179,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     }
                 }
 
-                if (q)
+                if (viaFtp)
                 {
-                    foreach (var oldfileCon in Directory.EnumerateFiles(controlFilePath))
+                    foreach (var oldFile in Directory.EnumerateFiles(controlFilePath))
                     {
-                        File.Delete(oldfileCon);
+                        File.Delete(oldFile);
                     }
                 }
 
-                if (q)
+                if (viaFtp)
                 {
                     var profile = Util.SQLiteUtils.GetInstance().Table<FtpProfile>().Single(x => x.Id == selectedRule.ControlFileDestinationProfile.Value);
                     _UsedTempPathsForRules.Add(controlFilePath, profile);
                 }
             }
 
-            q = selectedRule.ReportFileDestinationProfile != null;
+            viaFtp = selectedRule.ReportFileDestinationProfile != null;
             // Report output follows the same FTP staging rule as downloads and control files.
-            var reportFilePath = q ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ReportFilePath;
+            var reportFilePath = viaFtp ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) : selectedRule.ReportFilePath;
 
             var reportsType = new List<ReportTypeExport>();
 
@@ -1238,11 +1238,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.CreatingFolderForReport + ": " + reportFilePath);
 
-                    if (q)
+                    if (viaFtp)
                     {
-                        foreach (var oldfileCon in Directory.EnumerateFiles(reportFilePath))
+                        foreach (var oldFile in Directory.EnumerateFiles(reportFilePath))
                         {
-                            File.Delete(oldfileCon);
+                            File.Delete(oldFile);
                         }
                         var profile = Util.SQLiteUtils.GetInstance().Table<FtpProfile>().Single(x => x.Id == selectedRule.ReportFileDestinationProfile.Value);
                         _UsedTempPathsForRules.Add(reportFilePath, profile);
@@ -1282,7 +1282,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
             // The subfolders nest in the order user, order, item. For example,
             // "<dest>\buyer_login\1234\1234-2".
-            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForUser) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForUser) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 string loginFolder = order.OrderedBy.Login;
                 // If there is no login, the buyer's email is used as the folder name.
@@ -1307,7 +1307,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                 }
             }
 
-            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForOrder) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForOrder) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 downloadPath = Path.Combine(downloadPath, order.OrderNumber.ToString());
                 if (!Directory.Exists(downloadPath))
@@ -1324,7 +1324,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     }
                 }
             }
-            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForItem) && selectedRule.DownloadFile && (item.Files.HasFiles) && CreateFolderDownloadFile(selectedRule.AttributesArray))
+            if (selectedRule.AttributesArray.Contains(RuleAttribute.CreateFolderForItem) && selectedRule.DownloadFile && (item.Files.HasFiles) && HasDownloadAttribute(selectedRule.AttributesArray))
             {
                 downloadPath = Path.Combine(downloadPath, string.Format("{0}-{1}", order.OrderNumber, item.Seq));
                 if (!Directory.Exists(downloadPath))
@@ -1347,11 +1347,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             {
                 // Any failed download or report sets this flag, which blocks the status change at
                 // the end.
-                var hasDownloadGeneratedError = false;
-                var hasError = false;
+                var hasDownloadError = false;
+                var hadWebException = false;
 
 
-                #region Production Production
+                #region Production files
                 if (selectedRule.AttributesArray.Contains(RuleAttribute.DownloadGeneratedFiles))
                 {
                     if (item.Files != null && item.Files.ProductionFiles != null && item.Files.ProductionFiles.Count() > 0)
@@ -1393,7 +1393,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         // Zip files never get the EXT suffix, so the ".zip" check
                                         // below still matches them.
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1412,7 +1412,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1429,8 +1429,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessGeneratedFile(ppFile, localFileNameArray, remoteFileNameArray);
 
                                     }
@@ -1438,13 +1437,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
                                     // Only an exception of exactly type WebException counts here;
                                     // subclasses do not.
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1494,7 +1493,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1506,7 +1505,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1523,8 +1522,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessProductAsset(asset, localFileNameArray, remoteFileNameArray);
 
                                     }
@@ -1532,11 +1530,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1583,7 +1581,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1596,7 +1594,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1613,8 +1611,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessUploadedFile(uploaded, localFileNameArray, remoteFileNameArray);
 
                                     }
@@ -1622,11 +1619,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1672,7 +1669,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1684,7 +1681,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1702,8 +1699,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         // were downloaded.
                                         if (control != null)
                                         {
-                                            var logMessage = "";
-                                            RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                            RaiseEvent("", Resources.ProcessingControlFileForItem + " " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                             control.ProcessGeneratedFile(ppFile, localFileNameArray, remoteFileNameArray);
 
                                         }
@@ -1713,10 +1709,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    hasDownloadGeneratedError = true;
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    hasDownloadError = true;
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
 
@@ -1758,7 +1754,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                         File.Delete(localFileName);
 
                                         if (!(Path.GetExtension(localFileName).ToLower().Equals(".zip")))
-                                            File.Move(tempFile, localFileName + (renameUploadedFiles ? EXT : ""));
+                                            File.Move(tempFile, localFileName + (renameDownloadedFiles ? EXT : ""));
                                         else
                                             File.Move(tempFile, localFileName);
 
@@ -1770,7 +1766,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                                                                       newLocalFileName));
                                             localFileNameArray = DecompressZip(localFileName, unzippedFolder);
 
-                                            if (renameUploadedFiles)
+                                            if (renameDownloadedFiles)
                                             {
                                                 var newLocalFileNameArray = new List<string>();
                                                 foreach (var localFile in localFileNameArray)
@@ -1787,19 +1783,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
 
                                     if (control != null)
                                     {
-                                        var logMessage = "";
-                                        RaiseEvent(logMessage, Resources.ProcessingControlFileForItem + " (eDoc) " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
+                                        RaiseEvent("", Resources.ProcessingControlFileForItem + " (eDoc) " + order.OrderNumber + "-" + item.Seq + ", '" + newLocalFileName);
                                         control.ProcessEDocProofFile(ppFile, localFileNameArray, remoteFileNameArray);
                                     }
                                 }
                                 catch (Exception ex)
                                 {
                                     Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                                    hasDownloadGeneratedError = true;
+                                    hasDownloadError = true;
                                     RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.Error + ": " + ex.Message);
-                                    if (typeof(WebException).Equals(ex.GetType()) && !hasError)
+                                    if (typeof(WebException).Equals(ex.GetType()) && !hadWebException)
                                     {
-                                        hasError = true;
+                                        hadWebException = true;
                                     }
                                 }
                             }
@@ -1850,7 +1845,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     catch (Exception ex)
                     {
                         Util.SQLiteUtils.GetInstance().Insert(new Error(ex));
-                        hasDownloadGeneratedError = true;
+                        hasDownloadError = true;
                         RaiseEvent(string.Format(Resources.MessageProcessingItem, _currentItem, _totalItems), Resources.ErrorGettingReport + ": " + ex.Message);
                     }
                 }
@@ -1866,7 +1861,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                     if ((selectedRule.ChangeStatusOnlyIfItemHasFile && item.Files.HasFiles) || (!selectedRule.ChangeStatusOnlyIfItemHasFile))
 
                     {
-                        if (!hasDownloadGeneratedError)
+                        if (!hasDownloadError)
                         {
 
                             WorkflowStage stage = null;
@@ -1877,7 +1872,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
                                 // through the API from the rule's meaning.
                                 if (!string.IsNullOrEmpty(selectedRule.CustomWorkFlowId))
                                 {
-                                    stage = ApplicationContext.CustomWorkflowStage.FirstOrDefault(T => T.WorkflowStageId == Guid.Parse(selectedRule.CustomWorkFlowId));
+                                    stage = ApplicationContext.CustomWorkflowStage.FirstOrDefault(x => x.WorkflowStageId == Guid.Parse(selectedRule.CustomWorkFlowId));
                                 }
                                 else
                                 {
@@ -1934,7 +1929,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Core
             return name;
         }
 
-        private static bool CreateFolderDownloadFile(RuleAttribute[] attributes)
+        private static bool HasDownloadAttribute(RuleAttribute[] attributes)
         {
             // Only the three download attributes count. DownloadProductionProof on its own does
             // not make a download folder.
