@@ -175,37 +175,37 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         {
             if (Assets != null)
             {
-                Assets = Assets.Select(T => T.Split('?')[0]).ToArray();
+                Assets = Assets.Select(url => url.Split('?')[0]).ToArray();
             }
 
             if (AssetsLocal != null)
             {
-                AssetsLocal = AssetsLocal.Select(T => T.Split('?')[0]).ToArray();
+                AssetsLocal = AssetsLocal.Select(url => url.Split('?')[0]).ToArray();
             }
 
             if (ProductionFiles != null)
             {
-                ProductionFiles = ProductionFiles.Select(T => T.Split('?')[0]).ToArray();
+                ProductionFiles = ProductionFiles.Select(url => url.Split('?')[0]).ToArray();
             }
             if (ProductionPreviews != null)
             {
-                ProductionPreviews = ProductionPreviews.Select(T => T.Split('?')[0]).ToArray();
+                ProductionPreviews = ProductionPreviews.Select(url => url.Split('?')[0]).ToArray();
             }
             if (ProductionProofs != null)
             {
-                ProductionProofs = ProductionProofs.Select(T => T.Split('?')[0]).ToArray();
+                ProductionProofs = ProductionProofs.Select(url => url.Split('?')[0]).ToArray();
             }
             if (Uploads != null)
             {
-                Uploads = Uploads.Select(T => T.Split('?')[0]).ToArray();
+                Uploads = Uploads.Select(url => url.Split('?')[0]).ToArray();
             }
             if (Other != null)
             {
-                Other = Other.Select(T => T.Split('?')[0]).ToArray();
+                Other = Other.Select(url => url.Split('?')[0]).ToArray();
             }
             if (UploadPreviews != null)
             {
-                UploadPreviews = UploadPreviews.Select(T => T.Split('?')[0]).ToArray();
+                UploadPreviews = UploadPreviews.Select(url => url.Split('?')[0]).ToArray();
             }
         }
 
@@ -217,18 +217,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         {
             get
             {
-                var tmp = new List<string>();
-                tmp.AddRange(Assets);
-                tmp.AddRange(AssetsExternal);
-                tmp.AddRange(AssetsLocal);
-                tmp.AddRange(ProductionFiles);
-                tmp.AddRange(ProductionPreviews);
-                tmp.AddRange(ProductionProofs);
-                tmp.AddRange(Uploads);
-                tmp.AddRange(Other);
-                tmp.AddRange(UploadPreviews);
+                var files = new List<string>();
+                files.AddRange(Assets);
+                files.AddRange(AssetsExternal);
+                files.AddRange(AssetsLocal);
+                files.AddRange(ProductionFiles);
+                files.AddRange(ProductionPreviews);
+                files.AddRange(ProductionProofs);
+                files.AddRange(Uploads);
+                files.AddRange(Other);
+                files.AddRange(UploadPreviews);
 
-                return tmp.ToArray();
+                return files.ToArray();
             }
         }
 
