@@ -259,28 +259,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         /// </summary>
         public string ToXml()
         {
-            var d = new System.IO.StringWriter();
-
             var settings = new System.Xml.XmlWriterSettings() { Indent = true, IndentChars = "\t", NewLineChars = "\r\n", NewLineHandling = System.Xml.NewLineHandling.Replace };
-            byte[] barray = null;
-            var e = new System.Text.UTF8Encoding(false);
+            byte[] bytes = null;
+            var encoding = new System.Text.UTF8Encoding(false);
             using (var ms = new System.IO.MemoryStream())
             {
-                var w = System.Xml.XmlWriter.Create(new System.IO.StreamWriter(ms, e), settings);
+                var writer = System.Xml.XmlWriter.Create(new System.IO.StreamWriter(ms, encoding), settings);
 
                 var serializer = new XmlSerializer(typeof(MinoltaFluxControlFile));
-                serializer.Serialize(w, this);
+                serializer.Serialize(writer, this);
 
 
                 // Copies the buffer before the writer is flushed or disposed, so output still
                 // buffered in the writer may be missing from the bytes.
-                barray = new byte[ms.Length];
+                bytes = new byte[ms.Length];
                 ms.Position = 0;
-                ms.Read(barray, 0, barray.Length);
+                ms.Read(bytes, 0, bytes.Length);
             }
-            d.Write(e.GetString(barray));
-
-            return d.ToString();
+            return encoding.GetString(bytes);
         }
     }
 
