@@ -315,10 +315,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
                 // current culture, so the ID can differ between machines.
                 using (var md5 = System.Security.Cryptography.MD5.Create())
                 {
-                    var id = string.Join(string.Empty, 
+                    return string.Join(string.Empty, 
                         md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(txt))
                             .Select(x => x.ToString("X2")));
-                    return id;
                 }
             }
         }
