@@ -44,20 +44,20 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         public string Timezone { get; set; }
 
         /// <summary>
-        /// Despite the parameter name, the input is read as UTC. Unknown or malformed zone ids, and
+        /// The input is read as UTC. Unknown or malformed zone ids, and
         /// values that cannot be converted, fall back to the input unchanged.
         /// </summary>
-        public static DateTime ToLocalDate(DateTime localDate, string timeZone)
+        public static DateTime ToLocalDate(DateTime utcDate, string timeZone)
         {
             try
             {
-                TimeZoneInfo time = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
+                TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
                 // Kind is reset to Unspecified because ConvertTimeFromUtc throws on a Local value.
-                return TimeZoneInfo.ConvertTimeFromUtc( DateTime.SpecifyKind(localDate, DateTimeKind.Unspecified), time);
+                return TimeZoneInfo.ConvertTimeFromUtc( DateTime.SpecifyKind(utcDate, DateTimeKind.Unspecified), zone);
             }
             catch
             {
-                return localDate;
+                return utcDate;
             }
         }
     }
