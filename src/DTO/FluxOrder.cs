@@ -175,37 +175,37 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         {
             if (Assets != null)
             {
-                Assets = Assets.Select(T => T.Split('?')[0]).ToArray();
+                Assets = Assets.Select(url => url.Split('?')[0]).ToArray();
             }
 
             if (AssetsLocal != null)
             {
-                AssetsLocal = AssetsLocal.Select(T => T.Split('?')[0]).ToArray();
+                AssetsLocal = AssetsLocal.Select(url => url.Split('?')[0]).ToArray();
             }
 
             if (ProductionFiles != null)
             {
-                ProductionFiles = ProductionFiles.Select(T => T.Split('?')[0]).ToArray();
+                ProductionFiles = ProductionFiles.Select(url => url.Split('?')[0]).ToArray();
             }
             if (ProductionPreviews != null)
             {
-                ProductionPreviews = ProductionPreviews.Select(T => T.Split('?')[0]).ToArray();
+                ProductionPreviews = ProductionPreviews.Select(url => url.Split('?')[0]).ToArray();
             }
             if (ProductionProofs != null)
             {
-                ProductionProofs = ProductionProofs.Select(T => T.Split('?')[0]).ToArray();
+                ProductionProofs = ProductionProofs.Select(url => url.Split('?')[0]).ToArray();
             }
             if (Uploads != null)
             {
-                Uploads = Uploads.Select(T => T.Split('?')[0]).ToArray();
+                Uploads = Uploads.Select(url => url.Split('?')[0]).ToArray();
             }
             if (Other != null)
             {
-                Other = Other.Select(T => T.Split('?')[0]).ToArray();
+                Other = Other.Select(url => url.Split('?')[0]).ToArray();
             }
             if (UploadPreviews != null)
             {
-                UploadPreviews = UploadPreviews.Select(T => T.Split('?')[0]).ToArray();
+                UploadPreviews = UploadPreviews.Select(url => url.Split('?')[0]).ToArray();
             }
         }
 
@@ -217,18 +217,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         {
             get
             {
-                var tmp = new List<string>();
-                tmp.AddRange(Assets);
-                tmp.AddRange(AssetsExternal);
-                tmp.AddRange(AssetsLocal);
-                tmp.AddRange(ProductionFiles);
-                tmp.AddRange(ProductionPreviews);
-                tmp.AddRange(ProductionProofs);
-                tmp.AddRange(Uploads);
-                tmp.AddRange(Other);
-                tmp.AddRange(UploadPreviews);
+                var files = new List<string>();
+                files.AddRange(Assets);
+                files.AddRange(AssetsExternal);
+                files.AddRange(AssetsLocal);
+                files.AddRange(ProductionFiles);
+                files.AddRange(ProductionPreviews);
+                files.AddRange(ProductionProofs);
+                files.AddRange(Uploads);
+                files.AddRange(Other);
+                files.AddRange(UploadPreviews);
 
-                return tmp.ToArray();
+                return files.ToArray();
             }
         }
 
@@ -259,28 +259,24 @@ namespace Ellalix.Cyrorel.Tools.AWI.DTO
         /// </summary>
         public string ToXml()
         {
-            var d = new System.IO.StringWriter();
-
             var settings = new System.Xml.XmlWriterSettings() { Indent = true, IndentChars = "\t", NewLineChars = "\r\n", NewLineHandling = System.Xml.NewLineHandling.Replace };
-            byte[] barray = null;
-            var e = new System.Text.UTF8Encoding(false);
+            byte[] bytes = null;
+            var encoding = new System.Text.UTF8Encoding(false);
             using (var ms = new System.IO.MemoryStream())
             {
-                var w = System.Xml.XmlWriter.Create(new System.IO.StreamWriter(ms, e), settings);
+                var writer = System.Xml.XmlWriter.Create(new System.IO.StreamWriter(ms, encoding), settings);
 
                 var serializer = new XmlSerializer(typeof(MinoltaFluxControlFile));
-                serializer.Serialize(w, this);
+                serializer.Serialize(writer, this);
 
 
                 // Copies the buffer before the writer is flushed or disposed, so output still
                 // buffered in the writer may be missing from the bytes.
-                barray = new byte[ms.Length];
+                bytes = new byte[ms.Length];
                 ms.Position = 0;
-                ms.Read(barray, 0, barray.Length);
+                ms.Read(bytes, 0, bytes.Length);
             }
-            d.Write(e.GetString(barray));
-
-            return d.ToString();
+            return encoding.GetString(bytes);
         }
     }
 
