@@ -39,7 +39,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.IntegrationFiles
 
         public void GenerateFileForOrder(OrderInfo order, Site siteinfo, ProductData product, string destinationPath)
         {
-            var sitInfo = CyrorelRestAPI.GetSiteInfo(order.SiteID);
+            var orderSite = CyrorelRestAPI.GetSiteInfo(order.SiteID);
             var xml = new XmlDocument();
 
             var jobElm = xml.AddElement("estimate", null, xml);
@@ -55,7 +55,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.IntegrationFiles
                 jobPromDate = order.RequestShipDate.HasValue ? order.RequestShipDate : order.OrderDate;
             }
 
-            xml.AddElement("customer", sitInfo.SiteName, jobElm);
+            xml.AddElement("customer", orderSite.SiteName, jobElm);
             xml.AddElement("description", null, jobElm);
             xml.AddElement("billPartsTogether", "1", jobElm);
             xml.AddElement("dateSetup", order.OrderDate.ToString("yyyy-MM-dd"), jobElm);
@@ -140,8 +140,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.IntegrationFiles
 
             // The document is first serialized without formatting, then read back and written
             // again below, so the saved file is indented.
-            var stringWriter = new StringBuilder();
-            xml.Save(XmlWriter.Create(stringWriter));
+            var unindented = new StringBuilder();
+            xml.Save(XmlWriter.Create(unindented));
 
             var xmlWriterSettings = new XmlWriterSettings
             {
@@ -150,13 +150,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.IntegrationFiles
             };
 
             var sb = new StringBuilder();
-            var tr = XmlWriter.Create(sb, xmlWriterSettings);
-            using (var reader = new StringReader(stringWriter.ToString()))
+            var writer = XmlWriter.Create(sb, xmlWriterSettings);
+            using (var reader = new StringReader(unindented.ToString()))
             {
-                tr.WriteNode(XmlReader.Create(reader), true);
+                writer.WriteNode(XmlReader.Create(reader), true);
             }
 
-            tr.Close();
+            writer.Close();
 
             // The text declares utf-16 (it was written to a StringBuilder), so it is saved as UTF-16.
             File.WriteAllText(destinationPath, sb.ToString(), Encoding.Unicode);

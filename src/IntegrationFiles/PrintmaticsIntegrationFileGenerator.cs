@@ -131,16 +131,16 @@ namespace Ellalix.Cyrorel.Tools.AWI.IntegrationFiles
                 {
                     using (StreamWriter sw = new StreamWriter(memoryStream, Encoding.UTF8))
                     {
-                        var t = XmlWriter.Create(sw, settings);
+                        var xmlWriter = XmlWriter.Create(sw, settings);
                         using (var reader = new StringReader(xml.InnerXml))
                         {
-                            t.WriteNode(XmlReader.Create(reader), true);
+                            xmlWriter.WriteNode(XmlReader.Create(reader), true);
                         }
 
                         // The writer is closed before the stream is read so that all buffered
                         // output reaches memoryStream. The read copies the whole stream, including
                         // any UTF-8 preamble.
-                        t.Close();
+                        xmlWriter.Close();
                         xmlBytes = new byte[memoryStream.Length];
                         memoryStream.Position = 0;
                         memoryStream.Read(xmlBytes, 0, xmlBytes.Length);
