@@ -29,8 +29,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
 
             // The upload completes only when the response is read, and a server failure throws
             // WebException here. Closing the response releases the connection.
-            object tmp = (FtpWebResponse)request.GetResponse();
-            ((FtpWebResponse) tmp).Close();
+            var response = (FtpWebResponse)request.GetResponse();
+            response.Close();
         }
 
         public static bool DirectoryExists(FtpProfile profile, string directory)

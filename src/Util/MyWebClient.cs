@@ -7,11 +7,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
     {
         protected override WebRequest GetWebRequest(Uri uri)
         {
-            var w = base.GetWebRequest(uri);
+            var request = base.GetWebRequest(uri);
             // A shared connection group pools these requests apart from other traffic on the same
             // ServicePoint.
-            w.ConnectionGroupName = "DOWNLOADGROUP";
-            return w;
+            request.ConnectionGroupName = "DOWNLOADGROUP";
+            return request;
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util {
         public static void TestRequest() {
             try {
                 var webRequest = WebRequest.Create("http://www.google.com");
-                using (var rstream = webRequest.GetResponse()) { }
+                using (var response = webRequest.GetResponse()) { }
             }
             catch (Exception ex) {
 
