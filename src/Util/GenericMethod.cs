@@ -69,12 +69,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
         }
 
         /// <summary>
-        /// clazz must be the namespace-qualified type name. GetType returns null for an unknown
+        /// typeName must be the namespace-qualified type name. GetType returns null for an unknown
         /// name, and CreateInstance then throws.
         /// </summary>
-        public static T GetInstance<T>(string assemblyPath, string clazz)
+        public static T GetInstance<T>(string assemblyPath, string typeName)
         {
-            return (T)Activator.CreateInstance(Assembly.LoadFile(assemblyPath).GetType(clazz));
+            return (T)Activator.CreateInstance(Assembly.LoadFile(assemblyPath).GetType(typeName));
         }
     }
 }

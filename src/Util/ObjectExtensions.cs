@@ -12,15 +12,15 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
     public static class ObjectExtensions
     {
         /// <summary>
-        /// Builds p =&gt; p.SortField and calls Queryable.OrderBy or OrderByDescending. SortField
+        /// Builds p =&gt; p.sortField and calls Queryable.OrderBy or OrderByDescending. sortField
         /// must name a public property of T, or Expression.Property throws.
         /// </summary>
-        public static IQueryable<T> OrderByField<T>(this IQueryable<T> q, string SortField, bool Ascending)
+        public static IQueryable<T> OrderByField<T>(this IQueryable<T> q, string sortField, bool ascending)
         {
             var param = Expression.Parameter(typeof(T), "p");
-            var prop = Expression.Property(param, SortField);
+            var prop = Expression.Property(param, sortField);
             var exp = Expression.Lambda(prop, param);
-            var method = Ascending ? "OrderBy" : "OrderByDescending";
+            var method = ascending ? "OrderBy" : "OrderByDescending";
             // The generic sort method needs both the element type and the key type. Passing the
             // property's own type keeps value-type keys unboxed.
             var types = new Type[] { q.ElementType, exp.Body.Type };
@@ -39,8 +39,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
         private static object GetNestedPropertyValue(this object obj, string nestedProperty, int index)
         {
             var propertiesArr = nestedProperty.Split('.');
-            var propertyNaame = propertiesArr[index];
-            var propInfo = obj.GetType().GetProperty(propertyNaame);
+            var propertyName = propertiesArr[index];
+            var propInfo = obj.GetType().GetProperty(propertyName);
             if (propInfo != null)
             {
                 var propValue = propInfo.GetValue(obj, null);
