@@ -33,12 +33,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
                 // The logger is created on first use, so this works before any other setup has
                 // run.
                 if (Logger == null) Logger = LogManager.GetCurrentClassLogger();
-                var m_Target = LogManager.Configuration.FindTargetByName("mainfile") as FileTarget;
+                var target = LogManager.Configuration.FindTargetByName("mainfile") as FileTarget;
                 // The file name uses a non-padded date, so a file is named like
                 // errors_2024-3-7.txt. The target is looked up again each call, so the file
                 // switches at the first message after midnight.
                 var filename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "AutomatedWorkflowIntegrator/Logs", string.Format("errors_{0}-{1}-{2}.txt", DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day));
-                m_Target.FileName = filename;
+                target.FileName = filename;
 
             }
             catch (Exception ex)
@@ -79,9 +79,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
             try
             {
                 if (Logger == null) Logger = LogManager.GetCurrentClassLogger();
-                var m_Target = LogManager.Configuration.FindTargetByName("consoleLog") as FileTarget;
+                var target = LogManager.Configuration.FindTargetByName("consoleLog") as FileTarget;
                 var filename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "AutomatedWorkflowIntegrator/Logs", string.Format("ConsoleLog_{0}-{1}-{2}.txt", DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day));
-                m_Target.FileName = filename;
+                target.FileName = filename;
 
                 Logger.Log(NLog.LogLevel.Info, message);
 
@@ -113,7 +113,6 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
         public static string GetServerUrl(string serverLocation)
         {
             var configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            var settings = new Dictionary<string, string>();
             var customSection = (AppSettingsSection)configFile.GetSection("appSettings");
             try
             {
@@ -176,8 +175,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
                     SQLiteUtils.GetInstance().DropTable<Error>();
                     SQLiteUtils.GetInstance().CreateTable<Error>();
 
-                    var ids = SQLiteUtils.GetInstance().Table<ProcessedItem>().ToList().Where(X => X.OrderId == null);
-                    foreach (var processedItem in ids)
+                    var itemsWithoutOrderId = SQLiteUtils.GetInstance().Table<ProcessedItem>().ToList().Where(x => x.OrderId == null);
+                    foreach (var processedItem in itemsWithoutOrderId)
                     {
                         SQLiteUtils.GetInstance().Delete(processedItem);
                     }
@@ -198,12 +197,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
             var itemsWithoutDownloadPath = SQLiteUtils.GetInstance().Table<ProcessedItem>().Where(i => i.SubscriberID == MyApplicationContext.CurrentCustomerInfo.SubscriberID && (i.DownloadedToPath == null || i.DownloadedToPath == "")).ToArray();
             if (itemsWithoutDownloadPath != null && itemsWithoutDownloadPath.Count() > 0)
             {
-                foreach (var P in itemsWithoutDownloadPath)
+                foreach (var item in itemsWithoutDownloadPath)
                 {
-                    P.DownloadedToPath = "/";
+                    item.DownloadedToPath = "/";
                     try
                     {
-                        SQLiteUtils.GetInstance().Update(P);
+                        SQLiteUtils.GetInstance().Update(item);
                     }
                     catch { }
                 }
@@ -218,7 +217,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
                     // Only runs once the table holds more than 30000 items, and then removes every
                     // item dated four months back or older. With fewer rows, old items are kept
                     // however old they are.
-                    SQLiteUtils.GetInstance().Table<ProcessedItem>().Delete(T => T.Date <= minDate);
+                    SQLiteUtils.GetInstance().Table<ProcessedItem>().Delete(x => x.Date <= minDate);
                 }
 
                 // The SignalR cache table is cleared on every call.
