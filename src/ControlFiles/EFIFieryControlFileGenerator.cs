@@ -24,7 +24,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// all three Process calls, so three generated files and then two uploaded files get runs 1
         /// to 5 in call order.
         /// </summary>
-        private int numFiles = 1;
+        private int runNumber = 1;
         public ResourceNodeBuilder Runlist { get; private set; }
 
         public FluentJdf.LinqToJdf.Ticket JDFTicket { get; }
@@ -38,7 +38,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         public EFIFieryControlFileGenerator(OrderInfo order, OrderInfoItem item, ProductData product, string controlFilePath)
         {
             this.Order = order;
-            this.OrderItem = item as OrderInfoItem;
+            this.OrderItem = item;
             _product = product;
 
             // Line breaks, tabs, quotes, colons and pipes are removed from the item name before it
@@ -60,8 +60,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var invalidSymbols = new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars());
             for (int i = 0; i < invalidSymbols.Length; i++)
             {
-                char c = invalidSymbols[i];
-                name = name.Replace(c.ToString(), "");
+                char invalidSymbol = invalidSymbols[i];
+                name = name.Replace(invalidSymbol.ToString(), "");
             }
             return name;
         }
@@ -95,7 +95,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     this.Runlist
                         .AddNode(Element.RunList)
                         .With()
-                        .Attribute("Run", numFiles.ToString())
+                        .Attribute("Run", runNumber.ToString())
                         .AddNode(Element.LayoutElement)
                         .With()
                         .Attribute("Class", "Parameter")
@@ -105,7 +105,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .Attribute("MimeType", "application/pdf")
                         .Attribute("URL", gfile ?? "");
 
-                    numFiles ++;
+                    runNumber ++;
                 }
             }
         }
@@ -120,7 +120,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     this.Runlist
                         .AddNode(Element.RunList)
                         .With()
-                        .Attribute("Run", numFiles.ToString())
+                        .Attribute("Run", runNumber.ToString())
                         .AddNode(Element.LayoutElement)
                         .With()
                         .Attribute("Class", "Parameter")
@@ -130,7 +130,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .Attribute("MimeType", "application/pdf")
                         .Attribute("URL", gfile ?? "");
 
-                    numFiles ++;
+                    runNumber ++;
                 }
             }
         }
@@ -145,7 +145,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     this.Runlist
                        .AddNode(Element.RunList)
                        .With()
-                       .Attribute("Run", numFiles.ToString())
+                       .Attribute("Run", runNumber.ToString())
                        .AddNode(Element.LayoutElement)
                        .With()
                        .Attribute("Class", "Parameter")
@@ -155,7 +155,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                        .Attribute("MimeType", "application/pdf")
                        .Attribute("URL", gfile ?? "");
 
-                    numFiles ++;
+                    runNumber ++;
                 }
             }
         }
@@ -194,7 +194,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             if (this.OrderItem.PricingParameters?.Attributes != null)
             {
                 if (this.OrderItem.PricingParameters?.Attributes?.Count > 0)
-                    value = Convert.ToString(((IEnumerable<DTO.PricingParameters.PricingParameterOption<string, string>>)this.OrderItem.PricingParameters.Attributes)
+                    value = Convert.ToString(this.OrderItem.PricingParameters.Attributes
                         .Where(x => x.Key != null && x.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase))
                         .Select(x => x.Value).FirstOrDefault());
             }
@@ -202,7 +202,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // An empty pricing value counts as missing, so a blank option on the order never hides
             // a value set on the product.
             if (string.IsNullOrEmpty(value))
-                value = ((IEnumerable<ProductAttributeItem>)_product.Attributes)
+                value = _product.Attributes
                     .Where(x => x.AttributeName.Equals(key, StringComparison.InvariantCultureIgnoreCase))
                     .Select(x => x.AttributeValue)
                     .FirstOrDefault();
@@ -216,7 +216,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// </summary>
         private Ticket CreateJdfTicket()
         {
-            XNamespace EfiNs = EFINamespace;
+            XNamespace efiNs = EFINamespace;
 
             try
             {
@@ -406,7 +406,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             var mediaUnit = GetItemAttributeValue("jdf_media_mediaunit", "");
             var mediaOpacity = GetItemAttributeValue("jdf_media_opacity", "");
-            var mediaWheight = GetItemAttributeValue("jdf_media_wheight", "");
+            var mediaWeight = GetItemAttributeValue("jdf_media_wheight", "");
             var mediaLocation = GetItemAttributeValue("jdf_media_location", "");
             var mediaProductId = GetItemAttributeValue("jdf_media_productid", "");
             var mediaDescriptiveName = GetItemAttributeValue("jdf_media_descriptivename", "");
@@ -431,17 +431,17 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 if (!string.IsNullOrEmpty(mediaTypeDetails))
                     mediaBuilder.With().Attribute("MediaTypeDetails", mediaTypeDetails);
                 if (!string.IsNullOrEmpty(mediaFeedDirection))
-                    mediaBuilder.With().Attribute(EfiNs + "FeedDirection", mediaFeedDirection);
+                    mediaBuilder.With().Attribute(efiNs + "FeedDirection", mediaFeedDirection);
                 if (!string.IsNullOrEmpty(mediaEngineMID))
-                    mediaBuilder.With().Attribute(EfiNs + "EngineMID", mediaEngineMID);
+                    mediaBuilder.With().Attribute(efiNs + "EngineMID", mediaEngineMID);
                 if (!string.IsNullOrEmpty(mediaFrontCoating))
                     mediaBuilder.With().Attribute("FrontCoatings", mediaFrontCoating);
                 if (!string.IsNullOrEmpty(mediaUnit))
                     mediaBuilder.With().Attribute("MediaUnit", mediaUnit);
                 if (!string.IsNullOrEmpty(mediaOpacity))
                     mediaBuilder.With().Attribute("Opacity", mediaOpacity);
-                if (!string.IsNullOrEmpty(mediaWheight))
-                    mediaBuilder.With().Attribute("Weight", mediaWheight);
+                if (!string.IsNullOrEmpty(mediaWeight))
+                    mediaBuilder.With().Attribute("Weight", mediaWeight);
                 if (!string.IsNullOrEmpty(mediaProductId))
                     mediaBuilder.With().Attribute("ProductID", mediaProductId);
                 if (!string.IsNullOrEmpty(mediaLocation))
@@ -489,8 +489,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // FoldingParams is added only when a fold catalog value is set.
             if (!string.IsNullOrEmpty(foldCatalog))
             {
-                var folddingPrepParamsBuilder = _jdfResourceBuilder.WithInput().FoldingParams();
-                folddingPrepParamsBuilder
+                var foldingParamsBuilder = _jdfResourceBuilder.WithInput().FoldingParams();
+                foldingParamsBuilder
                      .With()
                      .Attribute("Class", "Parameter")
                      .Attribute("FoldCatalog", foldCatalog)

@@ -24,7 +24,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// <summary>
         /// Run numbers start at 1 and are shared by all three file callbacks in this instance.
         /// </summary>
-        private int numFiles = 1;
+        private int runNumber = 1;
 
         public EFIFieryJMFControlFileGenerator(OrderInfo order, OrderInfoItem item, ProductData product, string controlFilePath, string serverURL)
             : base(order, item, product, controlFilePath)
@@ -40,13 +40,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 {
                     // Unlike the Canon generator, the LayoutElement is nested inside each RunList
                     // entry and not referenced by ID.
-                    Runlist.AddNode(Element.RunList).With().Attribute("Run", numFiles.ToString()).AddNode(Element.LayoutElement).With()
+                    Runlist.AddNode(Element.RunList).With().Attribute("Run", runNumber.ToString()).AddNode(Element.LayoutElement).With()
                         .Attribute("Class", "Parameter")
                         .Attribute("Status", "Available")                   
                         .AddNode(Element.FileSpec).With()
                         .Attribute("MimeType", "application/pdf")
                         .Attribute("URL", sourceFile ?? "");
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
@@ -57,13 +57,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             {
                 foreach (string sourceFile in sourceFiles)
                 {
-                    Runlist.AddNode(Element.RunList).With().Attribute("Run", numFiles.ToString()).AddNode(Element.LayoutElement).With()
+                    Runlist.AddNode(Element.RunList).With().Attribute("Run", runNumber.ToString()).AddNode(Element.LayoutElement).With()
                         .Attribute("Class", "Parameter")
                         .Attribute("Status", "Available")
                         .AddNode(Element.FileSpec).With()
                         .Attribute("MimeType", "application/pdf")
                         .Attribute("URL", sourceFile ?? "");
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
@@ -74,13 +74,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             {
                 foreach (string sourceFile in sourceFiles)
                 {
-                    Runlist.AddNode(Element.RunList).With().Attribute("Run", numFiles.ToString()).AddNode(Element.LayoutElement).With()
+                    Runlist.AddNode(Element.RunList).With().Attribute("Run", runNumber.ToString()).AddNode(Element.LayoutElement).With()
                         .Attribute("Class", "Parameter")
                         .Attribute("Status", "Available")
                         .AddNode(Element.FileSpec).With()
                         .Attribute("MimeType", "application/pdf")
                         .Attribute("URL", sourceFile ?? "");
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
