@@ -116,7 +116,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// Run counter shared by all three Process... methods, so RunList entries are numbered 1,
         /// 2, 3… across every file added to this ticket.
         /// </summary>
-        int numFiles = 1;
+        int runNumber = 1;
 
         /// <summary>
         /// Processes the generated file.
@@ -132,7 +132,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             if (generatedFileNames.Length > 0)
             {
 
-                foreach (var item in sourceFiles)
+                foreach (var sourceFile in sourceFiles)
                 {
                     var inputNode = _jdfResourceBuilder.WithInput().LayoutElement();
                     inputNode.With()
@@ -141,18 +141,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     .AddNode(FluentJdf.LinqToJdf.Element.FileSpec)
                     .With()
                     .Attribute("MimeType", "application/pdf")
-                    .Attribute("URL", item ?? "");
+                    .Attribute("URL", sourceFile ?? "");
 
                     // The rRef is read from the element just created, so it must run after the
                     // LayoutElement is added.
                     _runlist.AddNode(FluentJdf.LinqToJdf.Element.RunList)
                         .With()
-                        .Attribute("Run", numFiles.ToString())
+                        .Attribute("Run", runNumber.ToString())
                         .AddNode(FluentJdf.LinqToJdf.Element.LayoutElementRef)
                         .With()
                         .Attribute("rRef", inputNode.Element.GetAttributeValueOrEmpty("ID"));
 
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
@@ -170,7 +170,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             if (generatedFileNames.Length > 0)
             {
 
-                foreach (var item in sourceFiles)
+                foreach (var sourceFile in sourceFiles)
                 {
                     var inputNode = _jdfResourceBuilder.WithInput().LayoutElement();
                     inputNode.With()
@@ -179,16 +179,16 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     .AddNode(FluentJdf.LinqToJdf.Element.FileSpec)
                     .With()
                     .Attribute("MimeType", "application/pdf")
-                    .Attribute("URL", item ?? "");
+                    .Attribute("URL", sourceFile ?? "");
 
                     _runlist.AddNode(FluentJdf.LinqToJdf.Element.RunList)
                         .With()
-                        .Attribute("Run", numFiles.ToString())
+                        .Attribute("Run", runNumber.ToString())
                         .AddNode(FluentJdf.LinqToJdf.Element.LayoutElementRef)
                         .With()
                         .Attribute("rRef", inputNode.Element.GetAttributeValueOrEmpty("ID"));
 
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
@@ -205,7 +205,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             {
                 // Same file handling as ProcessGeneratedFile, but this method also writes the
                 // ticket once the files are added.
-                foreach (var item in sourceFiles)
+                foreach (var sourceFile in sourceFiles)
                 {
                     var inputNode = _jdfResourceBuilder.WithInput().LayoutElement();
                     inputNode.With()
@@ -214,16 +214,16 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     .AddNode(FluentJdf.LinqToJdf.Element.FileSpec)
                     .With()
                     .Attribute("MimeType", "application/pdf")
-                    .Attribute("URL", item ?? "");
+                    .Attribute("URL", sourceFile ?? "");
 
                     _runlist.AddNode(FluentJdf.LinqToJdf.Element.RunList)
                         .With()
-                        .Attribute("Run", numFiles.ToString())
+                        .Attribute("Run", runNumber.ToString())
                         .AddNode(FluentJdf.LinqToJdf.Element.LayoutElementRef)
                         .With()
                         .Attribute("rRef", inputNode.Element.GetAttributeValueOrEmpty("ID"));
 
-                    numFiles++;
+                    runNumber++;
                 }
 
                 // The ticket is written here and again in ExecutionFinished. Each write replaces
@@ -339,7 +339,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // Price and Total are rounded to 2 places and formatted with the constructor's
             // culture, so the decimal separator follows that culture.
             _jdfResourceBuilder.AddComment("Price", Math.Round((decimal)_item.Price, 2).ToString(_culture));
-            _jdfResourceBuilder.AddComment("FinalCost", Math.Round((decimal)_item.Total, 2).ToString(_culture));
+            _jdfResourceBuilder.AddComment("FinalCost", Math.Round(_item.Total, 2).ToString(_culture));
             _jdfResourceBuilder.AddComment("IsOrderPaid", _item.IsPaid.ToString());
 
             // "None" is written when no cover is set on the item or the product.
@@ -368,12 +368,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             }
 
             var contacttype = GetItemAttributeValue("jdf_approval_contacttype");
-            var type = GetItemAttributeValue("jdf_approval_channeltype");
+            var channelType = GetItemAttributeValue("jdf_approval_channeltype");
             var locator = GetItemAttributeValue("jdf_approval_locator");
 
             // The approver email comes from the item's first approval; the jdf_approval_locator
             // attribute is used while the item has no approval with an approver.
-            if (!string.IsNullOrEmpty(contacttype) && !string.IsNullOrEmpty(type) && !string.IsNullOrEmpty(locator))
+            if (!string.IsNullOrEmpty(contacttype) && !string.IsNullOrEmpty(channelType) && !string.IsNullOrEmpty(locator))
             {
                 var approval = _item.Approvals?.FirstOrDefault();
                 var approvalNode = _jdfResourceBuilder.WithInput().ApprovalParams();
@@ -393,14 +393,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .Attribute("Locator", approval?.ApproverUser?.Email ?? locator);
             }
 
-            var processcm = GetItemAttributeValue("jdf_processcolormodel", "");
+            var processColorModel = GetItemAttributeValue("jdf_processcolormodel", "");
 
-            if (!string.IsNullOrEmpty(processcm))
+            if (!string.IsNullOrEmpty(processColorModel))
             {
                 _jdfResourceBuilder.WithInput().ColorantControl()
                 .With()
                 .Attribute("Class", "Parameter")
-                .Attribute("ProcessColorModel", processcm)
+                .Attribute("ProcessColorModel", processColorModel)
                 .Attribute("Status", "Available");
             }
 
@@ -559,9 +559,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             // Sets the ordered quantity as Amount on the first ComponentLink. The quantity is
             // truncated to an integer, for example 250.9 becomes "250".
-            var summary = _jdfResourceBuilder.Ticket.SelectJDFDescendant("ComponentLink", true);
+            var componentLink = _jdfResourceBuilder.Ticket.SelectJDFDescendant("ComponentLink", true);
 
-            summary.AddOrReplaceAttribute(new XAttribute("Amount", ((int)_item.Quantity).ToString()));
+            componentLink.AddOrReplaceAttribute(new XAttribute("Amount", ((int)_item.Quantity).ToString()));
 
             return _jdfResourceBuilder.Ticket;
         }
@@ -571,7 +571,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// Escapes XML special characters. Returns "" for null or empty input. The "&amp;"
         /// replacement runs first so that the entities added after it are not escaped twice.
         /// </summary>
-        private static string ScapeString(string message)
+        private static string EscapeString(string message)
         {
             if (!string.IsNullOrEmpty(message))
             {
