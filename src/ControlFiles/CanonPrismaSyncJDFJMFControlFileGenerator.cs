@@ -46,7 +46,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// Run numbers start at 1 and increase across all three file callbacks, so runs stay unique
         /// and in arrival order whichever callback supplied the file.
         /// </summary>
-        private int numFiles = 1;
+        private int runNumber = 1;
 
         public CanonPrismaSyncJDFJMFControlFileGenerator(OrderInfo order, OrderInfoItem item, ProductData product, string controlFilePath, string serverURL)
         {
@@ -57,15 +57,15 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
            
             // Line breaks, tabs, quotes, colons and pipes are stripped from the item name before
             // it becomes part of the ticket file name.
-            var iName = item.ItemName;
-            if (!string.IsNullOrEmpty(iName))
+            var itemName = item.ItemName;
+            if (!string.IsNullOrEmpty(itemName))
             {
-                iName = iName.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\t", string.Empty).Replace("\"", string.Empty).Replace(":", string.Empty).Replace("|","").Trim();
+                itemName = itemName.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\t", string.Empty).Replace("\"", string.Empty).Replace(":", string.Empty).Replace("|","").Trim();
             }
 
             // Example: order 1042, item 3, name "Flyer A5" gives "1042-3-Flyer A5.jdf" under the
             // control file folder.
-            ControlFilePath = Path.Combine(controlFilePath, CleanName(string.Format("{0}-{1}-{2}.jdf", order.OrderNumber, item.Seq, iName)));
+            ControlFilePath = Path.Combine(controlFilePath, CleanName(string.Format("{0}-{1}-{2}.jdf", order.OrderNumber, item.Seq, itemName)));
 
             JMFServer = serverURL;
 
@@ -79,9 +79,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // Covers both the file-name and path character sets, so the result is usable as a bare
             // file name.
             string invalid = new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars());
-            foreach (char c in invalid)
+            foreach (char invalidChar in invalid)
             {
-                name = name.Replace(c.ToString(), "");
+                name = name.Replace(invalidChar.ToString(), "");
             }
             return name;
         }
@@ -111,9 +111,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     var layout = _jdfResourceBuilder.WithInput().LayoutElement();
                     layout.With().Attribute("Class", "Parameter").Attribute("Status", "Available")
                         .AddNode(Element.FileSpec).With().Attribute("MimeType", "application/pdf").Attribute("URL", sourceFile ?? "");
-                    _runlist.AddNode(Element.RunList).With().Attribute("Run", numFiles.ToString()).AddNode(Element.LayoutElementRef).With().Attribute("rRef", layout.Element.GetAttributeValueOrEmpty("ID"));
+                    _runlist.AddNode(Element.RunList).With().Attribute("Run", runNumber.ToString()).AddNode(Element.LayoutElementRef).With().Attribute("rRef", layout.Element.GetAttributeValueOrEmpty("ID"));
 
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
@@ -127,9 +127,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     var layout = _jdfResourceBuilder.WithInput().LayoutElement();
                     layout.With().Attribute("Class", "Parameter").Attribute("Status", "Available")
                         .AddNode(Element.FileSpec).With().Attribute("MimeType", "application/pdf").Attribute("URL", sourceFile ?? "");
-                    _runlist.AddNode(Element.RunList).With().Attribute("Run", numFiles.ToString()).AddNode(Element.LayoutElementRef).With().Attribute("rRef", layout.Element.GetAttributeValueOrEmpty("ID"));
+                    _runlist.AddNode(Element.RunList).With().Attribute("Run", runNumber.ToString()).AddNode(Element.LayoutElementRef).With().Attribute("rRef", layout.Element.GetAttributeValueOrEmpty("ID"));
 
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
@@ -143,9 +143,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     var layout = _jdfResourceBuilder.WithInput().LayoutElement();
                     layout.With().Attribute("Class", "Parameter").Attribute("Status", "Available")
                         .AddNode(Element.FileSpec).With().Attribute("MimeType", "application/pdf").Attribute("URL", sourceFile ?? "");
-                    _runlist.AddNode(Element.RunList).With().Attribute("Run", numFiles.ToString()).AddNode(Element.LayoutElementRef).With().Attribute("rRef", layout.Element.GetAttributeValueOrEmpty("ID"));
+                    _runlist.AddNode(Element.RunList).With().Attribute("Run", runNumber.ToString()).AddNode(Element.LayoutElementRef).With().Attribute("rRef", layout.Element.GetAttributeValueOrEmpty("ID"));
 
-                    numFiles++;
+                    runNumber++;
                 }
             }
         }
@@ -202,8 +202,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 {
                     result = Convert.ToString
                     (
-                        ((IEnumerable<PricingParameters.PricingParameterOption<string, string>>)
-                            _item.PricingParameters.Attributes)
+                        _item.PricingParameters.Attributes
                         .Where(x => x.Key != null && x.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase))
                         .Select(x => x.Value).FirstOrDefault()
                     );
@@ -214,7 +213,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // product attribute.
             if (string.IsNullOrEmpty(result))
             {
-                result = ((IEnumerable<ProductAttributeItem>)_product.Attributes)
+                result = _product.Attributes
                     .Where(x => x.AttributeName.Equals(key, StringComparison.InvariantCultureIgnoreCase))
                     .Select(x => x.AttributeValue).FirstOrDefault();
             }
@@ -276,8 +275,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             _jdfResourceBuilder.AddComment("oce:TicketVersion", "4.0");
 
             // "None" is written when no cover is set on the item or the product.
-            var binding = GetItemAttributeValue("jdf_cover", "None");
-            _jdfResourceBuilder.AddComment("oce:Covers", binding?? "None");
+            var covers = GetItemAttributeValue("jdf_cover", "None");
+            _jdfResourceBuilder.AddComment("oce:Covers", covers?? "None");
 
             _jdfResourceBuilder.WithInput().NodeInfo().With()
                 .Attribute("Class", "Parameter")
@@ -322,80 +321,80 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 // Delivery contact. Business, name, phone and email fall back to bill-to or
                 // orderer values when the ship-to value is empty. The address is always taken from
                 // the ship-to.
-                var contact2 = _jdfResourceBuilder.WithInput().Contact();
-                contact2.With()
+                var deliveryContact = _jdfResourceBuilder.WithInput().Contact();
+                deliveryContact.With()
                     .Attribute("Class", "Parameter")
                     .Attribute("ContactTypes", "Delivery")
                     .Attribute("Status", "Available");
 
-                contact2.With().AddNode(Element.Company).With()
+                deliveryContact.With().AddNode(Element.Company).With()
                     .Attribute("Class", "Parameter")
                     .Attribute("OrganizationName", string.IsNullOrEmpty(_item.ShipTo.Business) ? _order.BillTo.Business?.Trim() : _item.ShipTo.Business?.Trim())
                     .AddNode(Element.OrganizationalUnit).With()
                     .Attribute("OrganizationalUnit", _order.OrderedBy.UserSiteCust != null ? _order.OrderedBy.UserSiteCust.DepartmentName : "");
                 
-                contact2.With().AddNode(Element.Person).With()
+                deliveryContact.With().AddNode(Element.Person).With()
                     .Attribute("FirstName", string.IsNullOrEmpty(_item.ShipTo?.FirstName) ? _order.OrderedBy.FirstName : _item.ShipTo?.FirstName)
                     .Attribute("FamilyName", string.IsNullOrEmpty(_item.ShipTo?.FirstName) ? _order.OrderedBy.LastName : _item.ShipTo?.LastName);
 
-                contact2.With().AddNode(Element.Address).With()
+                deliveryContact.With().AddNode(Element.Address).With()
                     .Attribute("Street", (_item.ShipTo.Address1 + " "+_item.ShipTo.Address2 +" "+ _item.ShipTo.Address3).Trim())
                     .Attribute("City", _item.ShipTo.City)
                     .Attribute("PostalCode", _item.ShipTo.Postal)
                     .Attribute("Country", _item.ShipTo.Country);
 
-                contact2.With().AddNode(Element.ComChannel).With()
+                deliveryContact.With().AddNode(Element.ComChannel).With()
                     .Attribute("Locator", string.IsNullOrEmpty(_item.ShipTo.Phone) ? (string.IsNullOrEmpty(_order.OrderedBy.Phone) ? "" : _order.OrderedBy.Phone) : _item.ShipTo.Phone)
                     .Attribute("ChannelType", "Phone");
 
-                contact2.With().AddNode(Element.ComChannel).With()
+                deliveryContact.With().AddNode(Element.ComChannel).With()
                     .Attribute("Locator", string.IsNullOrEmpty(_item.ShipTo.Email) ? (string.IsNullOrEmpty(_order.OrderedBy.Email) ? "" : _order.OrderedBy.Email) : _item.ShipTo.Email)
                     .Attribute("ChannelType", "Email");
 
-                // contact2 and contact1 are always non-null at this point, so both ContactRefs are
+                // Both contacts are always non-null at this point, so both ContactRefs are
                 // always added to CustomerInfo.
-                if (contact2 != null)
+                if (deliveryContact != null)
                 {
                     customerNode.With().AddNode(Element.ContactRef)
                         .With()
-                        .Attribute("rRef", contact2.Element.GetAttributeValueOrEmpty("ID"));
+                        .Attribute("rRef", deliveryContact.Element.GetAttributeValueOrEmpty("ID"));
                 }
 
                 // Billing contact, taken from the bill-to with phone and email falling back to the
                 // orderer.
-                var contact1 = _jdfResourceBuilder.WithInput().Contact();
-                contact1.With()
+                var billingContact = _jdfResourceBuilder.WithInput().Contact();
+                billingContact.With()
                     .Attribute("Class", "Parameter")
                     .Attribute("ContactTypes", "Billing")
                     .Attribute("Status", "Available");
 
-                contact1.With().AddNode(Element.Company).With()
+                billingContact.With().AddNode(Element.Company).With()
                     .Attribute("Class", "Parameter")
                     .Attribute("OrganizationName", _order.BillTo.Business);
 
-                contact1.With().AddNode(Element.Person).With()
+                billingContact.With().AddNode(Element.Person).With()
                     .Attribute("FirstName", _order.BillTo.FirstName)
                     .Attribute("FamilyName", _order.BillTo.LastName);
 
-                contact1.With().AddNode(Element.Address).With()
+                billingContact.With().AddNode(Element.Address).With()
                     .Attribute("Street", (_order.BillTo.Address1 + " " + _order.BillTo.Address2 + " " + _order.BillTo.Address3).Trim())
                     .Attribute("City", _order.BillTo.City)
                     .Attribute("PostalCode", _order.BillTo.Postal)
                     .Attribute("Country", _order.BillTo.Country);
 
-                contact1.With().AddNode(Element.ComChannel).With()
+                billingContact.With().AddNode(Element.ComChannel).With()
                     .Attribute("Locator", string.IsNullOrEmpty(_order.BillTo.Phone) ? (string.IsNullOrEmpty(_order.OrderedBy.Phone) ? "" : _order.OrderedBy.Phone) : _order.BillTo.Phone)
                     .Attribute("ChannelType", "Phone");
 
-                contact1.With().AddNode(Element.ComChannel).With()
+                billingContact.With().AddNode(Element.ComChannel).With()
                     .Attribute("Locator", string.IsNullOrEmpty(_order.BillTo.Email) ? (string.IsNullOrEmpty(_order.OrderedBy.Email) ? "" : _order.OrderedBy.Email) : _order.BillTo.Email)
                     .Attribute("ChannelType", "Email");
 
-                if (contact1 != null)
+                if (billingContact != null)
                 {
                     customerNode.With().AddNode(Element.ContactRef)
                         .With()
-                        .Attribute("rRef", contact1.Element.GetAttributeValueOrEmpty("ID"));
+                        .Attribute("rRef", billingContact.Element.GetAttributeValueOrEmpty("ID"));
                 }
 
 
@@ -448,11 +447,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .AddNode(Element.MediaRef).With().Attribute("rRef", media.Element.GetAttributeValueOrEmpty("ID"));
                 }
 
-                var binding_edge = GetItemAttributeValue("jdf_layout_bindingedge", "Left");
+                var bindingEdge = GetItemAttributeValue("jdf_layout_bindingedge", "Left");
                 _jdfResourceBuilder.WithInput().LayoutPreparationParams().With()
                     .Attribute("Class", "Parameter")
                     .Attribute("Status", "Available")
-                    .Attribute("BindingEdge", binding_edge);
+                    .Attribute("BindingEdge", bindingEdge);
 
 
                 var folding = GetItemAttributeValue("jdf_folding", "");
@@ -483,7 +482,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             return _jdfResourceBuilder.Ticket;
         }
 
-        private static string ScapeString(string message)
+        private static string EscapeString(string message)
         {
             if (!string.IsNullOrEmpty(message))
             {
