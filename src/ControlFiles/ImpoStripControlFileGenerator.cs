@@ -61,63 +61,63 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // The cleaned name is both written as the queue name and matched by XPath, so both
             // must use the same cleaned form.
             queueName = RemoveSpecialCharacters(queueName);
-            XmlElement existingJob = null;
+            XmlElement printJob = null;
             XmlElement redirection;
             // The first item of an execution creates the root and Redirection elements. Later
             // items continue the saved document.
             if (!File.Exists(_tempFilePath))
             {
-                var uie = _xml.CreateElement("UltimateImposition");
-                _xml.AppendChild(uie);
+                var root = _xml.CreateElement("UltimateImposition");
+                _xml.AppendChild(root);
 
                 redirection = _xml.CreateElement("Redirection");
-                uie.AppendChild(redirection);
+                root.AppendChild(redirection);
             }
             else
             {
                 _xml.Load(_tempFilePath);
                 redirection = (XmlElement)_xml.SelectSingleNode("//UltimateImposition/Redirection");
 
-                var queue = (XmlElement)_xml.SelectSingleNode(String.Format("//UltimateImposition/Redirection/PrintJob" + (batched ? "[CustomValues/CustomValue[@key='Order' and @value='{1}']]" : "") + "/QueueName/Name[.='{0}']", queueName, orderKey));
+                var matchedName = (XmlElement)_xml.SelectSingleNode(String.Format("//UltimateImposition/Redirection/PrintJob" + (batched ? "[CustomValues/CustomValue[@key='Order' and @value='{1}']]" : "") + "/QueueName/Name[.='{0}']", queueName, orderKey));
                 var jobOrderKeyNode = (XmlElement)_xml.SelectSingleNode(String.Format("//UltimateImposition/Redirection/PrintJob/CustomValues/CustomValue[@key='Order' and @value='{0}']", orderKey));
 
-                if (queue != null)
+                if (matchedName != null)
                 {
                     // In batched mode the queue is matched only on a PrintJob carrying the order
                     // key, so the job reused is the one owning both.
                     if (!batched || jobOrderKeyNode != null)
                     {
                         // Goes from Name up through QueueName to the PrintJob element.
-                        existingJob = (XmlElement)queue.ParentNode.ParentNode;
-                        _documents = (XmlElement)existingJob.GetElementsByTagName("Documents")[0];
+                        printJob = (XmlElement)matchedName.ParentNode.ParentNode;
+                        _documents = (XmlElement)printJob.GetElementsByTagName("Documents")[0];
                     }
                 }
 
             }
 
-            if (existingJob == null)
+            if (printJob == null)
             {
-                existingJob = _xml.CreateElement("PrintJob");
+                printJob = _xml.CreateElement("PrintJob");
                 // Without the order-based ID, JobID is the position among Redirection's children:
                 // with two jobs present, the new one gets "3".
-                existingJob.Attributes.Append(CreateAttribute("JobID", _params.UserOrderNumberItemSeqAsID ? String.Format("{0}-{1}", order.OrderNumber, item.Seq) : (redirection.ChildNodes.Count + 1).ToString()));
-                var queueNodeName = _xml.CreateElement("QueueName");
-                var queue = _xml.CreateElement("Name");
-                queue.InnerText = queueName;
-                queueNodeName.AppendChild(queue);
+                printJob.Attributes.Append(CreateAttribute("JobID", _params.UserOrderNumberItemSeqAsID ? String.Format("{0}-{1}", order.OrderNumber, item.Seq) : (redirection.ChildNodes.Count + 1).ToString()));
+                var queueNameElement = _xml.CreateElement("QueueName");
+                var nameElement = _xml.CreateElement("Name");
+                nameElement.InnerText = queueName;
+                queueNameElement.AppendChild(nameElement);
 
-                existingJob.AppendChild(queueNodeName);
+                printJob.AppendChild(queueNameElement);
                 var customNode = _xml.CreateElement("CustomValues");
                 var node = _xml.CreateElement("CustomValue");
                 node.Attributes.Append(CreateAttribute("key", "Order"));
                 node.Attributes.Append(CreateAttribute("value", orderKey));
                 customNode.AppendChild(node);
 
-                existingJob.AppendChild(customNode);
+                printJob.AppendChild(customNode);
                 _documents = _xml.CreateElement("Documents");
-                existingJob.AppendChild(_documents);
+                printJob.AppendChild(_documents);
 
-                redirection.AppendChild(existingJob);
+                redirection.AppendChild(printJob);
             }
         }
 
