@@ -30,14 +30,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
         public void ProcessGeneratedFile(string file, string[] generatedFileNames, string[] sourceFiles)
         {
-            IList<String> line = new List<string>();
+            IList<String> lines = new List<string>();
             foreach (var f in generatedFileNames)
             {
                 // Columns: file, quantity, grain direction, product name, notes, earliest ship
                 // date as dd-MM-yyyy. A value holding a comma, a quote or a line break is quoted.
                 // With no shipments the date column is empty, because string.Join writes null as
                 // an empty string.
-                line.Add(string.Join(
+                lines.Add(string.Join(
                     ","
                     , new object[] {
                             CsvValue(f)
@@ -49,16 +49,16 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         }));
             }
             // Creates the file if it does not exist yet and appends otherwise.
-            File.AppendAllLines(ControlFilePath, line);
+            File.AppendAllLines(ControlFilePath, lines);
         }
 
         public void ProcessProductAsset(string asset, string[] generatedFileNames, string[] sourceFiles)
         {
-            IList<String> line = new List<string>();
+            IList<String> lines = new List<string>();
             foreach (var f in generatedFileNames)
             {
                 // Same line layout as ProcessGeneratedFile.
-                line.Add(string.Join(
+                lines.Add(string.Join(
                     ","
                     , new object[] {
                             CsvValue(f)
@@ -69,16 +69,16 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                             , _item.Shipments.OrderBy(x=>x.ShipDate).Select(x=>(x.ShipDate).ToString("dd-MM-yyyy")).FirstOrDefault()
                         }));
             }
-            File.AppendAllLines(ControlFilePath, line);
+            File.AppendAllLines(ControlFilePath, lines);
         }
 
         public void ProcessUploadedFile(string file, string[] generatedFileNames, string[] sourceFiles)
         {
-            IList<String> line = new List<string>();
+            IList<String> lines = new List<string>();
             foreach (var f in generatedFileNames)
             {
                 // Same line layout as ProcessGeneratedFile.
-                line.Add(string.Join(
+                lines.Add(string.Join(
                     ","
                     , new object[] {
                             CsvValue(f)
@@ -89,16 +89,16 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                             , _item.Shipments.OrderBy(x=>x.ShipDate).Select(x=>(x.ShipDate).ToString("dd-MM-yyyy")).FirstOrDefault()
                         }));
             }
-            File.AppendAllLines(ControlFilePath, line);
+            File.AppendAllLines(ControlFilePath, lines);
         }
 
         public void ProcessEDocProofFile(string proofURL, string[] generatedFileNames, string[] sourceFiles)
         {
-            IList<String> line = new List<string>();
+            IList<String> lines = new List<string>();
             foreach (var f in generatedFileNames)
             {
                 // Same line layout, with proof files producing lines like any other file.
-                line.Add(string.Join(
+                lines.Add(string.Join(
                     ","
                     , new object[] {
                             CsvValue(f)
@@ -109,7 +109,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                             , _item.Shipments.OrderBy(x=>x.ShipDate).Select(x=>(x.ShipDate).ToString("dd-MM-yyyy")).FirstOrDefault()
                         }));
             }
-            File.AppendAllLines(ControlFilePath, line);
+            File.AppendAllLines(ControlFilePath, lines);
         }
 
 
