@@ -145,7 +145,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 								};
 			_controlFile.OrderItems.Add(orderItemFlux);
 
-			IEnumerable<ProductAttributeItem> productAttributes = _product.Attributes.Where(T => T.AttributeName.ToLower().Contains("service_"));
+			IEnumerable<ProductAttributeItem> productAttributes = _product.Attributes.Where(attribute => attribute.AttributeName.ToLower().Contains("service_"));
 			// Services are added in the order of the checks below, and that order is the order
 			// they appear in the XML.
 			orderItemFlux.Document.Product.Services = new List<ServiceFlux>();

@@ -141,14 +141,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// </summary>
         private static int CsvSeparators(string line)
         {
-            return line.Split('"').Where((part, index) => index % 2 == 0).Sum(part => part.Count(T => T == ','));
+            return line.Split('"').Where((part, index) => index % 2 == 0).Sum(part => part.Count(character => character == ','));
         }
 
         private string GetItemAttributeValue(string key, string defaultValue = "")
         {
             string result = null;
 
-            // Check XItemProperties list first
+            // Check the pricing parameters first
             if (_item.PricingParameters.Attributes != null && _item.PricingParameters.Attributes.Count > 0)
             {
                 result = Convert.ToString(_item.PricingParameters.Attributes.Where(x => x.Key != null && x.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.Value).FirstOrDefault());
