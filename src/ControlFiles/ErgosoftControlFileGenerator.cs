@@ -73,14 +73,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 				imageElement.Attributes.Append(CreateAttribute("FileName", generatedFileName));
 
 				
-				var scalElement = _xml.CreateElement("Scale");
-				scalElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue")));
-                scalElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
+				var scaleElement = _xml.CreateElement("Scale");
+				scaleElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue")));
+                scaleElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
 
                 var positionElement = _xml.CreateElement("Position");
 				positionElement.InnerText = GetItemAttributeValue("ergoSoft_Position");
 				// Scale is always written before Position inside each Image.
-				imageElement.AppendChild(scalElement);
+				imageElement.AppendChild(scaleElement);
 				imageElement.AppendChild(positionElement);
 				_jobElement.AppendChild(imageElement);
 			}
@@ -97,13 +97,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 				var imageElement = _xml.CreateElement("Image");
 				imageElement.Attributes.Append(CreateAttribute("FileName", generatedFileName));
 				
-				var scalElement = _xml.CreateElement("Scale");
-                scalElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue", string.Empty)));
-                scalElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
+				var scaleElement = _xml.CreateElement("Scale");
+                scaleElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue", string.Empty)));
+                scaleElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
 
                 var positionElement = _xml.CreateElement("Position");
 				positionElement.InnerText = GetItemAttributeValue("ergoSoft_Position", string.Empty);
-				imageElement.AppendChild(scalElement);
+				imageElement.AppendChild(scaleElement);
 				imageElement.AppendChild(positionElement);
 				_jobElement.AppendChild(imageElement);
 			}
@@ -117,13 +117,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 				var imageElement = _xml.CreateElement("Image");
 				imageElement.Attributes.Append(CreateAttribute("FileName", generatedFileName));
 				
-				var scalElement = _xml.CreateElement("Scale");
-                scalElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue", string.Empty)));
-                scalElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
+				var scaleElement = _xml.CreateElement("Scale");
+                scaleElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue", string.Empty)));
+                scaleElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
 
                 var positionElement = _xml.CreateElement("Position");
 				positionElement.InnerText = GetItemAttributeValue("ergoSoft_Position", string.Empty);
-				imageElement.AppendChild(scalElement);
+				imageElement.AppendChild(scaleElement);
 				imageElement.AppendChild(positionElement);
 				_jobElement.AppendChild(imageElement);
 			}
@@ -138,13 +138,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 				var imageElement = _xml.CreateElement("Image");
 				imageElement.Attributes.Append(CreateAttribute("FileName", generatedFileName));
 				
-				var scalElement = _xml.CreateElement("Scale");
-                scalElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue", string.Empty)));
-                scalElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
+				var scaleElement = _xml.CreateElement("Scale");
+                scaleElement.Attributes.Append(CreateAttribute("Value", GetItemAttributeValue("ergoSoft_ScaleValue", string.Empty)));
+                scaleElement.Attributes.Append(CreateAttribute("Mode", GetItemAttributeValue("ergoSoft_ScaleMode", string.Empty)));
 
                 var positionElement = _xml.CreateElement("Position");
 				positionElement.InnerText = GetItemAttributeValue("ergoSoft_Position", string.Empty);
-				imageElement.AppendChild(scalElement);
+				imageElement.AppendChild(scaleElement);
 				imageElement.AppendChild(positionElement);
 				_jobElement.AppendChild(imageElement);
 			}
@@ -159,7 +159,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 		/// </summary>
 		private string GetItemAttributeValue(string key, string defaultValue = "")
 		{
-			var value = default(string);
+			string value = null;
 			// A null or empty attribute collection skips straight to the product lookup. Null keys
 			// are ignored, and a missing key yields an empty string through Convert.ToString,
 			// which also triggers the fallback.
