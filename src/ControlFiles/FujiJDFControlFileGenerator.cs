@@ -74,8 +74,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             // Characters outside the class are removed. A name made only of such characters
             // becomes an empty string.
-            Regex r = new Regex("[^a-zA-Z0-9 _-]");
-            return r.Replace(source, string.Empty);
+            Regex regex = new Regex("[^a-zA-Z0-9 _-]");
+            return regex.Replace(source, string.Empty);
         }
 
         public void ProcessGeneratedFile(string file, string[] generatedFileNames, string[] sourceFiles)
@@ -144,7 +144,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// </summary>
         private void CopyToContent(FileInfo file, string contentFolder)
         {
-            for (int j = 0; j < numberTries; j++)
+            for (int attempt = 0; attempt < numberTries; attempt++)
             {
                 try
                 {
@@ -153,7 +153,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 }
                 catch
                 {
-                    if (j == numberTries - 1)
+                    if (attempt == numberTries - 1)
                         throw;
                     Thread.Sleep(sleepTime);
                 }
@@ -339,10 +339,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             }
             var deliveryContact = customerInfo.With().AddNode(Element.Contact);
             deliveryContact.With().Attribute("ContactTypes", "Delivery");
-            var shipTo = _item.ShipTo.Business;
-            if ( string.IsNullOrEmpty(shipTo))
-                shipTo = _order.SiteDomain;
-            deliveryContact.With().AddNode(Element.Company).With().Attribute("OrganizationName", shipTo);
+            var shipToBusiness = _item.ShipTo.Business;
+            if ( string.IsNullOrEmpty(shipToBusiness))
+                shipToBusiness = _order.SiteDomain;
+            deliveryContact.With().AddNode(Element.Company).With().Attribute("OrganizationName", shipToBusiness);
             deliveryContact.With().AddNode(Element.Address).With().Attribute("City", _item.ShipTo.City).Attribute("PostalCode", _item.ShipTo.Postal).Attribute("Region", _item.ShipTo.StateProvince).Attribute("Street", _item.ShipTo.Address1).Attribute("Country", _item.ShipTo.Country);
             var deliveryPerson = deliveryContact.With().AddNode(Element.Person);
             deliveryPerson.With().Attribute("FirstName", _item.ShipTo.FirstName).Attribute("FamilyName", _item.ShipTo.LastName).Attribute("JobTitle", string.IsNullOrEmpty(_item.ShipTo.Title) ? string.Empty : _item.ShipTo.Title);
@@ -355,10 +355,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 deliveryPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "Fax").Attribute("Locator", _item.ShipTo.Fax);
             var billingContact = customerInfo.With().AddNode(Element.Contact);
             billingContact.With().Attribute("ContactTypes", "Billing");
-            var billTo = _order.BillTo.Business;
-            if (string.IsNullOrEmpty(billTo))
-                billTo = _order.SiteDomain;
-            billingContact.With().AddNode(Element.Company).With().Attribute("OrganizationName", billTo);
+            var billToBusiness = _order.BillTo.Business;
+            if (string.IsNullOrEmpty(billToBusiness))
+                billToBusiness = _order.SiteDomain;
+            billingContact.With().AddNode(Element.Company).With().Attribute("OrganizationName", billToBusiness);
             billingContact.With().AddNode(Element.Address).With().Attribute("City", _order.BillTo.City).Attribute("PostalCode", _order.BillTo.Postal).Attribute("Region", _order.BillTo.StateProvince).Attribute("Street", _order.BillTo.Address1).Attribute("Country", _order.BillTo.Country);
             var billingPerson = billingContact.With().AddNode(Element.Person);
             billingPerson.With().Attribute("FirstName", _order.BillTo.FirstName).Attribute("FamilyName", _order.BillTo.LastName).Attribute("JobTitle", string.IsNullOrEmpty(_order.BillTo.Title) ? string.Empty : _order.BillTo.Title);
@@ -376,20 +376,20 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// String.Replace with a null replacement removes the tag, so a missing PO number turns
         /// "{po}" into nothing.
         /// </summary>
-        private string ReplaceTags(string str)
+        private string ReplaceTags(string text)
         {
-            str = str.Replace("{order}", Convert.ToString(_order.OrderNumber));
-            str = str.Replace("{item}", Convert.ToString(_item.Seq));
-            str = str.Replace("{product}", _item.ProductName);
-            str = str.Replace("{id}", _item.ItemName);
-            str = str.Replace("{q}", Convert.ToString(_item.TotalItems));
-            str = str.Replace("{ordernotes}", _order.Notes);
-            str = str.Replace("{itemnotes}", _item.Notes);
-            str = str.Replace("{pn}", _item.PrintersPartNumber);
-            str = str.Replace("{ppn}", _item.PublicPartNumber);
-            str = str.Replace("{po}", _order.PONumber);
+            text = text.Replace("{order}", Convert.ToString(_order.OrderNumber));
+            text = text.Replace("{item}", Convert.ToString(_item.Seq));
+            text = text.Replace("{product}", _item.ProductName);
+            text = text.Replace("{id}", _item.ItemName);
+            text = text.Replace("{q}", Convert.ToString(_item.TotalItems));
+            text = text.Replace("{ordernotes}", _order.Notes);
+            text = text.Replace("{itemnotes}", _item.Notes);
+            text = text.Replace("{pn}", _item.PrintersPartNumber);
+            text = text.Replace("{ppn}", _item.PublicPartNumber);
+            text = text.Replace("{po}", _order.PONumber);
 
-            return str;
+            return text;
         }
 
         /// <summary>
@@ -404,14 +404,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // _product.ProductName is evaluated as the argument before the lookup, so _product
             // must not be null here.
             var templateName = GetItemAttributeValue("Fuji_TemplateName", _product.ProductName);
-            var x = "http://www.google.com/kml/ext/2.2";
+            var fujiNamespace = "http://www.google.com/kml/ext/2.2";
             var doc = new System.Xml.XmlDocument();
             // The text is reparsed into an XmlDocument so these root attributes can be added after
             // the builder has produced the ticket.
             doc.LoadXml(result.ToString());
-            doc.DocumentElement.SetAttribute("xmlns:FUJI", x);
+            doc.DocumentElement.SetAttribute("xmlns:FUJI", fujiNamespace);
             doc.DocumentElement.SetAttribute("NamedFeatures", "JobType FUJI:XMFRemoteSubmission");
-            doc.DocumentElement.SetAttribute("Profile", x, templateName);
+            doc.DocumentElement.SetAttribute("Profile", fujiNamespace, templateName);
             doc.Save(ControlFilePath);
         }
     }
