@@ -100,8 +100,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("[^a-zA-Z0-9 _-]");
             // Characters outside the regex class are dropped, then each remaining space becomes a
             // hyphen, because NMTOKEN values cannot contain blanks.
-            string result = regex.Replace(source, string.Empty).Replace(" ", "-");
-            return result;
+            return regex.Replace(source, string.Empty).Replace(" ", "-");
         }
 
         private string PreventHandlerURL(string url)
@@ -256,9 +255,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             digitalPrintingParamsParameterNodeBuilder.With().Attribute("Class", "Parameter");
             digitalPrintingParamsParameterNodeBuilder.With().Attribute("Status", "Available");
 
-            string strPrIMediaType = GetItemAttributeValue("JDF_Substrate_Name", "");
+            string substrateName = GetItemAttributeValue("JDF_Substrate_Name", "");
 
-            if (!string.IsNullOrEmpty(strPrIMediaType))
+            if (!string.IsNullOrEmpty(substrateName))
             {
                 double substrateWidth = 0, substrateHeight = 0;
                 // Only a decimal point is allowed, with no sign or thousands separator, and it is
@@ -288,7 +287,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 mediaResourceNodeBuilder
                     .With()
                     .Id("SM_0")
-                    .Attribute("DescriptiveName", strPrIMediaType)
+                    .Attribute("DescriptiveName", substrateName)
                     .Attribute("StockType", ConvertToNMTOKEN(sStockType))
                     .Attribute("Dimension", string.Format("{0} {1}", intSubstrateWidth, intSubstrateHeight));
 
@@ -301,9 +300,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // DigitalPrintingParams that ties its sheet range to its media.
             for (int i = 1; !string.IsNullOrEmpty(GetItemAttributeValue(string.Format("JDF_Substrate{0}_Name", i), "")); ++i)
             {
-                string strSubsStrateName = GetItemAttributeValue(string.Format("JDF_Substrate{0}_Name", i), "");
-                string strSubsStrateStockType = GetItemAttributeValue(string.Format("JDF_Substrate{0}_StockType", i), "");
-                string strSubsStrateSheetRange = GetItemAttributeValue(string.Format("JDF_Substrate{0}_SheetRange", i), "");
+                string numberedSubstrateName = GetItemAttributeValue(string.Format("JDF_Substrate{0}_Name", i), "");
+                string numberedSubstrateStockType = GetItemAttributeValue(string.Format("JDF_Substrate{0}_StockType", i), "");
+                string numberedSubstrateSheetRange = GetItemAttributeValue(string.Format("JDF_Substrate{0}_SheetRange", i), "");
                 double substrateWidth = 0, substrateHeight = 0;
                 double.TryParse(GetItemAttributeValue(string.Format("JDF_Substrate{0}_Width", i), ""), NumberStyles.AllowDecimalPoint, _culture, out substrateWidth);
                 int intSubstrateWidth = (int)Math.Round(substrateWidth * measureUnitToPointsFactor);
@@ -316,14 +315,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                    .Id("SM_" + i.ToString())
                    .Attribute("Class", "Consumable")
                    .Attribute("Status", "Available")
-                   .Attribute("DescriptiveName", strSubsStrateName)
-                   .Attribute("StockType", ConvertToNMTOKEN(strSubsStrateStockType))
+                   .Attribute("DescriptiveName", numberedSubstrateName)
+                   .Attribute("StockType", ConvertToNMTOKEN(numberedSubstrateStockType))
                    .Attribute("Dimension", string.Format("{0} {1}", intSubstrateWidth, intSubstrateHeight));
 
                 digitalPrintingParamsParameterNodeBuilder
                     .AddNode(Element.DigitalPrintingParams)
                     .With()
-                    .Attribute("SheetIndex", strSubsStrateSheetRange)
+                    .Attribute("SheetIndex", numberedSubstrateSheetRange)
                     .AddNode(Element.MediaRef)
                     .With()
                     .Attribute("rRef", "SM_" + i.ToString());
@@ -360,18 +359,18 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             }
 
             //http://cip4.org/specification/version1.3/JDF%201.3.pdf
-            string hppPlex = GetItemAttributeValue("JDF_Plex", "");
+            string plex = GetItemAttributeValue("JDF_Plex", "");
             bool modifyCurrentSides = false;
             // Only Duplex (TwoSidedFlipY) and TumbleDuplex (TwoSidedFlipX) set Sides. Any other
             // value, including an empty one, leaves the attribute out.
-            if (hppPlex.Equals("Duplex", StringComparison.InvariantCultureIgnoreCase))
+            if (plex.Equals("Duplex", StringComparison.InvariantCultureIgnoreCase))
             {
-                hppPlex = "TwoSidedFlipY";
+                plex = "TwoSidedFlipY";
                 modifyCurrentSides = true;
             }
-            else if (hppPlex.Equals("TumbleDuplex", StringComparison.InvariantCultureIgnoreCase))
+            else if (plex.Equals("TumbleDuplex", StringComparison.InvariantCultureIgnoreCase))
             {
-                hppPlex = "TwoSidedFlipX";
+                plex = "TwoSidedFlipX";
                 modifyCurrentSides = true;
             }
 
@@ -379,7 +378,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             {
                 layoutPreparationParamsNodeBuilder
                     .With()
-                    .Attribute("Sides", hppPlex);
+                    .Attribute("Sides", plex);
             }
 
             double pageWidth = 0, pageHeight = 0;
