@@ -52,7 +52,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // There is one file per execution ID, so each order item of an execution builds a new
             // generator over the same file. Resources are looked up before they are created so
             // they are not repeated.
-            ControlFilePath = Path.Combine(controlFilePath, string.Format("Metrix-{0}.mxml", executionID.ToString()));
+            ControlFilePath = Path.Combine(controlFilePath, string.Format("Metrix-{0}.mxml", executionID));
 
             this._xml = new XmlDocument();
 
@@ -101,10 +101,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 rgbColors = new[] { "255", "255", "0" };
             this._rgbColorRef = string.Format("RGB_{0}_{1}_{2}", rgbColors[0], rgbColors[1], rgbColors[2]);
 
-            var xmlNodeIs = this._xml.SelectNodes(string.Format("//*[@ID='{0}']", this._rgbColorRef));
+            var rgbColorNodes = this._xml.SelectNodes(string.Format("//*[@ID='{0}']", this._rgbColorRef));
 
             // An existing node is reused only if the element carrying that ID is an RGBColor.
-            var rgbColorNode = xmlNodeIs.Count > 0 && xmlNodeIs[0].Name.Equals("RGBColor") ? (XmlElement)xmlNodeIs[0] : null;
+            var rgbColorNode = rgbColorNodes.Count > 0 && rgbColorNodes[0].Name.Equals("RGBColor") ? (XmlElement)rgbColorNodes[0] : null;
             if (rgbColorNode == null)
             {
                 rgbColorNode = this.CreateElement("RGBColor");
@@ -124,8 +124,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 var cmyk = cmykInk.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
                 var cmykColorRef = string.Format("CMYK_{0}_{1}_{2}_{3}", cmyk[0], cmyk[1], cmyk[2], cmyk[3]);
                 var inkId = string.Format("INK_{0}_{1}_{2}_{3}", cmyk[0], cmyk[1], cmyk[2], cmyk[3]);
-                var tempNodeList = _xml.SelectNodes(string.Format("//*[@ID='{0}']", inkId));
-                var cmykInkNode = tempNodeList.Count > 0 && tempNodeList[0].Name.Equals("Ink") ? (XmlElement)tempNodeList[0] : null;
+                var inkNodes = _xml.SelectNodes(string.Format("//*[@ID='{0}']", inkId));
+                var cmykInkNode = inkNodes.Count > 0 && inkNodes[0].Name.Equals("Ink") ? (XmlElement)inkNodes[0] : null;
                 // Only the Ink is checked. Its CMYKColor is created alongside it, so the two
                 // always appear together.
                 if (cmykInkNode == null)
@@ -203,9 +203,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // and stable for long or odd stock names.
             this._stockRef = string.Format("Stock_{0}", this.CalculateMD5Hash(string.Format("{0}-{1}-{2}-{3}-{4}-{5}", stockDryingTimeMultiplier, stockGrade, stockName, stockThickness, stockVendor, stockWeightUnit)));
 
-            var nodList = this._xml.SelectNodes(string.Format("//*[@ID='{0}']", this._stockRef));
+            var stockNodes = this._xml.SelectNodes(string.Format("//*[@ID='{0}']", this._stockRef));
 
-            var stockItem = nodList.Count > 0 && nodList[0].Name.Equals("Stock") ? (XmlElement)nodList[0] : null;
+            var stockItem = stockNodes.Count > 0 && stockNodes[0].Name.Equals("Stock") ? (XmlElement)stockNodes[0] : null;
             if (stockItem == null)
             {
                 stockItem = this.CreateElement("Stock");
@@ -321,9 +321,9 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             foreach (var inkRef in this._inkRefs)
             {
-                XmlElement inkRef2 = this.CreateElement("InkRef");
-                inkRef2.Attributes.Append(this.CreateAttribute("rRef", inkRef));
-                pageDefaults.AppendChild(inkRef2);
+                XmlElement inkRefElement = this.CreateElement("InkRef");
+                inkRefElement.Attributes.Append(this.CreateAttribute("rRef", inkRef));
+                pageDefaults.AppendChild(inkRefElement);
             }
             pagePool.AppendChild(pageDefaults);
 
@@ -336,11 +336,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 pageCount++;
             }
 
-            for (var cnt = 0; cnt < pageCount; ++cnt)
+            for (var pageIndex = 0; pageIndex < pageCount; ++pageIndex)
             {
-                XmlElement pageRef = this.CreateElement("Page");
-                pageRef.Attributes.Append(this.CreateAttribute("Number", string.Format("{0}", cnt + 1)));
-                pagePool.AppendChild(pageRef);
+                XmlElement page = this.CreateElement("Page");
+                page.Attributes.Append(this.CreateAttribute("Number", string.Format("{0}", pageIndex + 1)));
+                pagePool.AppendChild(page);
             }
             product.AppendChild(pagePool);
             _productPool.AppendChild(product);
