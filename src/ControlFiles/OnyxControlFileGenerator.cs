@@ -106,14 +106,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             bool isEstore = _siteInfo.SiteType.Equals("CustomerStore", StringComparison.InvariantCultureIgnoreCase);
 
-            string DeviceName = GetItemAttributeValue("OnyxDeviceName");
-            string QuicksetName = GetItemAttributeValue("OnyxQuicksetName");
-            if (string.IsNullOrEmpty(DeviceName))
+            string deviceName = GetItemAttributeValue("OnyxDeviceName");
+            string quicksetName = GetItemAttributeValue("OnyxQuicksetName");
+            if (string.IsNullOrEmpty(deviceName))
                 throw new Exception($"Can't process the order item {order.OrderNumber}-{item.Seq}. OnyxDeviceName parameter is empty.");
             if (string.IsNullOrEmpty(this._ripUrl))
                 throw new Exception($"Can't process the order item {order.OrderNumber}-{item.Seq}. RIP url parameter is empty.");
 
-            string HotFolderURI = $"{_ripUrl.TrimEnd('/')}/onyx/printers/{DeviceName}/jobs" + (string.IsNullOrEmpty(QuicksetName) ? "" : $"?quickset={QuicksetName}");
+            string jobsUrl = $"{_ripUrl.TrimEnd('/')}/onyx/printers/{deviceName}/jobs" + (string.IsNullOrEmpty(quicksetName) ? "" : $"?quickset={quicksetName}");
 
             string companyName = _siteInfo.SiteName + (isEstore ? "" : $" {(order.OrderedBy.Login.Contains("@") ? order.OrderedBy.Login.Substring(0, order.OrderedBy.Login.IndexOf('@')) : order.OrderedBy.Login)}");
             int counter = 1;
@@ -162,23 +162,23 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
                     // Reads the whole file into memory, since the form upload takes a byte array.
                     FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
-                    byte[] _fileBytes = new byte[fs.Length];
+                    byte[] fileBytes = new byte[fs.Length];
 
-                    fs.Read(_fileBytes, 0, _fileBytes.Length);
+                    fs.Read(fileBytes, 0, fileBytes.Length);
                     fs.Close();
 
                     Dictionary<string, object> postParameters = new Dictionary<string, object>();
                     postParameters.Add("jobfilename", (new FileInfo(file)).Name);
                     // The part is named after the job, not the file; the real file name goes in
                     // "jobfilename".
-                    postParameters.Add("jobfile", new FormUpload.FileParameter(_fileBytes, customJobName, "application/pdf"));
+                    postParameters.Add("jobfile", new FormUpload.FileParameter(fileBytes, customJobName, "application/pdf"));
                     postParameters.Add("jobparams", parameters.OuterXml);
 
                     HttpWebResponse webResponse = null;
                     string responseMessage = string.Empty;
                     try
                     {
-                        webResponse = FormUpload.MultipartFormDataPost(HotFolderURI, "AWI", postParameters);
+                        webResponse = FormUpload.MultipartFormDataPost(jobsUrl, "AWI", postParameters);
                         using (var sr = new StreamReader(webResponse.GetResponseStream()))
                             responseMessage = sr.ReadToEnd();
                         webResponse.Close();
@@ -211,7 +211,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             IList<string> result = new List<string>();
 
-            // Load from ItemProperties List
+            // Load from the pricing parameters
             if (_item.PricingParameters.Attributes != null)
             {
                 foreach (string attribute in _item.PricingParameters.Attributes.Where(x => x.Key != null && x.Value != null && x.Value.ToString().Trim().Length > 0 && x.Key.ToString().StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.Key.ToString()))
@@ -242,7 +242,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         {
             string result = null;
 
-            // Check XItemProperties list first
+            // Check the pricing parameters first
             if (_item.PricingParameters.Attributes != null && _item.PricingParameters.Attributes.Count > 0)
             {
                 result = Convert.ToString(_item.PricingParameters.Attributes.Where(x => x.Key != null && x.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.Value).FirstOrDefault());
