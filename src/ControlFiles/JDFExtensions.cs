@@ -58,10 +58,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             List<string> logging = new List<string>();
             try
             {
-                string jdFID = CyrorelRestAPI.UploadJDF(controlFileLocation,item.ItemId);
+                string jdfUrl = CyrorelRestAPI.UploadJDF(controlFileLocation,item.ItemId);
                 // The REST reply may come back quoted, so quotes are stripped before checking for
-                // an empty ID.
-                if (!String.IsNullOrEmpty(jdFID.Replace("\"",""))) {
+                // an empty URL.
+                if (!String.IsNullOrEmpty(jdfUrl.Replace("\"",""))) {
 
                     var jmfTree = Message.Create();
                     jmfTree
@@ -73,7 +73,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .SubmitQueueEntry()
                         .AddNode(name: "QueueSubmissionParams")
                         .With()
-                        .Attribute("URL", jdFID.Replace("https", "http").Replace("\"", "")??"");
+                        .Attribute("URL", jdfUrl.Replace("https", "http").Replace("\"", "")??"");
                     // The JMF sits next to the JDF, e.g. "job.jdf" becomes "job.jmf".
                     System.IO.File.WriteAllText(controlFileLocation.Replace(".jdf", ".jmf"), jmfTree.Message.ToString());
                     logging.Add(Resources.JFMFGeneratingFile + controlFileLocation.Replace(".jdf", ".jmf"));
