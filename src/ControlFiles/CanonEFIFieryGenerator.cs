@@ -73,22 +73,22 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             _product = product;
             _site = siteinfo;
 
-            string ItemName = item.ItemName;
-            if (!string.IsNullOrEmpty(ItemName))
+            string itemName = item.ItemName;
+            if (!string.IsNullOrEmpty(itemName))
             {
                 // Line breaks, tabs, quotes, colons and pipes are dropped first, then every other
                 // character the OS forbids in file names. An empty or null name leaves a trailing
                 // "-" in the file name.
-                ItemName = ItemName.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\t", string.Empty).Replace("\"", string.Empty)
+                itemName = itemName.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\t", string.Empty).Replace("\"", string.Empty)
                     .Replace(":", string.Empty).Replace("|", "");
                 char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
-                ItemName = new string(ItemName.Where(c => !invalidFileNameChars.Contains(c)).ToArray()).Trim();
+                itemName = new string(itemName.Where(c => !invalidFileNameChars.Contains(c)).ToArray()).Trim();
             }
 
             // The file is named "<OrderNumber>-<Seq>-<cleaned item name>.JDF.tempAWI", for example
             // "1234-2-Flyer.JDF.tempAWI". ExecutionFinished writes it under this name, and the
             // Process* methods strip the same ".tempAWI" suffix from generated names.
-            _controlFilePath = Path.Combine(controlFilePath, string.Format("{0}-{1}-{2}.JDF" + EXT, order.OrderNumber, item.Seq, ItemName));
+            _controlFilePath = Path.Combine(controlFilePath, string.Format("{0}-{1}-{2}.JDF" + EXT, order.OrderNumber, item.Seq, itemName));
 
             // The ticket is built here, so _layoutElementNode exists before any Process* call adds
             // FileSpec entries to it.
@@ -127,8 +127,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             // The Uri constructor throws for relative or malformed URLs.
             Uri uri = new Uri(url);
-            string fileName = Path.GetFileName(uri.LocalPath);
-            return fileName;
+            return Path.GetFileName(uri.LocalPath);
         }
 
         /// <summary>
@@ -252,14 +251,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // with the culture passed to the constructor. The two can differ.
             CultureInfo siteCulture = new CultureInfo(_site.Culture);
 
-            string JobName = _item.ItemName;
-            if (string.IsNullOrEmpty(JobName))
+            string jobName = _item.ItemName;
+            if (string.IsNullOrEmpty(jobName))
             {
-                JobName = _product.ProductName;
+                jobName = _product.ProductName;
             }
 
             var intentTicket = FluentJdf.LinqToJdf.Ticket.CreateIntent();
-            intentTicket.Ticket.Root.SetDescriptiveName(ConvertToNMTOKEN(JobName))
+            intentTicket.Ticket.Root.SetDescriptiveName(ConvertToNMTOKEN(jobName))
             .SetJobPartId(null)
             .SetJdfType("ProcessGroup")
             .SetXsiType("ProcessGroup")
@@ -397,14 +396,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // This relies on the Component output just added having produced a ComponentLink in
             // the root ResourceLinkPool. First() throws if either is absent, so the output block
             // must stay before this lookup.
-            XElement cLink = parts
+            XElement componentLink = parts
             .Elements()
-            .First(T => T.Name.LocalName == "ResourceLinkPool")
+            .First(element => element.Name.LocalName == "ResourceLinkPool")
             .Elements()
-            .First(T => T.Name.LocalName == "ComponentLink");
+            .First(element => element.Name.LocalName == "ComponentLink");
 
-            cLink.SetAttributeValue("Amount", jdf_componentamount);
-            cLink.SetAttributeValue("CombinedProcessIndex", jdf_componentindex);
+            componentLink.SetAttributeValue("Amount", jdf_componentamount);
+            componentLink.SetAttributeValue("CombinedProcessIndex", jdf_componentindex);
 
             if (!string.IsNullOrEmpty(_order.BillTo.Business))
             {
@@ -538,7 +537,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // Media are read as jdf_media1_*, jdf_media2_* and so on. The loop stops at the first
             // index whose dimension is missing or not a known paper name, so a gap ends the list
             // and later indexes are ignored.
-            bool availableMediaOnArrq = true;
+            bool moreMedia = true;
             int availableMediaIndex = 1;
 
             do
@@ -554,8 +553,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
                 if (!string.IsNullOrEmpty(jdf_media_dimension))
                 {
-                    var availableMediaTemp = intentTicket.WithInput().Media();
-                    availableMediaTemp.With()
+                    var media = intentTicket.WithInput().Media();
+                    media.With()
                             .Attribute("Class", "Consumable")
                             .Attribute("Dimension", jdf_media_dimension)
                             .Attribute("MediaColorName", jdf_media_color)
@@ -566,12 +565,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
                     // The keys are "media1", "media2", … in lower case. The main, round and layout
                     // media lookups below depend on this form.
-                    availableMedia.Add(string.Format("media{0}", availableMediaIndex), availableMediaTemp);
+                    availableMedia.Add(string.Format("media{0}", availableMediaIndex), media);
                     availableMediaIndex += 1;
                 }
                 else
-                    availableMediaOnArrq = false;
-            } while (availableMediaOnArrq);
+                    moreMedia = false;
+            } while (moreMedia);
 
             string jdf_digitalprintparams_collate = GetItemAttributeValue("jdf_digitalprintparams_collate", "None");
             string jdf_digitalprintparams_outputbin = GetItemAttributeValue("jdf_digitalprintparams_outputbin", "Stacker");
@@ -582,30 +581,30 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             string jdf_mainMedia = "media" + GetItemAttributeValue("jdf_digitalprintparams_mainmedia", "1");
             string jdf_roundMedia = GetItemAttributeValue("jdf_digitalprintparams_roundMedia", "");
 
-            ResourceNodeBuilder jdf_mainMedia_availableMediaTemp = null;
-            ResourceNodeBuilder jdf_roundMedia_availableMediaTemp = null;
-            if (availableMedia.TryGetValue(jdf_mainMedia.ToLower(), out jdf_mainMedia_availableMediaTemp))
+            ResourceNodeBuilder mainMediaNode = null;
+            ResourceNodeBuilder roundMediaNode = null;
+            if (availableMedia.TryGetValue(jdf_mainMedia.ToLower(), out mainMediaNode))
             {
-                var DigitalPrintingParamsNode = intentTicket.WithInput().DigitalPrintingParams();
-                DigitalPrintingParamsNode
+                var digitalPrintingParamsNode = intentTicket.WithInput().DigitalPrintingParams();
+                digitalPrintingParamsNode
                     .With().Attribute("Class", "Implementation")
                         .Attribute("Collate", jdf_digitalprintparams_collate)
                         .Attribute("OutputBin", jdf_digitalprintparams_outputbin)
                         .Attribute("PartIDKeys", jdf_digitalprintparams_PartIDKeys)
                         .Attribute("Status", "Available").AddNode(Element.MediaRef)
-                        .With().Attribute("rRef", jdf_mainMedia_availableMediaTemp.Element.GetAttributeValueOrNull("ID"));
+                        .With().Attribute("rRef", mainMediaNode.Element.GetAttributeValueOrNull("ID"));
 
                 // A nested DigitalPrintingParams for the round media is added only when both the
                 // round media key matches and a round index is given.
-                if (availableMedia.TryGetValue(jdf_roundMedia.ToLower(), out jdf_roundMedia_availableMediaTemp))
+                if (availableMedia.TryGetValue(jdf_roundMedia.ToLower(), out roundMediaNode))
                 {
                     if (!string.IsNullOrEmpty(jdf_digitalprintparams_roundindex))
                     {
 
-                        DigitalPrintingParamsNode.With().AddNode(Element.DigitalPrintingParams).With()
+                        digitalPrintingParamsNode.With().AddNode(Element.DigitalPrintingParams).With()
                                         .Attribute("RoundIndex", jdf_digitalprintparams_roundindex)
                                         .AddNode(Element.MediaRef).With()
-                                        .Attribute("rRef", jdf_roundMedia_availableMediaTemp.Element.GetAttributeValueOrNull("ID"));
+                                        .Attribute("rRef", roundMediaNode.Element.GetAttributeValueOrNull("ID"));
                     }
                 }
             }
@@ -676,9 +675,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // reference is added.
             string jdf_layout_mediaid = GetItemAttributeValue("jdf_layout_mediaid", "");    //media1
 
-            ResourceNodeBuilder jdf_layout_availableMediaTemp = null;
-            ResourceNodeBuilder layoutPreparationParamsNode = null;
-            layoutPreparationParamsNode = intentTicket.WithInput().LayoutPreparationParams();
+            ResourceNodeBuilder layoutMediaNode = null;
+            ResourceNodeBuilder layoutPreparationParamsNode = intentTicket.WithInput().LayoutPreparationParams();
             layoutPreparationParamsNode.With().Attribute("Class", "Parameter")
                                                     .Attribute("Status", "Available")
                                                     .Attribute("FoldCatalog", jdf_layout_foldcatalog)
@@ -689,10 +687,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             // The lookup is lower-cased to match the dictionary keys, so "Media2" also finds
             // "media2".
-            if (availableMedia.TryGetValue(jdf_layout_mediaid.ToLower(), out jdf_layout_availableMediaTemp))
+            if (availableMedia.TryGetValue(jdf_layout_mediaid.ToLower(), out layoutMediaNode))
             {
                 layoutPreparationParamsNode.Element.Element(Element.PageCell)
-                           .Add(new XElement(Element.MediaRef, new XAttribute("rRef", jdf_layout_availableMediaTemp.Element.GetAttributeValueOrNull("ID"))));
+                           .Add(new XElement(Element.MediaRef, new XAttribute("rRef", layoutMediaNode.Element.GetAttributeValueOrNull("ID"))));
             }
 
 
@@ -710,9 +708,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                       .Attribute("rRef", _layoutElementNode.Element.GetAttributeValueOrNull("ID"));
             }
 
-            var resultTicket = intentTicket.Ticket;
-
-            return resultTicket;
+            return intentTicket.Ticket;
         }
 
         /// <summary>
