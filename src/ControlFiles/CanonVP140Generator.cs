@@ -97,8 +97,8 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 url = splitted[0] + HttpUtility.UrlDecode(splitted[1]);
                 url = HttpUtility.UrlPathEncode(url);
             }
-            Uri a = new Uri(url);
-            return Path.GetFileName(a.LocalPath);
+            Uri uri = new Uri(url);
+            return Path.GetFileName(uri.LocalPath);
         }
         public void ProcessGeneratedFile(string file, string[] generatedFileNames, string[] sourceFiles)
         {
@@ -163,7 +163,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
         /// </summary>
         private string GetItemAttributeValue(string key, string defaultValue = "")
         {
-            var value = (string)null;
+            string value = null;
 
             // Pricing keys may be null or non-string objects, so they are compared through
             // ToString, with null keys skipped.
@@ -200,7 +200,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // FinalCost numbers. The two can differ.
             var siteCulture = new CultureInfo(_site.Culture);
 
-            var culture = _culture.Name.Equals("en-US", StringComparison.InvariantCultureIgnoreCase) ? IN_TO_POINTS : MM_TO_POINTS;
+            var unitToPoints = _culture.Name.Equals("en-US", StringComparison.InvariantCultureIgnoreCase) ? IN_TO_POINTS : MM_TO_POINTS;
 
             var itemName = _item.ItemName;
             if (string.IsNullOrEmpty(itemName))
@@ -234,12 +234,12 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             // RegionInfo needs a specific culture. A neutral site culture such as "en" makes this
             // constructor throw.
-            var info = new System.Globalization.RegionInfo(siteCulture.LCID);
+            var region = new System.Globalization.RegionInfo(siteCulture.LCID);
 
             if (string.IsNullOrEmpty(GetItemAttributeValue("jdf_instruction", ""))) jdfIntent.AddComment("Instruction", "");
             if (string.IsNullOrEmpty(GetItemAttributeValue("jdf_operatorinstruction", ""))) jdfIntent.AddComment("OperatorInstruction", "");
             jdfIntent.AddComment("TicketVersion", "1.0");
-            jdfIntent.AddComment("Currency", info.ISOCurrencySymbol);
+            jdfIntent.AddComment("Currency", region.ISOCurrencySymbol);
             // Price.Value throws when the item has no price. Both amounts are rounded to two
             // decimals before formatting.
             jdfIntent.AddComment("Price", decimal.Round(_item.Price.Value, 2).ToString(_culture));
@@ -357,11 +357,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // ResourceLinkPool, not on the Component resource. The link is found directly in the
             // XML. First() throws if no ComponentLink exists, so this must run after
             // WithOutput().Component() has created one.
-            var ticket = jdfIntent.Ticket.Elements();
-            var parentNode = ticket.Elements().Where(T => T.Name.LocalName == "ResourceLinkPool").First().Elements()
-                .Where(T => T.Name.LocalName == "ComponentLink").First();
-            parentNode.SetAttributeValue("Amount", componentAmount);
-            parentNode.SetAttributeValue("CombinedProcessIndex", componentIndex);
+            var rootElements = jdfIntent.Ticket.Elements();
+            var componentLink = rootElements.Elements().Where(element => element.Name.LocalName == "ResourceLinkPool").First().Elements()
+                .Where(element => element.Name.LocalName == "ComponentLink").First();
+            componentLink.SetAttributeValue("Amount", componentAmount);
+            componentLink.SetAttributeValue("CombinedProcessIndex", componentIndex);
             if (!string.IsNullOrEmpty(_order.BillTo.Business))
                 customerInfo.With().AddNode(Element.Company)
                     .With()
@@ -532,14 +532,14 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             // ID.
             while (hasMedia)
             {
-                var media1_dimension = GetPaperType(GetItemAttributeValue(string.Format("jdf_media{0}_dimension", counter), ""));
-                var media1_color = GetItemAttributeValue(string.Format("jdf_media{0}_color", counter), "White");
-                var media1_type = GetItemAttributeValue(string.Format("jdf_media{0}_type", counter), "Paper");
-                var media1_weight = GetItemAttributeValue(string.Format("jdf_media{0}_weight", counter), "65");
-                var media1_status = GetItemAttributeValue(string.Format("jdf_media{0}_status", counter), "Available");
+                var mediaDimension = GetPaperType(GetItemAttributeValue(string.Format("jdf_media{0}_dimension", counter), ""));
+                var mediaColor = GetItemAttributeValue(string.Format("jdf_media{0}_color", counter), "White");
+                var mediaType = GetItemAttributeValue(string.Format("jdf_media{0}_type", counter), "Paper");
+                var mediaWeight = GetItemAttributeValue(string.Format("jdf_media{0}_weight", counter), "65");
+                var mediaStatus = GetItemAttributeValue(string.Format("jdf_media{0}_status", counter), "Available");
                 // Only the dimension decides whether a media exists. Colour, type, weight and
                 // status fall back to White, Paper, 65 and Available.
-                if (!string.IsNullOrEmpty(media1_dimension))
+                if (!string.IsNullOrEmpty(mediaDimension))
                 {
                     var inputMedia = jdfIntent
                         .WithInput()
@@ -547,11 +547,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                     inputMedia
                         .With()
                             .Attribute("Class", "Consumable")
-                            .Attribute("Dimension", media1_dimension)
-                            .Attribute("MediaColorName", media1_color)
-                            .Attribute("MediaType", media1_type)
-                            .Attribute("Status", media1_status)
-                            .Attribute("Weight", media1_weight);
+                            .Attribute("Dimension", mediaDimension)
+                            .Attribute("MediaColorName", mediaColor)
+                            .Attribute("MediaType", mediaType)
+                            .Attribute("Status", mediaStatus)
+                            .Attribute("Weight", mediaWeight);
                     mediaCollection.Add(string.Format("media{0}", counter), inputMedia);
                     counter++;
                 }
@@ -673,8 +673,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var sizepolicy = GetItemAttributeValue("jdf_layout_sizepolicy", "ReduceToFit");
             var mediaid = GetItemAttributeValue("jdf_layout_mediaid", "");
             ResourceNodeBuilder flatMedia = null;
-            ResourceNodeBuilder layoutPrepNode = null;
-                layoutPrepNode = jdfIntent.WithInput().LayoutPreparationParams();
+            ResourceNodeBuilder layoutPrepNode = jdfIntent.WithInput().LayoutPreparationParams();
                 layoutPrepNode.With()
                     .Attribute("Class", "Parameter")
                     .Attribute("Status", "Available")
@@ -709,8 +708,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .AddNode(Element.LayoutElementRef)
                             .With()
                                 .Attribute("rRef", _layoutElementNode.Element.GetAttributeValueOrNull("ID"));
-            var jdfTicket = jdfIntent.Ticket;
-            return jdfTicket;
+            return jdfIntent.Ticket;
         }
 
         private string GetPaperType(String paper)
