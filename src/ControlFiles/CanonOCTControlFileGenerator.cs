@@ -58,11 +58,11 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
 
             var productData = product.Attributes.Where(x => x.AttributeName.StartsWith("OCT_", StringComparison.InvariantCultureIgnoreCase));
 
-            foreach (var itemData in productData)
+            foreach (var productAttribute in productData)
             {
-                if (_additionalData.Keys.Select(x => x.ToLower()).Contains(itemData.AttributeName.Substring(4).ToLower()))
+                if (_additionalData.Keys.Select(x => x.ToLower()).Contains(productAttribute.AttributeName.Substring(4).ToLower()))
                     continue;
-                _additionalData.Add(itemData.AttributeName.Substring(4), itemData.AttributeValue.ToString());
+                _additionalData.Add(productAttribute.AttributeName.Substring(4), productAttribute.AttributeValue.ToString());
             }
 
             _data = new Dictionary<string, Dictionary<string, string>>();
@@ -152,10 +152,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 // text after the first dot, so "job.Copies" becomes "Copies=...".
                 var sectionData = _additionalData.Keys.Where(x => x.StartsWith(section + ".", StringComparison.InvariantCultureIgnoreCase));
 
-                foreach (var item1 in sectionData)
+                foreach (var key in sectionData)
                 {
-                    contents.AppendLine(string.Format("{0}={1}", item1.Substring(item1.IndexOf(".") + 1),
-                        _additionalData[item1]?.Replace('\r', ' ').Replace('\n', ' ')));
+                    contents.AppendLine(string.Format("{0}={1}", key.Substring(key.IndexOf(".") + 1),
+                        _additionalData[key]?.Replace('\r', ' ').Replace('\n', ' ')));
                 }
             }
 
