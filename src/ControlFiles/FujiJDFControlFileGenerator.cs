@@ -312,30 +312,30 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             customerInfoExtension.With().AddNode(Element.Comment).Element.Value = GetItemAttributeValue("FUJI_ApprovalComment", "");
             var customerContact = customerInfo.With().AddNode(Element.Contact);
             customerContact.With().Attribute("ContactTypes", "Customer");
-            var template = CyrorelRestAPI.GetDefaultAddressShipping(_order.OrderedBy.UserId, _order.SiteDomain);
+            var defaultAddress = CyrorelRestAPI.GetDefaultAddressShipping(_order.OrderedBy.UserId, _order.SiteDomain);
             // Without a default shipping address, the Customer contact carries only its
             // ContactTypes attribute.
-            if (template != null)
+            if (defaultAddress != null)
             {
-                var orgName = template.Business;
+                var orgName = defaultAddress.Business;
                 // An empty business name falls back to the site domain. The delivery and billing
                 // contacts below do the same.
                 if (string.IsNullOrEmpty(orgName))
                     orgName = _order.SiteDomain;
                 customerContact.With().AddNode(Element.Company).With().Attribute("OrganizationName", orgName);
-                customerContact.With().AddNode(Element.Address).With().Attribute("City", template.City).Attribute("PostalCode", template.Postal).Attribute("Region", template.StateProvince).Attribute("Street", template.Address1).Attribute("Country", template.Country);
+                customerContact.With().AddNode(Element.Address).With().Attribute("City", defaultAddress.City).Attribute("PostalCode", defaultAddress.Postal).Attribute("Region", defaultAddress.StateProvince).Attribute("Street", defaultAddress.Address1).Attribute("Country", defaultAddress.Country);
                 var customerPerson = customerContact.With().AddNode(Element.Person);
-                customerPerson.With().Attribute("FirstName", template.FirstName).Attribute("FamilyName", template.LastName).Attribute("JobTitle", string.IsNullOrEmpty(template.Title) ? string.Empty : template.Title);
+                customerPerson.With().Attribute("FirstName", defaultAddress.FirstName).Attribute("FamilyName", defaultAddress.LastName).Attribute("JobTitle", string.IsNullOrEmpty(defaultAddress.Title) ? string.Empty : defaultAddress.Title);
                 // The PrivateDirectory channel labels which order role this person fills: ordered
                 // by, shipped to or billed to.
                 customerPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "PrivateDirectory").Attribute("ChannelTypeDetails", "Cyrorel").Attribute("Locator", "Ordered By");
                 // Phone, email and fax channels are added only when the value is present.
-                if (!string.IsNullOrEmpty(template.Phone))
-                    customerPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "Phone").Attribute("Locator", template.Phone);
-                if (!string.IsNullOrEmpty(template.Email))
-                    customerPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "Email").Attribute("Locator", template.Email);
-                if (!string.IsNullOrEmpty(template.Fax))
-                    customerPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "Fax").Attribute("Locator", template.Fax);
+                if (!string.IsNullOrEmpty(defaultAddress.Phone))
+                    customerPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "Phone").Attribute("Locator", defaultAddress.Phone);
+                if (!string.IsNullOrEmpty(defaultAddress.Email))
+                    customerPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "Email").Attribute("Locator", defaultAddress.Email);
+                if (!string.IsNullOrEmpty(defaultAddress.Fax))
+                    customerPerson.AddNode(Element.ComChannel).With().Attribute("ChannelType", "Fax").Attribute("Locator", defaultAddress.Fax);
             }
             var deliveryContact = customerInfo.With().AddNode(Element.Contact);
             deliveryContact.With().Attribute("ContactTypes", "Delivery");
