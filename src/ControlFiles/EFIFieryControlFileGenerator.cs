@@ -87,7 +87,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var files = generatedFileNames.Any() ? generatedFileNames : sourceFiles;
             if (files.Length > 0)
             {
-                foreach (var gfile in files)
+                foreach (var fileName in files)
                 {
                     // Each file becomes its own child run list, with the layout element and file
                     // spec nested in that order. A null file name is written as an empty URL, not
@@ -103,7 +103,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .AddNode(Element.FileSpec)
                         .With()
                         .Attribute("MimeType", "application/pdf")
-                        .Attribute("URL", gfile ?? "");
+                        .Attribute("URL", fileName ?? "");
 
                     runNumber ++;
                 }
@@ -115,7 +115,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var files = generatedFileNames.Any() ? generatedFileNames : sourceFiles;
             if (files.Length > 0)
             {
-                foreach (var gfile in files)
+                foreach (var fileName in files)
                 {
                     this.Runlist
                         .AddNode(Element.RunList)
@@ -128,7 +128,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                         .AddNode(Element.FileSpec)
                         .With()
                         .Attribute("MimeType", "application/pdf")
-                        .Attribute("URL", gfile ?? "");
+                        .Attribute("URL", fileName ?? "");
 
                     runNumber ++;
                 }
@@ -140,7 +140,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
             var files = generatedFileNames.Any() ? generatedFileNames : sourceFiles;
             if (files.Length > 0)
             {
-                foreach (var gfile in files)
+                foreach (var fileName in files)
                 {
                     this.Runlist
                        .AddNode(Element.RunList)
@@ -153,7 +153,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                        .AddNode(Element.FileSpec)
                        .With()
                        .Attribute("MimeType", "application/pdf")
-                       .Attribute("URL", gfile ?? "");
+                       .Attribute("URL", fileName ?? "");
 
                     runNumber ++;
                 }
