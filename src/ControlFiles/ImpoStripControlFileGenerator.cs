@@ -107,13 +107,13 @@ namespace Ellalix.Cyrorel.Tools.AWI.ControlFiles
                 queueNameElement.AppendChild(nameElement);
 
                 printJob.AppendChild(queueNameElement);
-                var customNode = _xml.CreateElement("CustomValues");
-                var node = _xml.CreateElement("CustomValue");
-                node.Attributes.Append(CreateAttribute("key", "Order"));
-                node.Attributes.Append(CreateAttribute("value", orderKey));
-                customNode.AppendChild(node);
+                var customValues = _xml.CreateElement("CustomValues");
+                var customValue = _xml.CreateElement("CustomValue");
+                customValue.Attributes.Append(CreateAttribute("key", "Order"));
+                customValue.Attributes.Append(CreateAttribute("value", orderKey));
+                customValues.AppendChild(customValue);
 
-                printJob.AppendChild(customNode);
+                printJob.AppendChild(customValues);
                 _documents = _xml.CreateElement("Documents");
                 printJob.AppendChild(_documents);
 
