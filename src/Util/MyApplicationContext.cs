@@ -26,7 +26,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
 
         internal static IPlatformUtils PlatformHelper;
 
-        public static void SaveError(Exception E)
+        public static void SaveError(Exception exception)
         {
             try
             {
@@ -48,10 +48,10 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
                 SQLiteUtils.GetInstance().Insert(new Error() { Date = DateTime.UtcNow, Message = ex.Message, StackTrace = ex.StackTrace });
             }
 
-            if (E != null) SQLiteUtils.GetInstance().Insert(new Error() { Date = DateTime.UtcNow, Message = E.Message, StackTrace = E.StackTrace });
+            if (exception != null) SQLiteUtils.GetInstance().Insert(new Error() { Date = DateTime.UtcNow, Message = exception.Message, StackTrace = exception.StackTrace });
 
-            // This runs even if the setup above failed, and also when E is null.
-            Logger.Error(E, "Application Error");
+            // This runs even if the setup above failed, and also when exception is null.
+            Logger.Error(exception, "Application Error");
         }
 
         public static string GetAppVersion()

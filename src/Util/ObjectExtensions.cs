@@ -12,7 +12,7 @@ namespace Ellalix.Cyrorel.Tools.AWI.Util
     public static class ObjectExtensions
     {
         /// <summary>
-        /// Builds p =&gt; p.sortField and calls Queryable.OrderBy or OrderByDescending. sortField
+        /// Builds p =&gt; p.{sortField} and calls Queryable.OrderBy or OrderByDescending. sortField
         /// must name a public property of T, or Expression.Property throws.
         /// </summary>
         public static IQueryable<T> OrderByField<T>(this IQueryable<T> q, string sortField, bool ascending)
